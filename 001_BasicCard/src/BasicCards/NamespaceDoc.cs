@@ -1,0 +1,14 @@
+/*
+ * Declares an empty internal class whose private constructor prevents any instances.
+ */
+using System.Runtime.CompilerServices;
+
+namespace BasicCard.BasicCards
+{
+	class NamespaceDoc
+	{
+		private NamespaceDoc()
+		{
+		}
+	}
+}

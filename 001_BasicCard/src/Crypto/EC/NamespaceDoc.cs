@@ -1,0 +1,9 @@
+/*
+ * Holds an empty class that cannot be instantiated and has no members.
+ */
+namespace BasicCard.Crypto.EC {
+	internal class NamespaceDoc {
+		private NamespaceDoc() {
+		}
+	}
+}

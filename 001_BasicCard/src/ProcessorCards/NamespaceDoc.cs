@@ -1,0 +1,12 @@
+/*
+ * Empty type with a private constructor, never instantiated; it anchors the namespace.
+ */
+namespace BasicCard.ProcessorCards
+{
+    internal class NamespaceDoc
+    {
+        private NamespaceDoc()
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+/*
+ * Declares an empty class whose private constructor prevents any instances.
+ */
+namespace BasicCard.Terminals.VirtRdr
+{
+	class NamespaceDoc
+	{
+		private NamespaceDoc()
+		{
+		}
+    }
+}
