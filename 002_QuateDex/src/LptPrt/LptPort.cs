@@ -53,13 +53,13 @@ namespace QuateDex.LptPrt
 				uint c = this.ErrorCode;
 				switch( c )
 				{
-					case (uint)LptErrorCode.ErrorAlreadyOpen:
+					case unchecked((uint)LptErrorCode.ErrorAlreadyOpen):
 						return "Error, LPT port is already open.";
-					case (uint)LptErrorCode.ErrorInvalidPort:
+					case unchecked((uint)LptErrorCode.ErrorInvalidPort):
 						return "Error, invalid LPT port.";
-					case (uint)LptErrorCode.ErrorPortNotOpen:
+					case unchecked((uint)LptErrorCode.ErrorPortNotOpen):
 						return "Error, LPT port is not open.";
-					case (uint)LptErrorCode.WarningNotAllWritten:
+					case unchecked((uint)LptErrorCode.WarningNotAllWritten):
 						return "Warning, not all bytes have been written to LPT port.";
 				}
 
@@ -136,10 +136,10 @@ namespace QuateDex.LptPrt
 			string n = "LPT" + iPort.ToString();
 			h = WinSys.Instance.CreateFileX(
 				n,
-				WinSys.GENERIC_READ | WinSys.GENERIC_WRITE,
+				WinSys.FileAccess.GENERIC_READ | WinSys.FileAccess.GENERIC_WRITE,
 				0,
 				IntPtr.Zero,
-				WinSys.OPEN_EXISTING,
+				(uint)WinSys.FileCreate.OPEN_EXISTING,
 				0xA0000000,
 				IntPtr.Zero
 				);

@@ -345,7 +345,7 @@ namespace QuateDex.Native
 			catch (WinSysException wex)
 			{
 				string msg = wex.Message;
-				Int32 err = wex.ErrorCode;
+				Int32 err = (Int32)wex.ErrorCode;
 				ptMem = IntPtr.Zero;
 			}
 			catch (Exception zex)

@@ -539,12 +539,12 @@ namespace QuateDex.Serial
 
 			// Checked in the order overrun, parity, then any other bit; these errors arose before
 			// this read, and returning here leaves buff unchanged from offset on.
-			if( 0 != (comError & WinSys.CE_OVERRUN) )
+			if( 0 != (comError & WinSys.CommError.CE_OVERRUN) )
 			{
 				return SerialPortStatus.SPS_DATA_OVERRUN;
 			}
 			
-			if( 0 != (comError & WinSys.CE_RXPARITY) )
+			if( 0 != (comError & WinSys.CommError.CE_RXPARITY) )
 			{
 				return SerialPortStatus.SPS_PARITY_ERROR;
 			}
@@ -571,7 +571,7 @@ namespace QuateDex.Serial
 				return SerialPortStatus.SPS_UNEXPECTED_ERROR;
 			}
 
-			if( 0 != (comError & WinSys.CE_OVERRUN) )
+			if( 0 != (comError & WinSys.CommError.CE_OVERRUN) )
 			{
 				return SerialPortStatus.SPS_DATA_OVERRUN;
 			}
@@ -632,12 +632,12 @@ namespace QuateDex.Serial
 
 			comError &= ~(uint)0x10;
 			
-			if( 0 != (comError & WinSys.CE_OVERRUN) )
+			if( 0 != (comError & WinSys.CommError.CE_OVERRUN) )
 			{
 				return SerialPortStatus.SPS_DATA_OVERRUN;
 			}
 			
-			if( 0 != (comError & WinSys.CE_RXPARITY) )
+			if( 0 != (comError & WinSys.CommError.CE_RXPARITY) )
 			{
 				return SerialPortStatus.SPS_PARITY_ERROR;
 			}
@@ -659,7 +659,7 @@ namespace QuateDex.Serial
 				return SerialPortStatus.SPS_UNEXPECTED_ERROR;
 			}
 			
-			if( 0 != (comError & WinSys.CE_OVERRUN) )
+			if( 0 != (comError & WinSys.CommError.CE_OVERRUN) )
 			{
 				return SerialPortStatus.SPS_DATA_OVERRUN;
 			}
@@ -860,7 +860,7 @@ namespace QuateDex.Serial
 				if( ! sys.GetCommModemStatus(comPortHandle, out status) ) 
 					return false;
 
-				return 0 != (status & WinSys.MS_CTS_ON);
+				return 0 != (status & WinSys.ModemStatus.MS_CTS_ON);
 			}
 		}
 
@@ -873,7 +873,7 @@ namespace QuateDex.Serial
 				if( ! sys.GetCommModemStatus(comPortHandle, out status) ) 
 					return false;
 
-				return 0 != (status & WinSys.MS_DSR_ON);
+				return 0 != (status & WinSys.ModemStatus.MS_DSR_ON);
 			}
 		}
 
@@ -893,17 +893,17 @@ namespace QuateDex.Serial
 		/// </summary>
 		public void Purge()
 		{
-			sys.PurgeComm(comPortHandle, WinSys.PURGE_TXABORT | WinSys.PURGE_RXABORT | WinSys.PURGE_TXCLEAR | WinSys.PURGE_RXCLEAR);
+			sys.PurgeComm(comPortHandle, WinSys.Purge.PURGE_TXABORT | WinSys.Purge.PURGE_RXABORT | WinSys.Purge.PURGE_TXCLEAR | WinSys.Purge.PURGE_RXCLEAR);
 		}
 
 		public void PurgeIn()
 		{
-			sys.PurgeComm(comPortHandle, WinSys.PURGE_RXABORT | WinSys.PURGE_RXCLEAR);
+			sys.PurgeComm(comPortHandle, WinSys.Purge.PURGE_RXABORT | WinSys.Purge.PURGE_RXCLEAR);
 		}
 
 		public void PurgeOut()
 		{
-			sys.PurgeComm(comPortHandle, WinSys.PURGE_TXABORT | WinSys.PURGE_TXCLEAR);
+			sys.PurgeComm(comPortHandle, WinSys.Purge.PURGE_TXABORT | WinSys.Purge.PURGE_TXCLEAR);
 		}
 
 		/// <summary>

@@ -55,8 +55,8 @@ namespace QuateDex.Native.DorsaVan
 			IntPtr readerPtr = ReadNativePointer(nativeBase, offset + offReader);
 			target.pvUserData = ReadNativePointer(nativeBase, offset + offUserData);
 			target.szReader = UnicodeNativeString.ToNetString(readerPtr);
-			target.dwEventState = (SCard.SCARD_STATE) Marshal.ReadInt32(nativeBase, offset + offEventState);
-			target.dwCurrentState = (SCard.SCARD_STATE) Marshal.ReadInt32(nativeBase, offset + offCurrentState);
+			target.dwEventState = (Int32) Marshal.ReadInt32(nativeBase, offset + offEventState);
+			target.dwCurrentState = (Int32) Marshal.ReadInt32(nativeBase, offset + offCurrentState);
 			target.cbAtr = (Int32) Marshal.ReadInt32(nativeBase, offset + offCbAtr);
 			// cbAtr comes from native memory and sets the copy length; a value above 36 would read
 			// past the record's ATR buffer.
