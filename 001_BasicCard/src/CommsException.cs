@@ -309,6 +309,8 @@ namespace BasicCard {
                     return "swKeyNotLoaded";
                 case StatusWord.swCardTimedOut:
                     return "swCardTimedOut";
+                case StatusWord.swCardTimedOutT0:
+                    return "swCardTimedOutT0";
                 case StatusWord.swTermOutOfMemory:
                     return "swTermOutOfMemory";
                 case StatusWord.swBadDesResponse:

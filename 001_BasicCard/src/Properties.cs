@@ -14,7 +14,6 @@ using System.Reflection;
 using System.Security;
 using System.Threading;
 using BasicCard.Logging;
-using QuateDex.Log;
 using QuateDex.Util;
 using QuateDex.Mono;
 

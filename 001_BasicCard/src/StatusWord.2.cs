@@ -112,6 +112,8 @@ namespace BasicCard {
         swBadDesResponse = 0x679C,
         /// <summary>StatusWord: Invalid COM port</summary>
         swInvalidComPort = 0x679D,
+        /// <summary>StatusWord: Card timed out under T=0</summary>
+        swCardTimedOutT0 = 0x679E,
 
         /// <summary>StatusWord: PCSC not installed</summary>
         swNoPcscDriver = 0x679F,

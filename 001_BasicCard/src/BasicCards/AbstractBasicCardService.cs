@@ -867,10 +867,10 @@ namespace BasicCard.BasicCards {
 				// swUnknownAlgorithm retries a plain start with SglfsrCrc, and swBadComponentType
 				// switches to the multi-application form found by component name.
 				switch(e.SW1SW2) { // bad condition of use - MAC stuff fails
-					case BasicCard.GenericCards.StatusWord.swUnknownAlgorithm:
+					case BasicCard.StatusWord.swUnknownAlgorithm:
 						CmdStartEncryption(keyNum, CryptAlgo.SglfsrCrc);
 						break;
-					case BasicCard.GenericCards.StatusWord.swBadComponentType: // alternative application
+					case BasicCard.StatusWord.swBadComponentType: // alternative application
 						// Resolves the key component's identifier on the card from its name.
 						int keyCNum = CmdFindComponent(BasicCard.BasicCards.Components.ComponentType.Key, keyName);
 						// Copies the stored key from keyNum to the found identifier, because
@@ -1832,14 +1832,14 @@ namespace BasicCard.BasicCards {
 			/// is activated).</summary>
 			/// <param name="service">Card service to be tested (own service).</param>
 			/// <returns>Test result.</returns>
-			protected virtual bool AcceptThisCard(BasicCardService service) {
+			protected virtual bool AcceptThisCard(AbstractBasicCardService service) {
 				return false;
 			}
 
 			/// <summary>Select a specific application in the card to be notified for sure.</summary>
 			/// <param name="service">Service to be notified (check service identity!)</param>
 			/// <param name="applicationFileName">File name of application file.</param>
-			protected void SelectApplication(BasicCardService service, BasicCardString applicationFileName) {
+			protected void SelectApplication(AbstractBasicCardService service, BasicCardString applicationFileName) {
 				// The file name goes to the service bound at construction, not to the service
 				// argument; that service's Init selects the file later.
 				this.service.applicationFile = applicationFileName;
@@ -1861,10 +1861,10 @@ namespace BasicCard.BasicCards {
 
 				// A temporary BasicCardService runs the test commands; it is marked as not needing
 				// exclusive access so it can connect in shared mode.
-				BasicCardService service = null;
+				AbstractBasicCardService service = null;
 				Terminals.ICardConnection conn = null;
 				try {
-					service = new BasicCardService();
+					service = new AbstractBasicCardService();
 					// The flag is set before Init so the temporary service does not demand
 					// exclusive access during the tests.
 					service.doesNeedExclusiveConnection = false;
@@ -1921,7 +1921,7 @@ namespace BasicCard.BasicCards {
 								// Card errors decide whether scanning continues; the index is
 								// advanced in every case.
 								switch (e.SW1SW2) {
-									case BasicCard.GenericCards.StatusWord.swApplicationNotFound:
+									case BasicCard.StatusWord.swApplicationNotFound:
 										// Application-not-found at index 0 still lets the scan try
 										// index 1; at any later index it ends the scan, so a card
 										// with its match at index 1 is still found.
@@ -1930,7 +1930,7 @@ namespace BasicCard.BasicCards {
 										}
 										break;
 									// A P1/P2 error ends the scan at once.
-									case BasicCard.GenericCards.StatusWord.swP1P2Error:
+									case BasicCard.StatusWord.swP1P2Error:
 										useApplicationID = false;
 										break;
 									// Other status words are logged and end the scan without

@@ -80,6 +80,11 @@ namespace BasicCard.Framework
 		/// Card is not present or not started
 		/// </summary>
 		ServiceUnavailable,
+
+		/// <summary>
+		/// Service is starting
+		/// </summary>
+		Starting,
 	}
 
 	#region CardReaderObserver
@@ -100,6 +105,10 @@ namespace BasicCard.Framework
 		/// The observer is suspended
 		/// </summary>
 		Suspended = 2,
+		/// <summary>
+		/// The observer has not been started yet
+		/// </summary>
+		Inactive = 3,
 	}
 	#endregion
 

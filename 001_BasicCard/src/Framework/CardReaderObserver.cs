@@ -67,7 +67,7 @@ namespace BasicCard.Framework {
         /// Written under lock(this) but read by the observer threads in their loop condition
         /// without a lock; Stop also interrupts the threads so they see the change promptly.
         /// </summary>
-        internal ObserverState observerState;
+        internal ObserverState observerState = ObserverState.Inactive;
         private List<EventListener> listeners = new List<EventListener>();
         /// <summary>
         /// For each reader, the selectors whose WantThisCard accepted the card on its Insert event;

@@ -80,7 +80,7 @@ namespace BasicCard.GenericCards
 			// Only a Removed event from this connection's own reader, while the card is still
 			// marked available, triggers OnCardRemoved. A sender that is not an ICardReader is
 			// treated as null and ignored.
-			if (connection != null && cardReader == connection.CardReader && e.EventType == CardEvent.Type.Removed && cardAvailable)
+			if (connection != null && cardReader == connection.CardReader && e.EventType == CardEventType.Remove && cardAvailable)
 				OnCardRemoved();
 		 }
 

@@ -19,5 +19,6 @@ namespace BasicCard.GenericCards
 		XI2C = 3,
 		S9 = 4,
 		S10 = 5,
+		Other = 6,
 	}
 }

@@ -5,7 +5,6 @@
  */
 using System.Threading;
 using BasicCard.GenericCards;
-using BasicCard.Transports;
 
 namespace BasicCard.Terminals
 {

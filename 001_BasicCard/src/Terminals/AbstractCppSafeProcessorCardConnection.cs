@@ -4,7 +4,6 @@
  * support.
  */
 using BasicCard.ProcessorCards;
-using BasicCard.Transports;
 
 namespace BasicCard.Terminals
 {

@@ -1609,6 +1609,12 @@ namespace QuateDex.Math
             return new BigNumber((uint)a);
         }
 
+        public static explicit operator BigNumber(int a)
+        {
+            if (a < 0) throw new OverflowException();
+            return new BigNumber((uint)a);
+        }
+
         public static explicit operator BigNumber(long a)
         {
             if (a < 0) throw new OverflowException();

@@ -177,6 +177,17 @@ namespace QuateDex.Native
 				get { return (SCardState)dwEventState; }
 				set { dwEventState = (int)value; }
 			}
+
+			public byte[] ATR
+			{
+				get
+				{
+					if (rgbAtr == null || cbAtr <= 0) return null;
+					byte[] atr = new byte[System.Math.Min(cbAtr, rgbAtr.Length)];
+					Array.Copy(rgbAtr, atr, atr.Length);
+					return atr;
+				}
+			}
 		}
 		#endregion
 

@@ -13,7 +13,8 @@ namespace QuateDex.Serial
 		SP_PARITY_ODD = 1,
 		SP_PARITY_EVEN = 2,
 		SP_PARITY_MARK = 3,
-		SP_PARITY_SPACE = 4
+		SP_PARITY_SPACE = 4,
+		NONE = SP_PARITY_NONE
 	}
 
 	public enum SerialPortStatus
@@ -27,7 +28,8 @@ namespace QuateDex.Serial
 		SPS_UNEXPECTED_ERROR = 6,
 		SPS_COMPORT_BUSY = 7,
 		SPS_DATA_OVERRUN = 8,
-		SPS_PARITY_ERROR = 9
+		SPS_PARITY_ERROR = 9,
+		SUCCESS = SPS_OK
 	}
 
 	/// <summary>
@@ -40,6 +42,7 @@ namespace QuateDex.Serial
 		/// </summary>
 		SP_STOP_1 = 0,
 		SP_STOP_1_5 = 1,
-		SP_STOP_2 = 2
+		SP_STOP_2 = 2,
+		ONE = SP_STOP_1
 	}
 }

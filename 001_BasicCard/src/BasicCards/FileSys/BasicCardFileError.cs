@@ -1,6 +1,6 @@
 /*
- * File-system error numbers that start at 1 and go up by one in declaration order to
- * feTooManyCustomLocks at 36, so zero is not named. Each value comes from its position, so
+ * File-system error numbers: feSuccess is 0, the errors start at 1 and go up by one in declaration
+ * order to feTooManyCustomLocks at 36. Each value comes from its position, so
  * inserting or reordering members changes every later code.
  */
 namespace BasicCard.BasicCards.FileSys
@@ -14,7 +14,8 @@ namespace BasicCard.BasicCards.FileSys
 	[CLSCompliant(true)]
 	public enum BasicCardFileError
 	{
-		feInvalidDrive = 1,
+		feSuccess = 0,
+		feInvalidDrive,
 		feBadFilename,
 		feBadFilenum,
 		feFileNotFound,

@@ -10,7 +10,6 @@
 using System;
 using System.IO;
 using BasicCard.BasicCards.FileSys;
-using BasicCard.CardServices;
 
 namespace BasicCard.BasicCards.FileSys {
     /// <summary>

@@ -4,14 +4,13 @@
  * exception: it is kept in a field, returned by ErrorCode, and written to and read back from
  * serialization data under one shared key, so a deserialized exception keeps its code.
  * ErrorDescription is static and serves both the constructors, which build the base message from
- * it, and callers who want the text alone. The assembly-level attribute before the namespace marks
- * the whole assembly CLS-compliant, and a minimal internal file system object type here forwards
+ * it, and callers who want the text alone. The assembly is marked CLS-compliant in
+ * Components/BasicCard.cs, and a minimal internal file system object type here forwards
  * construction to its base and does nothing on Remove.
  */
 using System;
 using System.IO;
 
-[assembly: CLSCompliant(true)]
 namespace BasicCard.BasicCards.FileSys {
 
     /// <summary>

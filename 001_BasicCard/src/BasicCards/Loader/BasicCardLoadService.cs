@@ -1097,7 +1097,7 @@ namespace BasicCard.BasicCards.Loader
 				}
 			}
 
-			protected override bool AcceptThisCard(BasicCardService service)
+			protected override bool AcceptThisCard(AbstractBasicCardService service)
 			{
 				try
 				{

@@ -36,6 +36,33 @@ namespace BasicCard.Crypto.EC
                 this.Z = Z;
                 AcceleratorData = ad;
             }
+
+            /// <summary>
+            /// Form of the predefined table: bit length, two sizes, the domain parameters p, A, B,
+            /// q and G as hex text, two verification pairings, and the accelerator numbers. The
+            /// table holds no point table and no twist, so Z stays empty and nPoints is 0.
+            /// </summary>
+            internal ECpData(int bits, int wordBits, int cofactor, string p, string A, string B,
+                string q, string Gx, string Gy, string c1, string x1, string y1, string c2,
+                string x2, string y2, int nPoints, int StartBit, int EndBit, int v0, int v1,
+                int v2, int v3)
+                : this("P" + bits, (bits + 7) / 8, Hex(p, (bits + 7) / 8), Hex(A, (bits + 7) / 8),
+                    Hex(B, (bits + 7) / 8), Hex(q, (bits + 7) / 8),
+                    new byte[][] { Hex(Gx, (bits + 7) / 8), Hex(Gy, (bits + 7) / 8) }, new byte[0],
+                    new ECpAcceleratorData(nPoints, StartBit, EndBit, 0, new byte[0, 2][]))
+            {
+            }
+
+            /// <summary>Big-endian bytes of the hex text, left-padded with zeros to len.</summary>
+            private static byte[] Hex(string hex, int len)
+            {
+                if (hex.Length % 2 != 0) hex = "0" + hex;
+                byte[] r = new byte[System.Math.Max(len, hex.Length / 2)];
+                int start = r.Length - hex.Length / 2;
+                for (int i = 0; i < hex.Length / 2; i++)
+                    r[start + i] = System.Convert.ToByte(hex.Substring(2 * i, 2), 16);
+                return r;
+            }
     }
 
         internal struct ECpAcceleratorData // not a class

@@ -1628,7 +1628,7 @@ namespace BasicCard.Terminals.Pcsc
 
                     this.atr = new ProcessorCardAtr(atr);
 
-                    protocol = Protocol.ProcessAtr(atr, T, true, this.protinterface);
+                    protocol = ProcessorCards.Protocol.ProcessAtr(atr, T, true, this.protinterface);
 
                     //	Card answer-To-reset now successfully read 
                     BasicCardLogger.Instance.Log(BasicCardLogLevel.Reader,

@@ -103,7 +103,7 @@ namespace BasicCard.Terminals.Serial {
 			// The open flag is set only on SUCCESS; any other status is thrown as a
 			// SerialPortException carrying that status.
 			if (status == SerialPortStatus.SUCCESS) portIsOpen = true;
-			else throw new SerialPortException(status);
+			else throw new SerialPortException((PortStatus)status);
 		}
 				
 		protected void PortClose() {
@@ -113,28 +113,28 @@ namespace BasicCard.Terminals.Serial {
 		}
 
 		protected PortStatus PortWaitForBytes(byte[] buff, int startpos, int len, int BlockTimeout, int CharacterTimeout) {
-			return port.WaitForBytes(buff, startpos, len, BlockTimeout, CharacterTimeout);
+			return (PortStatus)port.WaitForBytes(buff, startpos, len, BlockTimeout, CharacterTimeout);
 		}
 
 		protected PortStatus PortWaitForByte(byte[] ch, int pos, int Timeout) {
 			// The received byte is written straight into ch[pos] through the out parameter.
-			return port.WaitForByte(out ch[pos], Timeout);
+			return (PortStatus)port.WaitForByte(out ch[pos], Timeout);
 		}
 		
 		protected PortStatus PortCheckForByte(byte[] ch) {
-			return port.CheckForByte(out ch[0]);
+			return (PortStatus)port.CheckForByte(out ch[0]);
 		}
 		
 		protected PortStatus PortTransmitByte(byte b) {
-			return port.TransmitByte(b);
+			return (PortStatus)port.TransmitByte(b);
 		}
 		
 		protected PortStatus PortTransmitBytes(byte[] s) {
-			return port.TransmitBytes(s, 0, s.Length);
+			return (PortStatus)port.TransmitBytes(s, 0, s.Length);
 		}
 		
 		protected PortStatus PortTransmitBytes(byte[] s, int pos, int len) {
-			return port.TransmitBytes(s, pos, len);
+			return (PortStatus)port.TransmitBytes(s, pos, len);
 		}
 
 		protected void Sleep(int ms) {

@@ -716,7 +716,7 @@ namespace BasicCard.Terminals.VirtRdr
                         }
                     }
 
-                    VirtualMessage m = new VirtualMessage(VirtualReaderMessage.vrmResetCallColdColdWarm, MessageFlags.ReplyRequested);
+                    VirtualMessage m = new VirtualMessage(VirtualReaderMessage.vrmResetCard, MessageFlags.ReplyRequested);
                     SendMessage(m);
 
                     // Running and Paused status messages can arrive before the answer and are
@@ -1083,7 +1083,7 @@ namespace BasicCard.Terminals.VirtRdr
                     }
 
                     VirtualMessage m1 = new VirtualMessage(
-                        VirtualReaderMessage.vrmCardData,
+                        VirtualReaderMessage.vrmCommand,
                         MessageFlags.ReplyRequested,
                         outval);
 

@@ -12,5 +12,7 @@ namespace BasicCard.Terminals.VirtRdr
 		NoFlags		= 0x00,
 		Telegram	= 0x01,
 		Uninterrupted 	= 0x02,
+		ReplyRequested	= 0x04,
+		NoReply		= NoFlags,
 	}
 }

@@ -1,5 +1,5 @@
 /*
- * One-byte ids for virtual reader messages, 0x00 to 0x0D, each used once. The CL-prefixed ids,
+ * One-byte ids for virtual reader messages, 0x00 to 0x0E, each used once. The CL-prefixed ids,
  * 0x0B to 0x0D, follow the names of vrmResetCard, vrmCommand and vrmResponse. Because the enum is
  * byte-based, each id fits in a single message byte.
  */
@@ -26,6 +26,7 @@ namespace BasicCard.Terminals.VirtRdr
 		vrmCLResetCard              = 0x0B,
 		vrmCLCommand                = 0x0C,
 		vrmCLResponse               = 0x0D,
+		vrmPowerDownCall            = 0x0E,
 	}
 
 }
