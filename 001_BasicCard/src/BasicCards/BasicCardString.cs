@@ -60,6 +60,23 @@ namespace BasicCard.BasicCards
 		{
 			return ToString(charsetID);
 		}
+
+		/// <summary>Equal when the characters are the same bytes; the charset is not compared.</summary>
+		public override bool Equals(object obj)
+		{
+			BasicCardString other = obj as BasicCardString;
+			if (other == null || other.characters.Length != characters.Length) return false;
+			for (int i = 0; i < characters.Length; i++)
+				if (characters[i] != other.characters[i]) return false;
+			return true;
+		}
+
+		public override int GetHashCode()
+		{
+			int hash = 17;
+			foreach (byte b in characters) hash = hash * 31 + b;
+			return hash;
+		}
 	}
 
 	/// <summary>

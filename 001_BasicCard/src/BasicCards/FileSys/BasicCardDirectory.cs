@@ -208,8 +208,8 @@ namespace BasicCard.BasicCards.FileSys
         /// <returns> Returns a file object</returns>
         public BasicCardBinaryFile GetBinaryFile(System.String filename) 
         {
-            // The name passed on is already the full child path and not just the bare file name.
-            return new BasicCardBinaryFile(ChildName(filename), this, io);
+            // The bare name is passed with this directory as its parent.
+            return new BasicCardBinaryFile(filename, this, io);
         }
         
         /// <summary>
@@ -239,7 +239,7 @@ namespace BasicCard.BasicCards.FileSys
         /// <returns>a directory object</returns>
         public BasicCardDirectory GetSubDirectory(System.String dirname) 
         {
-            return new BasicCardDirectory(ChildName(dirname), this, io);
+            return new BasicCardDirectory(dirname, this, io);
         }
     }
 }

@@ -1,0 +1,19 @@
+#!/bin/bash
+# Starts the stand-in hosts the tests and the example use, unless they already run:
+# pcscd (Debian's pcscd, with vsmartcard-vpcd as its virtual reader driver) and the stand-in
+# card stubs/basiccard_vicc.py, which plugs into that virtual reader.
+cd "$(dirname "$0")"
+if ! pgrep -x pcscd >/dev/null; then
+    pcscd
+fi
+if ! pgrep -f basiccard_vicc.py >/dev/null; then
+    nohup python3 basiccard_vicc.py >/dev/null 2>&1 &
+fi
+# wait until pcscd has seen the card
+for i in $(seq 1 50); do
+    python3 - <<'PY' 2>/dev/null && break
+import socket; socket.create_connection(("127.0.0.1", 35963), 0.2)
+PY
+    sleep 0.2
+done
+sleep 1
