@@ -1,0 +1,74 @@
+using System;
+using BasicCard.Crypto.EC;
+using BasicCard.Crypto.Messaging;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class CryptoTests
+    {
+        static byte[] Hex(string s)
+        {
+            byte[] b = new byte[s.Length / 2];
+            for (int i = 0; i < b.Length; i++) b[i] = Convert.ToByte(s.Substring(2 * i, 2), 16);
+            return b;
+        }
+
+        // Vectors from the EAX paper (AES-128).
+        [Theory]
+        [InlineData("233952DEE4D5ED5F9B9C6D6FF80FF478", "62EC67F9C3A4A407FCB2A8C49031A8B3", "6BFB914FD07EAE6B", "", "E037830E8389F27B025A2D6527E79D01")]
+        [InlineData("91945D3F4DCBEE0BF45EF52255F095A4", "BECAF043B0A23D843194BA972C66DEBD", "FA3BFD4806EB53FA", "F7FB", "19DD5C4C9331049D0BDAB0277408F67967E5")]
+        public void EaxEncryptsTagsAndDecrypts(string key, string nonce, string header, string msg, string expected)
+        {
+            Eax eax = new Eax(BaseAlgorithm.Aes, Hex(key));
+            byte[] data = Hex(msg);
+            eax.ProvideNonce(Hex(nonce));
+            eax.ProvideHeader(Hex(header));
+            eax.ComputeCiphertext(data);
+            byte[] tag = eax.ComputeTag();
+            Assert.Equal(expected, BitConverter.ToString(data).Replace("-", "") + BitConverter.ToString(tag).Replace("-", ""));
+
+            eax.ProvideNonce(Hex(nonce));
+            eax.ProvideHeader(Hex(header));
+            eax.ComputePlaintext(data);
+            Assert.Equal(Hex(msg), data);
+            Assert.True(Eax.CompareTag(tag, eax.ComputeTag()));
+        }
+
+        // RFC 4493 (AES-CMAC, the same as OMAC1).
+        [Fact]
+        public void Omac1MatchesCmacVectors()
+        {
+            OmacFactory f = new OmacFactory(BaseAlgorithm.Aes, Hex("2B7E151628AED2A6ABF7158809CF4F3C"));
+            OmacFactory.Omac1 omac = f.CreateOmac1();
+            omac.Start();
+            Assert.Equal(Hex("BB1D6929E95937287FA37D129B756746"), omac.End());
+            omac.Start();
+            omac.Append(Hex("6BC1BEE22E409F96E93D7E117393172A"));
+            byte[] mac = omac.End();
+            Assert.True(OmacFactory.CompareOmac(Hex("070A16B46B4D4144F79BDD9DD04A287C"), mac));
+            mac[0] ^= 1;
+            Assert.False(OmacFactory.CompareOmac(Hex("070A16B46B4D4144F79BDD9DD04A287C"), mac));
+        }
+
+        [Fact]
+        public void EC161SignsAndVerifies()
+        {
+            EC161 curve = EC161CurveData.LoadCurve(1);
+            byte[] priv = Hex("0123456789ABCDEF0123456789ABCDEF01234567");
+            byte[] pub = curve.PublicKey(priv);
+            byte[] data = System.Text.Encoding.ASCII.GetBytes("message");
+            byte[] sig = curve.HashAndSign(priv, data);
+            Assert.True(curve.HashAndVerify(pub, data, sig));
+            data[0] ^= 1;
+            Assert.False(curve.HashAndVerify(pub, data, sig));
+        }
+
+        [Fact]
+        public void EC167RejectsAGroupOrderOfTheWrongSize()
+        {
+            ECException e = Assert.Throws<ECException>(() => new EC167(1, new byte[21], new byte[] { 3 }, new byte[22]));
+            Assert.Equal(ECErrorCode.BadCurveOrder, e.ErrorCode);
+        }
+    }
+}
