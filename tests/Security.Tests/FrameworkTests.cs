@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using BasicCard.Framework;
+using BasicCard.ProcessorCards;
+using BasicCard.Terminals;
+using Xunit;
+
+namespace Security.Tests
+{
+    [Collection("card")]
+    public class FrameworkTests
+    {
+        [Fact]
+        public void ObserverReportsInsertAndRequestsFindTheCard()
+        {
+            ICardReader reader = PcscReaderTests.StandInReader();
+            CardReaderObserver observer = CardReaderObserver.Instance;
+            List<string> events = new List<string>();
+            observer.AddCardEventHandler((sender, e) => { lock (events) events.Add(e.EventName + " " + ((ICardReader)sender).Name); });
+            observer.ObservableReaders = new[] { reader };
+            observer.Start(false);
+            try
+            {
+                using (ICardConnection conn = observer.WaitForCard(new AtrHistoryCardSelector("BasicCard!"), TimeSpan.FromSeconds(10), false))
+                {
+                    Assert.NotNull(conn);
+                    Assert.Same(reader, conn.CardReader);
+                }
+                lock (events) Assert.Contains("INSERT " + reader.Name, events);
+
+                Assert.Null(observer.WaitForCard(new AtrHistoryCardSelector("NoSuchCard"), TimeSpan.FromSeconds(1), true));
+
+                CardRequestForEvents request = new CardRequestForEvents(new ProcessorCardSelector());
+                ManualResetEvent available = new ManualResetEvent(false);
+                request.CardAvailableEvent += (s, e) => { e.Connection.Dispose(); available.Set(); };
+                observer.RequestCard(request);
+                Assert.True(available.WaitOne(10000));
+                request.Cancel();
+            }
+            finally
+            {
+                observer.Stop();
+            }
+        }
+    }
+}
