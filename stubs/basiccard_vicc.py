@@ -6,8 +6,9 @@ and a payload; a 1-byte payload is a control code (0 power off, 1 power on, 2 re
 anything longer is a command APDU that gets a response APDU.
 
 The card answers the BasicCard commands the library's services send (class C0): GET STATE,
-GET APPLICATION ID, ECHO and the FILE IO system codes of BasicCardFileIO, on a file system kept
-in memory. Other instructions give 6D00, other classes 6E00."""
+SET STATE, the EEPROM commands of the loader (size, clear, write, CRC-16/CCITT), GET APPLICATION
+ID, ECHO and the FILE IO system codes of BasicCardFileIO, on an EEPROM and a file system kept in
+memory. Other instructions give 6D00, other classes 6E00."""
 import fnmatch
 import functools
 import operator
@@ -164,9 +165,30 @@ class FileSystem:
         return FE_SUCCESS, b""
 
 
+EEPROM_START, EEPROM_LEN = 0x2000, 0x1000
+CARD_TYPE = bytes([2, 1])  # Enhanced BasicCard 2.1
+
+
+def crc16(data):
+    """CRC-16/CCITT (polynomial 0x1021, start 0), the EEPROM check sum of this stand-in."""
+    crc = 0
+    for b in data:
+        crc ^= b << 8
+        for _ in range(8):
+            crc = ((crc << 1) ^ 0x1021 if crc & 0x8000 else crc << 1) & 0xFFFF
+    return crc
+
+
 class Card:
     def __init__(self):
         self.fs = FileSystem()
+        self.state = 3  # RUN
+        self.eeprom = bytearray(EEPROM_LEN)
+
+    def eeprom_range(self, addr, length):
+        if addr < EEPROM_START or addr + length > EEPROM_START + EEPROM_LEN:
+            return None
+        return addr - EEPROM_START
 
     def apdu(self, a):
         if len(a) < 4:
@@ -182,8 +204,26 @@ class Card:
                 le = body[1 + body[0]]
         if cla != 0xC0:
             return b"\x6E\x00"
-        if ins == 0x00:  # GET STATE: state byte 2 = RUN
-            return b"\x02" + OK
+        if ins == 0x00:  # GET STATE: state and card type
+            return bytes([self.state]) + CARD_TYPE + OK
+        if ins == 0x0C:  # SET STATE
+            self.state = p1
+            return OK
+        if ins == 0x02:  # EEPROM SIZE: start and length
+            return struct.pack(">HH", EEPROM_START, EEPROM_LEN) + OK
+        if ins in (0x04, 0x06, 0x0A):  # CLEAR, WRITE, CRC of EEPROM at P1P2
+            addr = p1 << 8 | p2
+            length = len(data) if ins == 0x06 else struct.unpack(">H", data[:2])[0]
+            at = self.eeprom_range(addr, length)
+            if at is None:
+                return b"\x6B\x00"
+            if ins == 0x04:
+                self.eeprom[at:at + length] = bytes([0xFF]) * length
+            elif ins == 0x06:
+                self.eeprom[at:at + length] = data
+            else:
+                return struct.pack(">H", crc16(self.eeprom[at:at + length])) + OK
+            return OK
         if ins == 0x0E:  # GET APPLICATION ID, index P1 only 0
             if p1 != 0:
                 return b"\x6A\x83"
