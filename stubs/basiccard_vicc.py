@@ -7,8 +7,9 @@ anything longer is a command APDU that gets a response APDU.
 
 The card answers the BasicCard commands the library's services send (class C0): GET STATE,
 SET STATE, the EEPROM commands of the loader (size, clear, write, CRC-16/CCITT), GET APPLICATION
-ID, ECHO and the FILE IO system codes of BasicCardFileIO, on an EEPROM and a file system kept in
-memory. Other instructions give 6D00, other classes 6E00."""
+ID, ECHO, the component commands (create, find, name, read/write attributes and data, delete)
+and the FILE IO system codes of BasicCardFileIO, on an EEPROM, components and a file system kept
+in memory. Other instructions give 6D00, other classes 6E00."""
 import fnmatch
 import functools
 import operator
@@ -184,6 +185,7 @@ class Card:
         self.fs = FileSystem()
         self.state = 3  # RUN
         self.eeprom = bytearray(EEPROM_LEN)
+        self.components = {}  # id -> [type, name, attributes, data]
 
     def eeprom_range(self, addr, length):
         if addr < EEPROM_START or addr + length > EEPROM_START + EEPROM_LEN:
@@ -228,6 +230,30 @@ class Card:
             if p1 != 0:
                 return b"\x6A\x83"
             return APP_ID + OK
+        cid = p1 << 8 | p2
+        if ins == 0xA2:  # CREATE COMPONENT: name and attribute lengths, name, attributes, data
+            name, attr = data[2:2 + data[0]], data[2 + data[0]:2 + data[0] + data[1]]
+            if any(c[0] == p1 and c[1] == name for c in self.components.values()):
+                return b"\x69\xC3"
+            new = max(self.components, default=0) + 1
+            self.components[new] = [p1, name, attr, data[2 + data[0] + data[1]:]]
+            return struct.pack(">H", new) + OK
+        if ins == 0xAE:  # FIND COMPONENT by type and name
+            for k, c in self.components.items():
+                if c[0] == p1 and c[1] == data:
+                    return struct.pack(">H", k) + OK
+            return b"\x69\xC1"
+        if ins in (0xA4, 0xA6, 0xA8, 0xAA, 0xAC, 0xB0):  # by component id in P1P2
+            if cid not in self.components:
+                return b"\x69\xC1"
+            c = self.components[cid]
+            if ins == 0xA4:
+                del self.components[cid]
+            elif ins in (0xA6, 0xAA):
+                c[2 if ins == 0xA6 else 3] = data
+            else:
+                return bytes(c[{0xA8: 2, 0xAC: 3, 0xB0: 1}[ins]]) + OK
+            return OK
         if ins == 0x14:  # ECHO, each byte plus P1
             return bytes((b + p1) & 0xFF for b in data) + OK
         if ins == 0x18:  # FILE IO

@@ -1,6 +1,7 @@
 using System.IO;
 using BasicCard;
 using BasicCard.BasicCards;
+using BasicCard.BasicCards.Components;
 using BasicCard.BasicCards.FileSys;
 using BasicCard.Terminals;
 using Xunit;
@@ -29,6 +30,27 @@ namespace Security.Tests
                 Assert.Equal(new BasicCardString("STANDIN", "us-ascii"), service.ApplicationID(0));
                 CommsException e = Assert.ThrowsAny<CommsException>(() => service.ApplicationID(1));
                 Assert.Equal(0x6A83, (int)e.SW1SW2);
+            }
+        }
+
+        [Fact]
+        public void ComponentManagerCreatesFindsAndDeletes()
+        {
+            using (ICardConnection conn = PcscReaderTests.StandInReader().Connect(false))
+            {
+                EchoService service = new EchoService();
+                service.Init(conn);
+                BasicCardComponentManager manager = new BasicCardComponentManager(service);
+                BasicCardString name = new BasicCardString("\\Keys\\K1");
+                int cid = manager.CreateComponent(ComponentType.Key, name, new byte[] { 0x10 }, new byte[] { 1, 2, 3 });
+                Assert.Equal(cid, manager.FindComponent(ComponentType.Key, name));
+                Assert.Equal(name, manager.ComponentName(cid));
+                manager.WriteData(cid, new byte[] { 9 });
+                Assert.Equal(new byte[] { 9 }, manager.ReadData(cid));
+                Assert.Equal(new byte[] { 0x10 }, manager.ReadAttr(cid));
+                manager.DeleteComponent(cid);
+                CommsException e = Assert.ThrowsAny<CommsException>(() => manager.FindComponent(ComponentType.Key, name));
+                Assert.Equal(StatusWord.swComponentNotFound, e.SW1SW2);
             }
         }
 

@@ -1142,20 +1142,22 @@ namespace BasicCard.BasicCards {
 		/// <returns>Created component's identifier.</returns>
 		protected internal virtual int CmdCreateComponent(Components.ComponentType componentType, BasicCardString pathname,
 		                                                  byte[] attributes, byte[] data) {
-			// Component type in P1; the data field carries a pathname length byte, then the
-			// attribute part, then the component data.
+			// Component type in P1; the data field carries the pathname and attribute length
+			// bytes, then the pathname, the attributes and the component data.
 			BasicCardCommand cmd = new BasicCardCommand(ClaBasicCard, InsCreateComponent);
 			cmd.P1 = (byte) componentType;
-			// Only the pathname's length is appended here, cut to its low byte.
+			// The pathname's length, cut to its low byte.
 			cmd.AppendBasicByte((byte) (pathname.Length & 0xff));
-			// Attributes are preceded by their length byte cut to 8 bits; a null attributes array
-			// is sent as a single 0 length byte.
+			// The attributes' length byte cut to 8 bits; a null attributes array is sent as a
+			// single 0 length byte.
 			if(attributes != null) {
 				cmd.AppendBasicByte((byte) (attributes.Length & 0xff));
-				cmd.AppendBasicString(attributes);
 			} else {
 				cmd.AppendBasicByte(0);
 			}
+			cmd.Append(pathname.Characters);
+			if(attributes != null)
+				cmd.Append(attributes);
 			cmd.AppendBasicString(data);
 			BasicCardResponse rsp = DoCommandAndResponse(cmd);
 			rsp.CheckSW1SW2();
