@@ -1296,8 +1296,9 @@ using System.Text;
 					BasicCardDirectory t = dir;
 					int seprno;
 					// Every segment but the last becomes a directory object in a chain. The last
-					// segment is this object's own name.
-					for (seprno = 0; seprno < seps.Length - 1; seprno++)
+					// segment is this object's own name; the first, before the leading separator,
+					// is empty and stands for the root.
+					for (seprno = 1; seprno < seps.Length - 1; seprno++)
 					{
 						t = new BasicCardDirectory(seps[seprno],t, io);
 					}
