@@ -8,6 +8,8 @@ if ! pgrep -x pcscd >/dev/null; then
 fi
 if ! pgrep -f basiccard_vicc.py >/dev/null; then
     nohup python3 basiccard_vicc.py >/dev/null 2>&1 &
+    # a second stand-in card for stubs/VirtualReaderSimulator.cs, which listens on port 35990
+    nohup python3 basiccard_vicc.py 35990 >/dev/null 2>&1 &
 fi
 # wait until pcscd has seen the card
 for i in $(seq 1 50); do

@@ -609,7 +609,8 @@ namespace BasicCard.Terminals.VirtRdr
                 {
                     pipe.Write(sendData, 0, sendData.Length);
                     pipe.Flush();
-                    pipe.WaitForPipeDrain();
+                    // Unix pipes are sockets, which cannot wait for the drain; Flush is the last step there.
+                    if (Environment.OSVersion.Platform != PlatformID.Unix) pipe.WaitForPipeDrain();
                 }
                 catch (System.IO.IOException e)
                 {

@@ -30,8 +30,10 @@ namespace BasicCard.Terminals.VirtRdr
         /// </summary>
         public static String MakeIPCName(int ComPort)
         {
-            return String.Format("QuateDex IFD/ICC IPC on COM{0}",
+            string name = String.Format("QuateDex IFD/ICC IPC on COM{0}",
                 ComPort);
+            // On Unix a pipe name is a file name, which cannot hold a '/'.
+            return Environment.OSVersion.Platform == PlatformID.Unix ? name.Replace('/', '-') : name;
         }
 
         public static String MakeICCAvailableName(int ComPort)

@@ -1,0 +1,143 @@
+/*
+ * Stand-in for the card simulator at the other end of DebugPipeReader's pipe (not part of the
+ * library). It creates the shared "card available" event and the named pipe the virtual reader on
+ * COMn opens, and answers the reader's messages: the connect handshake, a reset with the card's
+ * ATR, PTS requests and T=1 blocks, power down. The card behind it is the stand-in card
+ * stubs/basiccard_vicc.py, which connects to this simulator's TCP port with vpcd's socket protocol
+ * (2-byte length, then a control byte or an APDU). It runs in the reader's process, since Mono
+ * keeps named events within one process.
+ */
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace Stubs
+{
+    public sealed class VirtualReaderSimulator : IDisposable
+    {
+        const byte ResetCard = 0x04, Command = 0x05, Connected = 0x07, Response = 0x09, PowerDown = 0x0E;
+        readonly EventWaitHandle cardAvailable;
+        readonly string pipeName;
+        readonly TcpListener listener;
+        NetworkStream card;
+        byte[] atr, lastBlock;
+        int cardNS;
+        volatile bool stopped;
+
+        public VirtualReaderSimulator(int comPort, int cardPort)
+        {
+            cardAvailable = new EventWaitHandle(false, EventResetMode.ManualReset,
+                string.Format("QuateDex ICC Card Available on COM{0}", comPort));
+            pipeName = string.Format("QuateDex IFD-ICC IPC on COM{0}", comPort);
+            listener = new TcpListener(IPAddress.Loopback, cardPort);
+            listener.Start();
+            new Thread(Run) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            stopped = true;
+            cardAvailable.Reset();
+            listener.Stop();
+        }
+
+        void Run()
+        {
+            card = listener.AcceptTcpClient().GetStream();
+            ToCard(new byte[] { 1 });                       // power on
+            atr = ToCard(new byte[] { 4 });                 // ATR
+            cardAvailable.Set();
+            while (!stopped)
+                using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                {
+                    pipe.WaitForConnection();
+                    try { while (Serve(pipe)) { } } catch (IOException) { }
+                }
+        }
+
+        byte[] ToCard(byte[] msg)
+        {
+            card.Write(new[] { (byte)(msg.Length >> 8), (byte)msg.Length }, 0, 2);
+            card.Write(msg, 0, msg.Length);
+            if (msg.Length == 1 && msg[0] != 4) return null;
+            byte[] len = Read(card, 2);
+            return Read(card, len[0] << 8 | len[1]);
+        }
+
+        static byte[] Read(Stream s, int n)
+        {
+            byte[] b = new byte[n];
+            for (int got = 0; got < n; )
+            {
+                int r = s.Read(b, got, n - got);
+                if (r <= 0) throw new IOException("closed");
+                got += r;
+            }
+            return b;
+        }
+
+        // One message: 4-byte little-endian length, then type, flags, 16-bit data length, 32-bit mode, data.
+        bool Serve(Stream pipe)
+        {
+            byte[] len = Read(pipe, 4);
+            byte[] msg = Read(pipe, BitConverter.ToInt32(len, 0));
+            byte[] data = new byte[msg[2] | msg[3] << 8];
+            Array.Copy(msg, 8, data, 0, data.Length);
+            switch (msg[0])
+            {
+                case Connected:                              // handshake: versions 7.28, needs reader 7.20
+                    byte[] pid = BitConverter.GetBytes(System.Diagnostics.Process.GetCurrentProcess().Id);
+                    Reply(pipe, Connected, new byte[] { 7, 28, 7, 20, pid[0], pid[1], pid[2], pid[3] });
+                    return true;
+                case ResetCard:
+                    cardNS = 0;
+                    Reply(pipe, Response, atr);
+                    return true;
+                case Command:
+                    Reply(pipe, Response, data[0] == 0xFF ? data : Block(data));
+                    return true;
+                case PowerDown:
+                    return false;
+            }
+            return true;
+        }
+
+        // T=1: an I-block carries an APDU for the card, an S-block request is answered, an R-block repeats.
+        byte[] Block(byte[] b)
+        {
+            if ((b[1] & 0xC0) == 0x80) return lastBlock;
+            byte pcb;
+            byte[] inf = new byte[b[2]];
+            Array.Copy(b, 3, inf, 0, inf.Length);
+            if ((b[1] & 0x80) == 0)
+            {
+                inf = ToCard(inf);
+                pcb = (byte)(cardNS << 6);
+                cardNS ^= 1;
+            }
+            else pcb = (byte)(b[1] | 0x20);
+            lastBlock = new byte[inf.Length + 4];
+            lastBlock[1] = pcb;
+            lastBlock[2] = (byte)inf.Length;
+            inf.CopyTo(lastBlock, 3);
+            for (int i = 0; i < lastBlock.Length - 1; i++) lastBlock[lastBlock.Length - 1] ^= lastBlock[i];
+            return lastBlock;
+        }
+
+        static void Reply(Stream pipe, byte type, byte[] data)
+        {
+            byte[] m = new byte[12 + data.Length];
+            BitConverter.GetBytes(8 + data.Length).CopyTo(m, 0);
+            m[4] = type;
+            m[6] = (byte)data.Length;
+            m[7] = (byte)(data.Length >> 8);
+            data.CopyTo(m, 12);
+            pipe.Write(m, 0, m.Length);
+            pipe.Flush();
+        }
+    }
+}
