@@ -11,6 +11,11 @@ if ! pgrep -f basiccard_vicc.py >/dev/null; then
     # a second stand-in card for stubs/VirtualReaderSimulator.cs, which listens on port 35990
     nohup python3 basiccard_vicc.py 35990 >/dev/null 2>&1 &
 fi
+# a pty pair for the serial port: COM41 (/dev/ttyS40) and its far end /tmp/ttyS40-peer; socat
+# ends when a side is closed, so it is started again
+if ! pgrep -f "link=/dev/ttyS40" >/dev/null; then
+    nohup bash -c 'while true; do socat pty,raw,echo=0,link=/dev/ttyS40 pty,raw,echo=0,link=/tmp/ttyS40-peer; done' >/dev/null 2>&1 &
+fi
 # wait until pcscd has seen the card
 for i in $(seq 1 50); do
     python3 - <<'PY' 2>/dev/null && break

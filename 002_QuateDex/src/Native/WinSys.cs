@@ -2,7 +2,7 @@
  * Wraps operating system calls for files, serial ports, libraries, heaps, version data, error
  * texts and logon behind one abstract class whose platform subclasses supply the raw calls.
  * Callers get the single instance through Instance, which on first use tries the desktop subclass,
- * then the handheld one, and caches the result, even when it is null. Most raw calls have a
+ * then the handheld one, then the Unix one, and caches the result, even when it is null. Most raw calls have a
  * matching method ending in X that calls it and throws WinSysException when it reports failure,
  * while the raw form hands the failure value back to the caller. Nested constant classes, enums
  * and structures carry the values these calls take, and DCB and COMSTAT turn packed bit words into
@@ -235,6 +235,8 @@ namespace QuateDex.Native
                             _winsys = new WinSys32();
                         } else if (WinSysCE.Check()) {
                             _winsys = new WinSysCE();
+                        } else if (WinSysUnix.Check()) {
+                            _winsys = new WinSysUnix();
                         }
                     }
                 }
