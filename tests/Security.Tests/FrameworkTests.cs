@@ -27,6 +27,8 @@ namespace Security.Tests
                     Assert.NotNull(conn);
                     Assert.Same(reader, conn.CardReader);
                 }
+                // events reach the handler from the observer's thread, maybe after the request
+                for (int i = 0; i < 50 && !events.Contains("INSERT " + reader.Name); i++) Thread.Sleep(100);
                 lock (events) Assert.Contains("INSERT " + reader.Name, events);
 
                 Assert.Null(observer.WaitForCard(new AtrHistoryCardSelector("NoSuchCard"), TimeSpan.FromSeconds(1), true));
