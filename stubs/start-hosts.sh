@@ -16,6 +16,10 @@ fi
 if ! pgrep -f "link=/dev/ttyS40" >/dev/null; then
     nohup bash -c 'while true; do socat pty,raw,echo=0,link=/dev/ttyS40 pty,raw,echo=0,link=/tmp/ttyS40-peer; done' >/dev/null 2>&1 &
 fi
+# the stand-in serial card reader on COM42 (/dev/ttyS41)
+if ! pgrep -f cybermouse_device.py >/dev/null; then
+    nohup python3 cybermouse_device.py /dev/ttyS41 >/dev/null 2>&1 &
+fi
 # wait until pcscd has seen the card
 for i in $(seq 1 50); do
     python3 - <<'PY' 2>/dev/null && break

@@ -74,8 +74,9 @@ namespace BasicCard.Terminals.Serial {
 			get { return portID; }
 			set {
 				portID = value;
-				// Setting the ID also sets the reader name, e.g. 3 becomes "COM3".
+				// Setting the ID also sets the reader name, e.g. 3 becomes "COM3", and the port.
 				name = PortNameFromID(value);
+				port = new SerialPort((short)value);
 			}
 		}
 			
