@@ -12,8 +12,9 @@ namespace Security.Tests
         internal static ICardReader StandInReader()
         {
             CardReaderManager.LoadCardReaderFactory("BasicCard.Terminals.Pcsc.PcscReaderFactory");
-            foreach (ICardReader r in CardReaderManager.Readers)
-                if (r.Name.StartsWith("Virtual PCD") && r.Status.CardInReader) return r;
+            for (int i = 0; i < 50; i++, System.Threading.Thread.Sleep(200))   // the card may still be on its way
+                foreach (ICardReader r in CardReaderManager.Readers)
+                    if (r.Name.StartsWith("Virtual PCD") && r.Status.CardInReader) return r;
             return null;
         }
 
