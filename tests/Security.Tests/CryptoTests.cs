@@ -64,6 +64,26 @@ namespace Security.Tests
             Assert.False(curve.HashAndVerify(pub, data, sig));
         }
 
+        // P-256 (second predefined curve): products of a caller's point, checked against values
+        // computed independently; a compressed key (x and the parity of y) is unpacked on the curve.
+        [Fact]
+        public void ECpMultipliesPointsAndUnpacksKeys()
+        {
+            ECp curve = ECpCurveData.LoadCurve(2);
+            byte[] g = Hex("6B17D1F2E12C4247F8BCE6E563A440F277037D812DEB33A0F4A13945D898C296"
+                + "4FE342E2FE1A7F9B8EE7EB4A7C0F9E162BCE33576B315ECECBB6406837BF51F5");
+            Assert.Equal(Hex("7CF27B188D034F7E8A52380304B51AC3C08969E277F21B35A60B48FC47669978"),
+                curve.SharedSecret(new byte[] { 2 }, g));
+            byte[] b = curve.SharedSecret(Hex("89ABCDEF"), g);
+            byte[] compressed = new byte[33];
+            Array.Copy(b, compressed, 32);
+            Assert.Equal(Hex("F4F16BF4627005EEF70D0159824070BF26167FCA8B8ADE7AAB87CFFA1D232E9F"),
+                curve.SharedSecret(Hex("01234567"), compressed));
+            compressed[32] = 2;                                         // parity byte must be 0 or 1
+            ECException e = Assert.Throws<ECException>(() => curve.SharedSecret(Hex("01234567"), compressed));
+            Assert.Equal(ECErrorCode.BadKey, e.ErrorCode);
+        }
+
         [Fact]
         public void EC167RejectsAGroupOrderOfTheWrongSize()
         {
