@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using BasicCard.Crypto.EC;
 using BasicCard.Crypto.Messaging;
 using Xunit;
@@ -65,7 +66,8 @@ namespace Security.Tests
         }
 
         // P-256 (second predefined curve): products of a caller's point, checked against values
-        // computed independently; a compressed key (x and the parity of y) is unpacked on the curve.
+        // computed independently; a compressed key (x and the parity of y) is unpacked on the curve;
+        // the public key from the fixed-base table matches, and signatures verify.
         [Fact]
         public void ECpMultipliesPointsAndUnpacksKeys()
         {
@@ -79,6 +81,14 @@ namespace Security.Tests
             Array.Copy(b, compressed, 32);
             Assert.Equal(Hex("F4F16BF4627005EEF70D0159824070BF26167FCA8B8ADE7AAB87CFFA1D232E9F"),
                 curve.SharedSecret(Hex("01234567"), compressed));
+            byte[] priv = Hex("89ABCDEF");
+            byte[] pub = curve.PublicKey(priv);                          // fixed-base table
+            Assert.Equal(b, pub.Take(32).ToArray());
+            byte[] data = System.Text.Encoding.ASCII.GetBytes("message");
+            byte[] sig = curve.HashAndSign(priv, data);
+            Assert.True(curve.HashAndVerify(pub, data, sig));
+            data[0] ^= 1;
+            Assert.False(curve.HashAndVerify(pub, data, sig));
             compressed[32] = 2;                                         // parity byte must be 0 or 1
             ECException e = Assert.Throws<ECException>(() => curve.SharedSecret(Hex("01234567"), compressed));
             Assert.Equal(ECErrorCode.BadKey, e.ErrorCode);
