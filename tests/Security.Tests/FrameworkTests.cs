@@ -35,10 +35,10 @@ namespace Security.Tests
 
                 CardRequestForEvents request = new CardRequestForEvents(new ProcessorCardSelector());
                 ManualResetEvent available = new ManualResetEvent(false);
-                request.CardAvailableEvent += (s, e) => { e.Connection.Dispose(); available.Set(); };
+                request.Shared = true;
+                request.CardAvailableEvent += (s, e) => { request.Cancel(); e.Connection.Dispose(); available.Set(); };
                 observer.RequestCard(request);
                 Assert.True(available.WaitOne(10000));
-                request.Cancel();
             }
             finally
             {

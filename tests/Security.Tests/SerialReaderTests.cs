@@ -6,6 +6,7 @@ using Xunit;
 namespace Security.Tests
 {
     // The stand-in reader stubs/cybermouse_device.py serves COM42 (/dev/ttyS41).
+    [Collection("card")]
     public class SerialReaderTests
     {
         [Fact]

@@ -8,6 +8,7 @@ namespace Security.Tests
 {
     // The simulator (stubs/VirtualReaderSimulator.cs) serves COM201; the stand-in card
     // started by stubs/start-hosts.sh connects to it on port 35990.
+    [Collection("card")]
     public class VirtualReaderTests
     {
         [Fact]
