@@ -42,9 +42,15 @@ namespace Stubs
             stopped = true;
             cardAvailable.Reset();
             listener.Stop();
+            if (card != null) card.Close();                 // the stand-in card then connects anew
         }
 
         void Run()
+        {
+            try { Serve(); } catch (Exception) { }          // ends when disposed
+        }
+
+        void Serve()
         {
             card = listener.AcceptTcpClient().GetStream();
             ToCard(new byte[] { 1 });                       // power on

@@ -4,6 +4,7 @@ using System.Threading;
 using BasicCard.Framework;
 using BasicCard.ProcessorCards;
 using BasicCard.Terminals;
+using Stubs;
 using Xunit;
 
 namespace Security.Tests
@@ -12,24 +13,30 @@ namespace Security.Tests
     public class FrameworkTests
     {
         [Fact]
-        public void ObserverReportsInsertAndRequestsFindTheCard()
+        public void ObserverReportsInsertRemoveAndRequestsFindTheCard()
         {
             ICardReader reader = PcscReaderTests.StandInReader();
+            VirtualReaderSimulator simulator = new VirtualReaderSimulator(202, 35990);
+            CardReaderManager.LoadCardReaderFactory("BasicCard.Terminals.VirtRdr.VirtualReaderFactory");
+            ICardReader virtualReader = CardReaderManager.GetReader("DebugPN:COM202");
             CardReaderObserver observer = CardReaderObserver.Instance;
             List<string> events = new List<string>();
             observer.AddCardEventHandler((sender, e) => { lock (events) events.Add(e.EventName + " " + ((ICardReader)sender).Name); });
-            observer.ObservableReaders = new[] { reader };
+            observer.ObservableReaders = new[] { reader, virtualReader };
             observer.Start(false);
             try
             {
+                Wait(events, "INSERT " + virtualReader.Name);
+                simulator.Dispose();                                      // the card leaves the virtual reader
+                Wait(events, "REMOVE " + virtualReader.Name);
+
                 using (ICardConnection conn = observer.WaitForCard(new AtrHistoryCardSelector("BasicCard!"), TimeSpan.FromSeconds(10), false))
                 {
                     Assert.NotNull(conn);
                     Assert.Same(reader, conn.CardReader);
                 }
                 // events reach the handler from the observer's thread, maybe after the request
-                for (int i = 0; i < 50 && !events.Contains("INSERT " + reader.Name); i++) Thread.Sleep(100);
-                lock (events) Assert.Contains("INSERT " + reader.Name, events);
+                Wait(events, "INSERT " + reader.Name);
 
                 Assert.Null(observer.WaitForCard(new AtrHistoryCardSelector("NoSuchCard"), TimeSpan.FromSeconds(1), true));
 
@@ -43,7 +50,14 @@ namespace Security.Tests
             finally
             {
                 observer.Stop();
+                simulator.Dispose();
             }
+        }
+
+        static void Wait(List<string> events, string expected)
+        {
+            for (int i = 0; i < 100 && !events.Contains(expected); i++) Thread.Sleep(100);
+            lock (events) Assert.Contains(expected, events);
         }
     }
 }
