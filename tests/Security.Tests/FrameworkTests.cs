@@ -23,12 +23,16 @@ namespace Security.Tests
             List<string> events = new List<string>();
             observer.AddCardEventHandler((sender, e) => { lock (events) events.Add(e.EventName + " " + ((ICardReader)sender).Name); });
             observer.ObservableReaders = new[] { reader, virtualReader };
+            CardReaderEventProvider provider = new CardReaderEventProvider(null, null, new[] { virtualReader }, false, observer);
+            provider.CardEvent += (sender, e) => { lock (events) events.Add("provider " + e.CardEvent.EventName + " " + e.CardReader.Name); };
             observer.Start(false);
             try
             {
                 Wait(events, "INSERT " + virtualReader.Name);
                 simulator.Dispose();                                      // the card leaves the virtual reader
                 Wait(events, "REMOVE " + virtualReader.Name);
+                Wait(events, "provider REMOVE " + virtualReader.Name);
+                lock (events) Assert.DoesNotContain("provider INSERT " + reader.Name, events);   // not monitored
 
                 using (ICardConnection conn = observer.WaitForCard(new AtrHistoryCardSelector("BasicCard!"), TimeSpan.FromSeconds(10), false))
                 {
@@ -49,6 +53,7 @@ namespace Security.Tests
             }
             finally
             {
+                provider.Dispose();
                 observer.Stop();
                 simulator.Dispose();
             }
