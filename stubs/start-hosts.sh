@@ -27,4 +27,8 @@ import socket; socket.create_connection(("127.0.0.1", 35963), 0.2)
 PY
     sleep 0.2
 done
+for i in $(seq 1 50); do
+    [ -e /dev/ttyS40 ] && [ -e /dev/ttyS41 ] && break
+    sleep 0.1
+done
 sleep 1
