@@ -157,9 +157,9 @@ class FileSystem:
         elif code == 0xA9:  # file attributes
             p = self.path(data)
             if p in self.dirs:
-                return FE_SUCCESS, s16(0x50)
+                return FE_SUCCESS, s16(0x50)  # BasicCardFileAttrib.Dir
             if p in self.files:
-                return FE_SUCCESS, s16(0)
+                return FE_SUCCESS, s16(0x40)  # BasicCardFileAttrib.File
             return FE_NOTFOUND, b""
         else:
             return FE_BADPARAM, b""

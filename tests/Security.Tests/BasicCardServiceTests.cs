@@ -75,7 +75,11 @@ namespace Security.Tests
                 Assert.Equal(new byte[] { 1, 2, 3, 4 }, back);
                 file.Close();
                 Assert.Equal(new[] { "LOG.BIN" }, dir.ListNames());
-                Assert.Equal(new[] { "LOG.BIN" }, new BasicCardDirectory("\\DATA", null, io).ListNames());
+                Assert.True(dir.IsDirectory);
+                Assert.True(file.IsFile);
+                file.Rename("OLD.BIN");
+                Assert.Equal(new[] { "OLD.BIN" }, dir.ListNames());
+                Assert.Equal(new[] { "OLD.BIN" }, new BasicCardDirectory("\\DATA", null, io).ListNames());
 
                 BasicCardFileIOException notEmpty = Assert.Throws<BasicCardFileIOException>(() => dir.Remove());
                 Assert.Equal(BasicCardFileError.feDirNotEmpty, notEmpty.ErrorCode);
