@@ -52,6 +52,26 @@ namespace Security.Tests
             Assert.False(OmacFactory.CompareOmac(Hex("070A16B46B4D4144F79BDD9DD04A287C"), mac));
         }
 
+        // SP 800-38A F.2.1 (AES-128 CBC), then a message with a partial last block round trips.
+        [Fact]
+        public void MessageCryptChainsBlocksAndKeepsTheLength()
+        {
+            byte[] key = Hex("2B7E151628AED2A6ABF7158809CF4F3C"), iv = Hex("000102030405060708090A0B0C0D0E0F");
+            MessageCrypt enc = new MessageCrypt(BaseAlgorithm.Aes, key);
+            enc.SetIV(iv, 0);
+            byte[] block = Hex("6BC1BEE22E409F96E93D7E117393172A");
+            enc.Encrypt(block, 0, 16);
+            Assert.Equal(Hex("7649ABAC8119B246CEE98E9B12E9197D"), block);
+
+            byte[] message = System.Text.Encoding.ASCII.GetBytes("twenty bytes of text");
+            byte[] copy = (byte[])message.Clone();
+            MessageCrypt a = new MessageCrypt(BaseAlgorithm.Aes, key), b = new MessageCrypt(BaseAlgorithm.Aes, key);
+            a.Encrypt(message, 0, message.Length);
+            Assert.NotEqual(copy, message);
+            b.Decrypt(message, 0, message.Length);
+            Assert.Equal(copy, message);
+        }
+
         [Fact]
         public void EC161SignsAndVerifies()
         {
