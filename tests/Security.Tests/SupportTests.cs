@@ -58,6 +58,16 @@ namespace Security.Tests
             Assert.Equal("d", p.GetProperty("LogFile", "d"));
         }
 
+        // The library's settings come from basiccard.properties next to BasicCard.dll.
+        [Fact]
+        public void LibrarySettingsComeFromTheShippedFile()
+        {
+            BasicCard.Properties settings = BasicCard.Properties.Instance;
+            Assert.EndsWith("basiccard.properties", settings.PropertyFile);
+            Assert.Contains("BasicCard.Terminals.VirtRdr.VirtualReaderFactory", settings.ReaderFactories);
+            Assert.Equal(5000, settings.SerialReaderTimeout);                   // absent key: default
+        }
+
         [Fact]
         public void TraceWritesOnlyFromItsLevelUp()
         {
