@@ -36,6 +36,7 @@ class Reader:
     def __init__(self):
         self.card = Card()
         self.pending = b""       # data waiting for GET RESPONSE
+        self.resend = None       # (header, response) answered with 6Cxx
 
     def t0(self, cmd):
         """One T=0 exchange as EXCHANGE_APDU carries it; returns the reply data."""
@@ -44,9 +45,13 @@ class Reader:
             if cmd[0] == 0x00 and cmd[1] == 0xC0:    # GET RESPONSE
                 data, self.pending = self.pending[:le or 256], b""
                 return data + b"\x90\x00"
-            rsp = self.card.apdu(cmd[:4] + (bytes([le]) if le else b""))
+            if self.resend and self.resend[0] == cmd[:4] and len(self.resend[1]) - 2 == le:
+                rsp, self.resend = self.resend[1], None    # repeated after 6Cxx: not run again
+            else:
+                rsp = self.card.apdu(cmd[:4] + (bytes([le]) if le else b""))
             data, sw = rsp[:-2], rsp[-2:]
             if data and len(data) != (le or 256):
+                self.resend = (cmd[:4], rsp)
                 return bytes([0x6C, len(data) & 0xFF])
             return data + sw
         rsp = self.card.apdu(cmd[:-1])                # incoming: header, Lc, data, 00
