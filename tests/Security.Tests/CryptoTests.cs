@@ -36,9 +36,10 @@ namespace Security.Tests
             Assert.True(Eax.CompareTag(tag, eax.ComputeTag()));
         }
 
-        // RFC 4493 (AES-CMAC, the same as OMAC1).
+        // RFC 4493 (AES-CMAC, the same as OMAC1); OMAC2 computed independently: this key's
+        // L = E_K(0) is odd, so a partial last block takes L·u^-1 with its reduction.
         [Fact]
-        public void Omac1MatchesCmacVectors()
+        public void OmacMatchesVectors()
         {
             OmacFactory f = new OmacFactory(BaseAlgorithm.Aes, Hex("2B7E151628AED2A6ABF7158809CF4F3C"));
             OmacFactory.Omac1 omac = f.CreateOmac1();
@@ -50,6 +51,10 @@ namespace Security.Tests
             Assert.True(OmacFactory.CompareOmac(Hex("070A16B46B4D4144F79BDD9DD04A287C"), mac));
             mac[0] ^= 1;
             Assert.False(OmacFactory.CompareOmac(Hex("070A16B46B4D4144F79BDD9DD04A287C"), mac));
+            OmacFactory.Omac2 omac2 = f.CreateOmac2();
+            omac2.Start();
+            omac2.Append(Hex("6BC1BEE22E409F96E93D7E117393172AAE2D8A57"));
+            Assert.Equal(Hex("B65651123ABD93F81F46E5AD204D3E8E"), omac2.End());
         }
 
         // SP 800-38A F.2.1 (AES-128 CBC), then a message with a partial last block round trips.
@@ -87,7 +92,7 @@ namespace Security.Tests
 
         // P-256 (second predefined curve): products of a caller's point, checked against values
         // computed independently; a compressed key (x and the parity of y) is unpacked on the curve;
-        // the public key from the fixed-base table matches, and signatures verify.
+        // the public key from the fixed-base table matches, and signatures verify; so on P-521.
         [Fact]
         public void ECpMultipliesPointsAndUnpacksKeys()
         {
@@ -109,6 +114,11 @@ namespace Security.Tests
             Assert.True(curve.HashAndVerify(pub, data, sig));
             data[0] ^= 1;
             Assert.False(curve.HashAndVerify(pub, data, sig));
+            ECp p521 = ECpCurveData.LoadCurve(4);                       // P-521, d·G computed independently
+            byte[] pub521 = p521.PublicKey(priv);
+            Assert.Equal(Hex("0126CD78B6E68C408524166618713B5D19E2C9A7A955314A47B77C13F2477F35910B26F8BE65F53D0FC2942486EF74448E4047F82D04E763EAB5A37FFE894EC36DA1"
+                + "0146CF77E1C0DD6916494003453B15CFF5BE1D30F0999D6941BB73C7B6282B9B05AE034B77E629D220CD5EB00C15D59014A924810222B05F443BE739E65F7113C15F"), pub521);
+            Assert.True(p521.HashAndVerify(pub521, data, p521.HashAndSign(priv, data)));
             compressed[32] = 2;                                         // parity byte must be 0 or 1
             ECException e = Assert.Throws<ECException>(() => curve.SharedSecret(Hex("01234567"), compressed));
             Assert.Equal(ECErrorCode.BadKey, e.ErrorCode);

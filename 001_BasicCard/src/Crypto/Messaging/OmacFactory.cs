@@ -88,7 +88,7 @@ namespace BasicCard.Crypto.Messaging {
 
 			if (overflow) {
 				L[0] ^= 0x80;
-				L[4] ^= 0x43;
+				L[L.Length - 1] ^= 0x43;
 			}
 		}
 
