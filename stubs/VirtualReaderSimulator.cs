@@ -33,6 +33,7 @@ namespace Stubs
                 string.Format("QuateDex ICC Card Available on COM{0}", comPort));
             pipeName = string.Format("QuateDex IFD-ICC IPC on COM{0}", comPort);
             listener = new TcpListener(IPAddress.Loopback, cardPort);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             new Thread(Run) { IsBackground = true }.Start();
         }

@@ -282,6 +282,9 @@ def main():
     while True:
         try:
             sock = socket.create_connection(("127.0.0.1", port))
+            if sock.getsockname() == sock.getpeername():  # a port with no listener connected to itself
+                sock.close()
+                raise OSError
         except OSError:
             time.sleep(0.5)
             continue
