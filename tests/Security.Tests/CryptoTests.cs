@@ -92,7 +92,8 @@ namespace Security.Tests
 
         // P-256 (second predefined curve): products of a caller's point, checked against values
         // computed independently; a compressed key (x and the parity of y) is unpacked on the curve;
-        // the public key from the fixed-base table matches, and signatures verify; so on P-521.
+        // the public key from the fixed-base table (built by doubling and adding G) matches, and
+        // signatures verify; so on P-521.
         [Fact]
         public void ECpMultipliesPointsAndUnpacksKeys()
         {

@@ -166,7 +166,7 @@ namespace BasicCard.Crypto.EC
                 temp -= R.x;
 
                 lambda /= temp;
-                temp = lambda;
+                temp = new GFpElement(lambda);
                 temp.Square();
                 temp -= R.x;   //slightly naughty accessing r here itself, but (mod), ok
                 temp -= Q.x;
@@ -275,7 +275,7 @@ namespace BasicCard.Crypto.EC
                 lambda /= denominator;
 
                 // to compute new x coord., we need lambda, x.
-                denominator = lambda;
+                denominator = new GFpElement(lambda);
                 denominator.Square();
                 denominator -= x;
                 denominator -= x;
@@ -1025,9 +1025,15 @@ namespace BasicCard.Crypto.EC
             /// <summary>
             /// Copies the precomputed affine points from the curve data; each entry gets the
             /// curve's modulus from the ECpPoint constructor, then has its x and y values replaced.
+            /// Data without a table (the predefined curves) get one built from G.
             /// </summary>
             internal void Initialise(ECpCurveData.ECpAcceleratorData AD)
             {
+                if (AD.PointTable == null)
+                {
+                    Build();
+                    return;
+                }
                 // initialise fields
                 nPoints = AD.nPoints;
                 StartBit = AD.StartBit;
@@ -1039,6 +1045,45 @@ namespace BasicCard.Crypto.EC
                     PointTable[i] = new ECpPoint(curve);
                     PointTable[i].x.a = new BigNumber(AD.PointTable[i, 0], true);
                     PointTable[i].y.a = new BigNumber(AD.PointTable[i, 1], true);
+                }
+            }
+            /// <summary>
+            /// The fixed-base table for k = 4 index bits spaced BitGap apart: entry e is
+            /// (2^(k·BitGap) + sum over t &lt; k of ±2^(t·BitGap))·G, the sign + where bit t of e is
+            /// set. With StartBit = (k+1)·BitGap above the bit length of 2q and EndBit = k·BitGap +
+            /// 1, Multiply then adds every bit j of the odd scalar as ±2^(j-1)·G, which sums to the
+            /// scalar.
+            /// </summary>
+            private void Build()
+            {
+                const int k = 4;
+                nPoints = 1 << k;
+                BitGap = (curve.q.BitLength + 1 + k) / (k + 1);
+                StartBit = (k + 1) * BitGap;
+                EndBit = k * BitGap + 1;
+                ECpPoint[] powers = new ECpPoint[k + 1];	// 2^(t·BitGap)·G
+                powers[0] = curve.G;
+                for (int t = 1; t <= k; t++)
+                {
+                    powers[t] = new ECpPoint(powers[t - 1]);
+                    for (int i = 0; i < BitGap; i++)
+                    {
+                        powers[t].Double();
+                    }
+                }
+                PointTable = new ECpPoint[nPoints];
+                for (int e = 0; e < nPoints; e++)
+                {
+                    PointTable[e] = powers[k];
+                    for (int t = 0; t < k; t++)
+                    {
+                        ECpPoint term = new ECpPoint(powers[t]);
+                        if ((e >> t & 1) == 0)
+                        {
+                            term.y = -term.y;
+                        }
+                        PointTable[e] += term;
+                    }
                 }
             }
             /// <summary>

@@ -1,11 +1,8 @@
 /*
  * Two plain value types bundle one prime-field curve's parameters with an optional table of
  * precomputed points. The curve record embeds the table record by value. The constructors copy
- * their arguments into fields without any check; the one for the predefined table also builds the
- * point table from G.
+ * their arguments into fields without any check.
  */
-using System.Numerics;
-
 namespace BasicCard.Crypto.EC
 {
     public partial class ECpCurveData
@@ -43,8 +40,8 @@ namespace BasicCard.Crypto.EC
             /// <summary>
             /// Form of the predefined table: bit length, two sizes, the domain parameters p, A, B,
             /// q and G as hex text, two verification pairings, and accelerator numbers. The table
-            /// carries no twist (Z stays empty) and no precomputed points, so the point table that
-            /// ECpAccelerator.Multiply needs is built here from G (see Table).
+            /// carries no twist (Z stays empty) and no precomputed points, so ECpAccelerator builds
+            /// the point table that its Multiply needs from G.
             /// </summary>
             internal ECpData(int bits, int wordBits, int cofactor, string p, string A, string B,
                 string q, string Gx, string Gy, string c1, string x1, string y1, string c2,
@@ -53,70 +50,8 @@ namespace BasicCard.Crypto.EC
                 : this("P" + bits, (bits + 7) / 8, Hex(p, (bits + 7) / 8), Hex(A, (bits + 7) / 8),
                     Hex(B, (bits + 7) / 8), Hex(q, (bits + 7) / 8),
                     new byte[][] { Hex(Gx, (bits + 7) / 8), Hex(Gy, (bits + 7) / 8) }, new byte[0],
-                    Table(p, A, q, Gx, Gy, (bits + 7) / 8))
+                    new ECpAcceleratorData())
             {
-            }
-
-            /// <summary>
-            /// The fixed-base table of ECpAccelerator.Multiply for k = 4 index bits spaced BitGap
-            /// apart: entry e is (2^(k·BitGap) + sum over t &lt; k of ±2^(t·BitGap))·G, the sign + where
-            /// bit t of e is set. With StartBit = (k+1)·BitGap above the bit length of 2q and EndBit =
-            /// k·BitGap + 1, Multiply then adds every bit j of the odd scalar as ±2^(j-1)·G, which
-            /// sums to the scalar.
-            /// </summary>
-            private static ECpAcceleratorData Table(string p, string A, string q, string Gx, string Gy, int len)
-            {
-                const int k = 4;
-                BigInteger P = Big(p), a = Big(A);
-                int qBits = 0;
-                for (BigInteger t = Big(q); t > 0; t >>= 1) qBits++;
-                int gap = (qBits + 1 + k) / (k + 1);
-                BigInteger[][] powers = new BigInteger[k + 1][];	// 2^(t·gap)·G
-                powers[0] = new BigInteger[] { Big(Gx), Big(Gy) };
-                for (int t = 1; t <= k; t++) {
-                    powers[t] = powers[t - 1];
-                    for (int i = 0; i < gap; i++) powers[t] = Add(powers[t], powers[t], P, a);
-                }
-                byte[,][] table = new byte[1 << k, 2][];
-                for (int e = 0; e < (1 << k); e++) {
-                    BigInteger[] sum = powers[k];
-                    for (int t = 0; t < k; t++)
-                        sum = Add(sum, (e >> t & 1) != 0 ? powers[t]
-                            : new BigInteger[] { powers[t][0], P - powers[t][1] }, P, a);
-                    table[e, 0] = Bytes(sum[0], len);
-                    table[e, 1] = Bytes(sum[1], len);
-                }
-                return new ECpAcceleratorData(1 << k, (k + 1) * gap, k * gap + 1, gap, table);
-            }
-
-            /// <summary>Affine sum of two points (null is the identity) on y^2 = x^3 + a·x + b mod p.</summary>
-            private static BigInteger[] Add(BigInteger[] u, BigInteger[] v, BigInteger p, BigInteger a)
-            {
-                if (u == null) return v;
-                if (v == null) return u;
-                BigInteger l;
-                if (u[0] == v[0]) {
-                    if ((u[1] + v[1]) % p == 0) return null;
-                    l = (3 * u[0] * u[0] + a) * BigInteger.ModPow(2 * u[1] % p, p - 2, p) % p;
-                } else {
-                    l = (v[1] - u[1] + p) * BigInteger.ModPow((v[0] - u[0] + p) % p, p - 2, p) % p;
-                }
-                BigInteger x = ((l * l - u[0] - v[0]) % p + p) % p;
-                return new BigInteger[] { x, ((l * (u[0] - x) - u[1]) % p + p) % p };
-            }
-
-            private static BigInteger Big(string hex)
-            {
-                return BigInteger.Parse("0" + hex, System.Globalization.NumberStyles.HexNumber);
-            }
-
-            /// <summary>Big-endian bytes of v, len long.</summary>
-            private static byte[] Bytes(BigInteger v, int len)
-            {
-                byte[] le = v.ToByteArray();
-                byte[] r = new byte[len];
-                for (int i = 0; i < len && i < le.Length; i++) r[len - 1 - i] = le[i];
-                return r;
             }
 
             /// <summary>Big-endian bytes of the hex text, left-padded with zeros to len.</summary>
