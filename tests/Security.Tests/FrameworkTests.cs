@@ -25,9 +25,14 @@ namespace Security.Tests
             observer.ObservableReaders = new[] { reader, virtualReader };
             CardReaderEventProvider provider = new CardReaderEventProvider(null, null, new[] { virtualReader }, false, observer);
             provider.CardEvent += (sender, e) => { lock (events) events.Add("provider " + e.CardEvent.EventName + " " + e.CardReader.Name); };
-            observer.Start(false);
+            // A provider made with the plain constructor starts the observer (which can start only
+            // once in a process) and hands on a service for the card.
+            CardReaderEventProvider services = new CardReaderEventProvider(null);
+            services.ServiceEvent += (sender, e) => { lock (events) events.Add(e.EventType + " " + ((EchoService)e.CardService).ApplicationID(0)); };
+            services.RequestService(typeof(EchoService), true, null);
             try
             {
+                Wait(events, "ServiceAvailable STANDIN");
                 Wait(events, "INSERT " + virtualReader.Name);
                 simulator.Dispose();                                      // the card leaves the virtual reader
                 Wait(events, "REMOVE " + virtualReader.Name);
@@ -54,6 +59,7 @@ namespace Security.Tests
             finally
             {
                 provider.Dispose();
+                services.Dispose();
                 observer.Stop();
                 simulator.Dispose();
             }

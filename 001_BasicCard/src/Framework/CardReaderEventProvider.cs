@@ -137,13 +137,13 @@ namespace BasicCard.Framework
 				{
 					cardEvents.Add(value);
 					// Starts the observer lazily on a subscription, and only if this instance has
-					// not started it yet and the observer is stopped. If the observer is already
+					// not started it yet and the observer has never been started. If the observer is already
 					// running, observerStarted stays false and the check repeats on the next
 					// subscription. When the constructor got startReaderObserver false,
 					// observerStarted is already true and this instance never starts the observer.
 					if(!observerStarted)
 					{
-						if(Observer.ObserverState == ObserverState.Stopped)
+						if(Observer.ObserverState == ObserverState.Inactive)
 						{
 							observerStarted = true;
 							Observer.Start(true);
@@ -497,7 +497,7 @@ namespace BasicCard.Framework
 				// Dispose can cancel it.
 				if(!observerStarted)
 				{
-					if(Observer.ObserverState == ObserverState.Stopped)
+					if(Observer.ObserverState == ObserverState.Inactive)
 					{
 						observerStarted = true;
 						Observer.Start(true);

@@ -1071,7 +1071,7 @@ namespace BasicCard.BasicCards.Loader
 				throw ex;
 			}
 
-			DownloadImage(targetState, image, conn);
+			DownloadImage(targetState, image, conn, eventHandler, invokeContext);
 			if (conn != null) { conn.Dispose(true); }
 		}
 
