@@ -2,7 +2,7 @@
  * Stand-in for the card simulator at the other end of DebugPipeReader's pipe (not part of the
  * library). It creates the shared "card available" event and the named pipe the virtual reader on
  * COMn opens, and answers the reader's messages: the connect handshake, a reset with the card's
- * ATR, PTS requests and T=1 blocks, power down. The card behind it is the stand-in card
+ * ATR, PTS requests and T=1 blocks (chained in both directions), power down. The card behind it is the stand-in card
  * stubs/basiccard_vicc.py, which connects to this simulator's TCP port with vpcd's socket protocol
  * (2-byte length, then a control byte or an APDU). It runs in the reader's process, since Mono
  * keeps named events within one process.
@@ -23,7 +23,8 @@ namespace Stubs
         readonly string pipeName;
         readonly TcpListener listener;
         NetworkStream card;
-        byte[] atr, lastBlock;
+        const int Ifsd = 32;                                // the terminal's, which it never changes
+        byte[] atr, lastBlock, command = new byte[0], rest; // chained command so far, answer still to send
         int cardNS;
         volatile bool stopped;
 
@@ -102,6 +103,8 @@ namespace Stubs
                     return true;
                 case ResetCard:
                     cardNS = 0;
+                    command = new byte[0];
+                    rest = null;
                     Reply(pipe, Response, atr);
                     return true;
                 case Command:
@@ -113,20 +116,40 @@ namespace Stubs
             return true;
         }
 
-        // T=1: an I-block carries an APDU for the card, an S-block request is answered, an R-block repeats.
+        // T=1: I-blocks carry the APDU for the card, each chained one acknowledged by an R-block
+        // asking for the next; an answer longer than IFSD goes out in chained I-blocks, the next one
+        // when the terminal's R-block asks for it. An S-block request is answered, another R-block
+        // repeats the last block.
         byte[] Block(byte[] b)
         {
-            if ((b[1] & 0xC0) == 0x80) return lastBlock;
-            byte pcb;
             byte[] inf = new byte[b[2]];
             Array.Copy(b, 3, inf, 0, inf.Length);
-            if ((b[1] & 0x80) == 0)
-            {
-                inf = ToCard(inf);
-                pcb = (byte)(cardNS << 6);
-                cardNS ^= 1;
-            }
-            else pcb = (byte)(b[1] | 0x20);
+            if ((b[1] & 0xC0) == 0x80)
+                return rest != null && (b[1] >> 4 & 1) == cardNS ? NextPart() : lastBlock;
+            if ((b[1] & 0x80) != 0) return Send((byte)(b[1] | 0x20), inf);
+            byte[] all = new byte[command.Length + inf.Length];
+            command.CopyTo(all, 0);
+            inf.CopyTo(all, command.Length);
+            command = all;
+            if ((b[1] & 0x20) != 0) return Send((byte)(0x90 ^ (b[1] >> 2 & 0x10)), new byte[0]);
+            rest = ToCard(command);
+            command = new byte[0];
+            return NextPart();
+        }
+
+        byte[] NextPart()
+        {
+            byte[] inf = new byte[Math.Min(rest.Length, Ifsd)], left = new byte[rest.Length - inf.Length];
+            Array.Copy(rest, inf, inf.Length);
+            Array.Copy(rest, inf.Length, left, 0, left.Length);
+            rest = left.Length > 0 ? left : null;
+            byte pcb = (byte)(cardNS << 6 | (rest != null ? 0x20 : 0));
+            cardNS ^= 1;
+            return Send(pcb, inf);
+        }
+
+        byte[] Send(byte pcb, byte[] inf)
+        {
             lastBlock = new byte[inf.Length + 4];
             lastBlock[1] = pcb;
             lastBlock[2] = (byte)inf.Length;

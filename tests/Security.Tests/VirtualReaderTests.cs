@@ -1,3 +1,4 @@
+using System.Linq;
 using BasicCard.Framework;
 using BasicCard.ProcessorCards;
 using BasicCard.Terminals;
@@ -28,6 +29,17 @@ namespace Security.Tests
                     ResponseApdu rsp = conn.DoCommandAndResponse(new CommandApdu(new byte[] { 0xC0, 0x14, 0x01, 0x00, 0x02, 0x10, 0x20, 0x02 }));
                     Assert.Equal(0x9000, rsp.SW1SW2);
                     Assert.Equal(new byte[] { 0x11, 0x21 }, rsp.Data);
+                    // longer than IFSC and IFSD (32): the command and the answer go in chained blocks
+                    byte[] longCmd = new byte[6 + 40];
+                    new byte[] { 0xC0, 0x14, 0x02, 0x00, 40 }.CopyTo(longCmd, 0);
+                    for (int i = 0; i < 40; i++) longCmd[5 + i] = (byte)i;
+                    longCmd[45] = 40;
+                    for (int n = 0; n < 2; n++)
+                    {
+                        rsp = conn.DoCommandAndResponse(new CommandApdu(longCmd));
+                        Assert.Equal(0x9000, rsp.SW1SW2);
+                        Assert.Equal(Enumerable.Range(2, 40).Select(i => (byte)i), rsp.Data);
+                    }
                 }
             }
         }
