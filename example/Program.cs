@@ -20,10 +20,20 @@ using BasicCard.Terminals;
 namespace Example
 {
     // The BasicCard commands are protected internal; a user's service exposes the ones it needs.
-    class ExampleService : AbstractBasicCardService
+    public class ExampleService : AbstractBasicCardService
     {
         public BasicCardString Echo(string text) { return CmdEcho(0, new BasicCardString(text)); }
         public BasicCardString ApplicationID() { return CmdGetApplicationID(0, 0); }
+        public void LoadKey(int number, byte[] key) { SetKey(number, key); }
+        public void LoadKey(string keyComponent, byte[] key) { SetKey(keyComponent, key); }
+        public void LoadCustomerKey(byte[] key) { SetCustomerKey(key); }
+        public void StartEncryption(int key, CryptAlgo algorithm) { CmdStartEncryption(key, algorithm); }
+        public void StartProEncryption(int key, CryptAlgo algorithm) { CmdProEncryption(key, algorithm); }
+        public void StartEncryption(string keyComponent, byte[] key, CryptAlgo algorithm) { SMEncryptionByName(keyComponent, key, algorithm); }
+        public void StartKdpEncryption(CryptAlgo algorithm, byte[] termKdp) { CmdStartKdpEncryption(algorithm, termKdp, false); }
+        public void EndEncryption() { CmdEndEncryption(); }
+        public void AuthenticateCard(string keyComponent, CryptAlgo algorithm) { InternalAuthenticate(keyComponent, algorithm); }
+        public void AuthenticateTerminal(string keyComponent, CryptAlgo algorithm) { ExternalAuthenticate(keyComponent, algorithm); }
     }
 
     static class Program
@@ -73,6 +83,11 @@ namespace Example
             }
         }
 
+        static byte[] Hex(string hex)
+        {
+            return Tools.HexBytes(System.Text.RegularExpressions.Regex.Replace(hex, "..", "$0 "));
+        }
+
         static void Run(string[] cmd, ICardConnection conn, ExampleService service, BasicCardFileIO io)
         {
             string arg = cmd.Length > 1 ? cmd[1] : "";
@@ -119,9 +134,31 @@ namespace Example
                     using (FileStream image = File.OpenRead(arg))
                         loader.DownloadImage(BasicCardLoadService.CardState.AsSpecifiedInFile, new BasicCardImage(image));
                     break;
+                case "key":                                       // key N|COMPONENT HEX: the terminal's key
+                    int number;
+                    if (int.TryParse(two[0], out number)) service.LoadKey(number, Hex(two[1]));
+                    else service.LoadKey(two[0], Hex(two[1]));
+                    break;
+                case "keycomp":                                   // keycomp NAME HEX: a key component on the card
+                    Console.WriteLine("component {0}", new BasicCard.BasicCards.Components.BasicCardComponentManager(service).CreateComponent(
+                        BasicCard.BasicCards.Components.ComponentType.Key, new BasicCardString(two[0]), new byte[0], Hex(two[1])));
+                    break;
+                case "start":                                     // start ALGO N: professional start
+                    service.StartProEncryption(int.Parse(two[1]), (CryptAlgo)Enum.Parse(typeof(CryptAlgo), two[0]));
+                    break;
+                case "end":
+                    service.EndEncryption();
+                    break;
+                case "intauth":                                   // intauth COMPONENT ALGO: the card proves its key
+                case "extauth":                                   // extauth COMPONENT ALGO: the terminal proves its key
+                    CryptAlgo algo = (CryptAlgo)Enum.Parse(typeof(CryptAlgo), two[1]);
+                    if (cmd[0] == "intauth") service.AuthenticateCard(two[0], algo);
+                    else service.AuthenticateTerminal(two[0], algo);
+                    Console.WriteLine("authenticated");
+                    break;
                 case "sign":
                     EC161 curve = EC161CurveData.LoadCurve(1);
-                    byte[] key = Tools.HexBytes(System.Text.RegularExpressions.Regex.Replace(two[0], "..", "$0 "));
+                    byte[] key = Hex(two[0]);
                     byte[] data = Encoding.ASCII.GetBytes(two.Length > 1 ? two[1] : "");
                     byte[] sig = curve.HashAndSign(key, data);
                     Console.WriteLine("signature {0}, verified {1}", Tools.HexString(sig),
@@ -129,7 +166,8 @@ namespace Example
                     break;
                 default:
                     Console.WriteLine("commands: apdu HEX | appid | echo TEXT | mkdir DIR | rmdir DIR | ls DIR | "
-                        + "put FILE TEXT | get FILE | rm FILE | load IMAGE | sign KEYHEX TEXT");
+                        + "put FILE TEXT | get FILE | rm FILE | load IMAGE | sign KEYHEX TEXT | key N|COMPONENT HEX | "
+                        + "keycomp NAME HEX | start ALGO N | end | intauth COMPONENT ALGO | extauth COMPONENT ALGO");
                     break;
             }
         }

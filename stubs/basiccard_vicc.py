@@ -9,14 +9,37 @@ The card answers the BasicCard commands the library's services send (class C0): 
 SET STATE, the EEPROM commands of the loader (size, clear, write, CRC-16/CCITT), GET APPLICATION
 ID, ECHO, the component commands (create, find, name, read/write attributes and data, delete)
 and the FILE IO system codes of BasicCardFileIO, on an EEPROM, components and a file system kept
-in memory. Other instructions give 6D00, other classes 6E00."""
+in memory. It does secure messaging (START and END ENCRYPTION; DES/3DES enhanced and CRC forms,
+AES CBC, EAX, OMAC) with the keys below or a key component's data, and key authentication (GET
+CHALLENGE, EXTERNAL and INTERNAL AUTHENTICATE, VERIFY against the key component's data).
+Other instructions give 6D00, other classes 6E00."""
 import fnmatch
 import functools
 import operator
+import os
 import socket
 import struct
 import sys
 import time
+
+try:
+    from Cryptodome.Cipher import AES, DES, DES3
+    from Cryptodome.Hash import CMAC
+except ImportError:
+    from Crypto.Cipher import AES, DES, DES3
+    from Crypto.Hash import CMAC
+
+# The card's keys: numbered keys for the plain and professional START ENCRYPTION, and the
+# customer key of the KDP start. Each is cut to the algorithm's key length.
+KEYS = {
+    1: bytes.fromhex("0123456789ABCDEFFEDCBA98765432100F1E2D3C4B5A69788796A5B4C3D2E1F0"),
+    2: bytes.fromhex("00112233445566778899AABBCCDDEEFF"),
+}
+CUSTOMER_KEY = bytes.fromhex("2B7E151628AED2A6ABF7158809CF4F3C762E7160F38B4DA56A784D9045190CFE")
+KEY_COMPONENT = 0x70
+# key length of each algorithm code: DES, 3DES (CRC forms from 0x23), AES CBC, EAX, OMAC
+KEYLEN = {0x21: 8, 0x22: 16, 0x23: 8, 0x24: 16, 0x25: 24, 0x31: 16, 0x32: 24, 0x33: 32,
+          0x41: 16, 0x42: 24, 0x43: 32, 0x81: 16, 0x82: 24, 0x83: 32}
 
 # TS, T0 (TD1 follows, 10 historical bytes), TD1 (T=0, TD2 follows), TD2 (T=1), history, TCK
 ATR = bytes([0x3B, 0x8A, 0x80, 0x01]) + b"BasicCard!"
@@ -166,6 +189,111 @@ class FileSystem:
         return FE_SUCCESS, b""
 
 
+def xor(a, b):
+    return bytes(x ^ y for x, y in zip(a, b))
+
+
+def crc32(data):
+    """The library's Crc32: reflected, constant 0xA3000000, start 0, no final XOR."""
+    v = 0
+    for d in data:
+        for _ in range(8):
+            v = (v >> 1) ^ 0xA3000000 if (v ^ d) & 1 else v >> 1
+            d >>= 1
+    return struct.pack(">I", v)
+
+
+def block_cipher(algo, key):
+    if algo < 0x30:
+        return DES.new(key, DES.MODE_ECB) if len(key) == 8 else DES3.new(key, DES3.MODE_ECB)
+    return AES.new(key, AES.MODE_ECB)
+
+
+class Session:
+    """One secure messaging session: the algorithm, its key and the chain block or nonce."""
+
+    def __init__(self, algo, key, ra, rc, pro):
+        self.algo, self.key, self.pro = algo, key, pro
+        if algo < 0x40:
+            self.ecb = block_cipher(algo, key)
+            b = self.b = self.ecb.block_size
+            self.chain = ra[:b // 4] + rc[:b // 2] + ra[b // 4:b // 2]
+        self.nonce = ra[:4] + rc[:8] + ra[4:8]
+
+    def cbc(self, data, enc):
+        """CBC with one chain for both directions; a partial last block is encrypted over the
+        tail of the one before, as MessageCrypt does."""
+        b, c, out = self.b, self.chain, bytearray(data)
+        n, r = divmod(len(data), b)
+        if enc:
+            for i in range(n):
+                c = out[i * b:(i + 1) * b] = self.ecb.encrypt(xor(c, data[i * b:(i + 1) * b]))
+            if r:
+                c = out[-b:] = self.ecb.encrypt(xor(c[:r], data[n * b:]) + c[r:])
+        else:
+            blocks = bytes(data[:n * b])
+            if r:
+                x = self.ecb.decrypt(data[-b:])
+                out[n * b:] = xor(x[:r], data[n * b - b:n * b - b + r])
+                blocks = blocks[:-b + r] + x[r:]
+            for i in range(n):
+                out[i * b:(i + 1) * b] = xor(self.ecb.decrypt(blocks[i * b:(i + 1) * b]), c)
+                c = blocks[i * b:(i + 1) * b]
+            c = data[-b:]
+        self.chain = bytes(c)
+        return bytes(out)
+
+    def omac(self, data):
+        return CMAC.new(self.key, data, ciphermod=AES).digest()
+
+    def eax(self, header, data, enc):
+        """EAX with this session's nonce; the tag becomes the next nonce."""
+        n = self.omac(bytes(16) + self.nonce)
+        out = AES.new(self.key, AES.MODE_CTR, nonce=b"", initial_value=n).encrypt(data)
+        self.nonce = xor(xor(n, self.omac(bytes(15) + b"\x01" + header)),
+                         self.omac(bytes(15) + b"\x02" + (out if enc else data)))
+        return out, self.nonce
+
+    def unwrap(self, a, data, le):
+        """The plain command from a wrapped one, or an error status word (bytes of 2)."""
+        if self.algo >= 0x41:
+            body, tag = data[:-16], data[-16:]
+            lep = tag[15] if le is None else le  # T=0 carries Le' in the tag's last byte
+            hdr = a[:4] + bytes([len(data), lep])
+            if self.algo >= 0x81:
+                plain, check = body, self.omac(hdr[:5] + body + hdr[5:])
+            else:
+                plain, check = self.eax(hdr, body, False)
+            if check != tag and not (le is None and check[:15] == tag[:15]):
+                return b"\x66\xC5"
+            le = {16: None, 0: 0}.get(lep, lep - 16)
+        elif self.pro:
+            pt = self.cbc(data, False)
+            plain, trailer = pt[:-self.b], pt[-self.b:]
+            head = a[:4] + (bytes([len(plain)]) if plain else b"")
+            if trailer[2:-4] != bytes(self.b - 6) or crc32(head + plain + trailer[:2]) != trailer[-4:]:
+                return b"\x66\xC2"
+            le = trailer[1] if trailer[0] else None
+        else:
+            pt = self.cbc(data, False)
+            plain, le = pt[5:-3], pt[-3]
+            if pt[:4] != a[:4] or pt[4] != len(plain) or pt[-2:] != b"\0\0":
+                return b"\x66\xC3"
+        return a[:4] + (bytes([len(plain)]) + plain if plain else b"") + (bytes([le]) if le is not None else b"")
+
+    def wrap(self, rsp):
+        data, sw = rsp[:-2], rsp[-2:]
+        if self.algo >= 0x41:
+            if sw != OK and sw[0] != 0x61:
+                return sw
+            if self.algo >= 0x81:
+                return data + self.omac(rsp) + sw
+            return b"".join(self.eax(sw, data, True)) + sw
+        if self.pro:
+            return self.cbc(rsp + bytes(self.b - 6) + crc32(rsp), True) + OK
+        return self.cbc(rsp + bytes(6), True) + OK
+
+
 EEPROM_START, EEPROM_LEN = 0x2000, 0x1000
 CARD_TYPE = bytes([2, 1])  # Enhanced BasicCard 2.1
 
@@ -186,6 +314,12 @@ class Card:
         self.state = 3  # RUN
         self.eeprom = bytearray(EEPROM_LEN)
         self.components = {}  # id -> [type, name, attributes, data]
+        self.sm = None  # Session while encrypting
+        self.challenge = None  # the last GET CHALLENGE
+
+    def key_component(self, cid):
+        c = self.components.get(cid)
+        return bytes(c[3]) if c and c[0] == KEY_COMPONENT else None
 
     def eeprom_range(self, addr, length):
         if addr < EEPROM_START or addr + length > EEPROM_START + EEPROM_LEN:
@@ -193,17 +327,50 @@ class Card:
         return addr - EEPROM_START
 
     def apdu(self, a):
+        """One APDU as it arrives: while encrypting, the command is checked and unwrapped and the
+        answer wrapped; a command that fails its check ends the session."""
         if len(a) < 4:
             return b"\x67\x00"
+        data, le = parse(a)
+        if a[1] == 0x10:
+            return self.start(a, data)
+        if self.sm is None:
+            return b"\x66\xC1" if a[1] == 0x12 else self.run(a)
+        plain = self.sm.unwrap(a, data, le)
+        if len(plain) == 2 or a[1] == 0x12:
+            self.sm = None
+            return plain if len(plain) == 2 else OK
+        return self.sm.wrap(self.run(plain))
+
+    def start(self, a, data):
+        """START ENCRYPTION: KDP (P1 bit 08, P2 FC..FF), multi-application (key component in P1P2,
+        algorithm and challenge in the data), plain (4-byte challenge) or professional."""
+        p1, p2 = a[2], a[3]
+        kdp, multi = p1 & 0x08 and p2 >= 0xFC, len(data) % 2 == 1
+        if kdp:
+            algo, key = p1 & ~0x08, CUSTOMER_KEY
+            data = data[:{0x21: 4, 0x22: 4, 0x23: 4, 0x24: 4, 0x25: 4}.get(algo, 0 if algo > 0x80 else 8)]
+        elif multi:
+            algo, key, data = data[0], self.key_component(p1 << 8 | p2), data[1:]
+        else:
+            algo, key = p1, KEYS.get(p2)
+        if key is None:
+            return b"\x66\x11"
+        plain = not (kdp or multi) and len(data) == 4  # T=0 does not carry Le 4
+        if algo == 0:
+            algo = 0x22 if len(key) >= 16 else 0x21
+        if algo not in KEYLEN or (plain and algo > 0x30):
+            return b"\x66\x15"
+        if len(key) < KEYLEN[algo]:
+            return b"\x66\x13"
+        rc = os.urandom(len(data))
+        self.sm = Session(algo, key[:KEYLEN[algo]], data, rc, not plain)
+        return rc + OK if plain else bytes([algo]) + rc + OK
+
+    def run(self, a):
         cla, ins, p1, p2 = a[:4]
-        body = a[4:]
-        data, le = b"", 0
-        if len(body) == 1:
-            le = body[0]
-        elif len(body) > 1:
-            data = body[1:1 + body[0]]
-            if len(body) > 1 + body[0]:
-                le = body[1 + body[0]]
+        data, le = parse(a)
+        le = le or 0
         if cla != 0xC0:
             return b"\x6E\x00"
         if ins == 0x00:  # GET STATE: state and card type
@@ -254,6 +421,23 @@ class Card:
             else:
                 return bytes(c[{0xA8: 2, 0xAC: 3, 0xB0: 1}[ins]]) + OK
             return OK
+        if ins == 0x40:  # GET CHALLENGE
+            self.challenge = os.urandom(le)
+            return self.challenge + OK
+        if ins in (0x42, 0x44, 0x46):  # EXTERNAL, INTERNAL AUTHENTICATE, VERIFY
+            key = self.key_component(cid)
+            if key is None:
+                return b"\x69\xC1"
+            if ins == 0x46:
+                return OK if data == key else b"\x66\xC7"
+            if data[0] not in KEYLEN or len(key) < KEYLEN[data[0]]:
+                return b"\x66\x15" if data[0] not in KEYLEN else b"\x66\x13"
+            ecb = block_cipher(data[0], key[:KEYLEN[data[0]]])
+            if ins == 0x44:
+                return ecb.encrypt(data[1:]) + OK
+            ok = self.challenge is not None and ecb.encrypt(self.challenge) == data[1:]
+            self.challenge = None
+            return OK if ok else b"\x66\xC7"
         if ins == 0x14:  # ECHO, each byte plus P1
             return bytes((b + p1) & 0xFF for b in data) + OK
         if ins == 0x18:  # FILE IO
@@ -261,6 +445,18 @@ class Card:
             err, reply = self.fs.io(p1, p2, data)
             return bytes([err]) + (reply if err == 0 else b"") + OK
         return b"\x6D\x00"
+
+
+def parse(a):
+    """Data and Le (None if absent) of a short APDU."""
+    body, data, le = a[4:], b"", None
+    if len(body) == 1:
+        le = body[0]
+    elif len(body) > 1:
+        data = body[1:1 + body[0]]
+        if len(body) > 1 + body[0]:
+            le = body[1 + body[0]]
+    return data, le
 
 
 def send(sock, payload):
@@ -298,6 +494,7 @@ def main():
                         send(sock, ATR)
                     elif msg[0] in (0, 2):
                         card.fs.open.clear()
+                        card.sm = None
                 else:
                     send(sock, card.apdu(msg))
         except (EOFError, OSError):

@@ -9,13 +9,18 @@ namespace Security.Tests
     [Collection("card")]
     public class SerialReaderTests
     {
-        [Fact]
-        public void FindsReaderSeesCardAndExchangesApdu()
+        internal static ICardReader StandInReader()
         {
             BasicCard.Properties.Instance.SetProperty("SerialReaders", "BasicCard.Terminals.Serial.CyberMouse");
             BasicCard.Properties.Instance.SetProperty("SerialPort", "42");
             CardReaderManager.LoadCardReaderFactory("BasicCard.Terminals.Serial.SerialReaderFactory");
-            ICardReader reader = CardReaderManager.GetReader("BasicCard.Terminals.Serial.SerialReaderFactory", "COM42");
+            return CardReaderManager.GetReader("BasicCard.Terminals.Serial.SerialReaderFactory", "COM42");
+        }
+
+        [Fact]
+        public void FindsReaderSeesCardAndExchangesApdu()
+        {
+            ICardReader reader = StandInReader();
             Assert.NotNull(reader);
             Assert.Equal("CyberMouse StandIn   ", reader.TypeID);
             Assert.True(reader.Status.CardInReader);

@@ -645,7 +645,7 @@ namespace BasicCard.BasicCards {
 			// The challenge is appended only when one was generated, so OMAC starts carry no
 			// challenge.
 			if(lenR > 0)
-				cmd.AppendBasicString(rav);
+				cmd.AppendBasicStringN(lenR, rav);
 			// The terminal KDP follows the challenge; the flag without data raises
 			// ArgumentNullException after the key check but before sending.
 			if((mode & StartEncMode.WithTermKdp) != 0) {
@@ -906,10 +906,10 @@ namespace BasicCard.BasicCards {
 			// The key is stored under the component identifier first, because IntStartEncryption
 			// looks it up by that number.
 			SetKey(keyCID, keyVal);
-			// Challenge length follows the algorithm code range: below 0x41 gives 4 bytes, 0x41 to
-			// 0x80 gives 8, and 0x81 and up gives 0.
+			// Challenge length follows the algorithm code range: DES codes (below 0x31) give 4
+			// bytes, AES and EAX (0x31 to 0x80) give 8, and 0x81 and up gives 0.
 			if((int) algorithm < 0x81) {
-				if((int) algorithm < 0x41) {
+				if((int) algorithm < 0x31) {
 					CmdSMEncryption(keyCID, algorithm, 4);
 				} else {
 					CmdSMEncryption(keyCID, algorithm, 8);
@@ -2259,23 +2259,19 @@ namespace BasicCard.BasicCards {
 					if(cmd.UseExtendedLC || cmd.UseExtendedLE || (service.AllowExtendedLength && lenCryptBuffer > 255))
 						ncmd.UseExtendedLength = true;
 					ncmd.Append(cryptBuffer, 0, lenCryptBuffer);
-					if(isProfessional) {
-						int le = cmd.LE;
-						// Professional replies carry a trailer block, so a disabled LE becomes one
-						// block length.
-						if(cmd.IsLEDisabled) {
-							le = mcrypt.BlockLen;
-							ncmd.LE = le;
-						} else {
-							// A nonzero LE grows by one block, so DES with LE 10 sends LE 18; LE 0
-							// stays 0.
-							if(le != 0) // 0 means use-64kByte-or-whatever
-								le += mcrypt.BlockLen; // one extra block is required
-							ncmd.LE = le;
-						}
-					} else {	// enhanced - we must have LE
-						// The enhanced framing sends the original LE unchanged.
-						ncmd.LE = cmd.LE;
+					int le = cmd.LE;
+					// Replies of both framings carry a trailer block (the enhanced one with DES
+					// only: status word and six zeros), so a disabled LE becomes one block
+					// length; under T=0 the reply is fetched only up to LE.
+					if(cmd.IsLEDisabled) {
+						le = mcrypt.BlockLen;
+						ncmd.LE = le;
+					} else {
+						// A nonzero LE grows by one block, so DES with LE 10 sends LE 18; LE 0
+						// stays 0.
+						if(le != 0) // 0 means use-64kByte-or-whatever
+							le += mcrypt.BlockLen; // one extra block is required
+						ncmd.LE = le;
 					}
 					return ncmd;
 				} catch(Exception e) {
