@@ -349,7 +349,7 @@ class Card:
         kdp, multi = p1 & 0x08 and p2 >= 0xFC, len(data) % 2 == 1
         if kdp:
             algo, key = p1 & ~0x08, CUSTOMER_KEY
-            data = data[:{0x21: 4, 0x22: 4, 0x23: 4, 0x24: 4, 0x25: 4}.get(algo, 0 if algo > 0x80 else 8)]
+            data = data[:4 if algo < 0x30 else 0 if algo > 0x80 else 8]  # the challenge; a KDP follows
         elif multi:
             algo, key, data = data[0], self.key_component(p1 << 8 | p2), data[1:]
         else:

@@ -35,6 +35,7 @@ namespace Security.Tests
         [InlineData("plain", CryptAlgo.TripleDes)]                             // 3DES enhanced
         [InlineData("pro", CryptAlgo.TripleDesEde3Crc)]                        // professional CRC form
         [InlineData("pro", CryptAlgo.Aes256)]                                  // AES CBC
+        [InlineData("pro", CryptAlgo.Auto)]                                    // the card names the algorithm
         [InlineData("pro", CryptAlgo.EaxAes128)]
         [InlineData("pro", CryptAlgo.OmacAes192)]
         [InlineData("component", CryptAlgo.Aes128)]                            // multi-application by key component
