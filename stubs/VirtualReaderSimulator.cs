@@ -2,9 +2,9 @@
  * Stand-in for the card simulator at the other end of DebugPipeReader's pipe (not part of the
  * library). It creates the shared "card available" event and the named pipe the virtual reader on
  * COMn opens, and answers the reader's messages: the connect handshake, a reset with the card's
- * ATR, PTS requests and T=1 blocks (chained in both directions), power down. The card behind it is the stand-in card
- * stubs/basiccard_vicc.py, which connects to this simulator's TCP port with vpcd's socket protocol
- * (2-byte length, then a control byte or an APDU). It runs in the reader's process, since Mono
+ * ATR, PTS requests and T=1 blocks (chained in both directions), power down. The card behind it is
+ * the stand-in card stubs/basiccard_vicc.py, which connects to this simulator's TCP port with vpcd's
+ * socket protocol (2-byte length, then a control byte or an APDU). It runs in the reader's process, since Mono
  * keeps named events within one process.
  */
 using System;
