@@ -12,9 +12,21 @@ and the FILE IO system codes of BasicCardFileIO, on an EEPROM, components and a 
 in memory. It does secure messaging (START and END ENCRYPTION; DES/3DES enhanced and CRC forms,
 AES CBC, EAX, OMAC) with the keys below or a key component's data, and key authentication (GET
 CHALLENGE, EXTERNAL and INTERNAL AUTHENTICATE, VERIFY against the key component's data).
-Other instructions give 6D00, other classes 6E00."""
+It reads its EEPROM (READ EEPROM with the address in P1P2, or in 3 data bytes that the answer
+echoes), reports free memory (EEPROM: what files and components leave of EEPROM_LEN; RAM: what
+open files leave of RAM_LEN, each holding its path and a 4-byte position), keeps an assigned NAD,
+a selected application (an existing file; 69D2 for a missing one), a load sequence (Start; End or
+Abort only after Start) and a secure transport session (end only after start). GRANT PRIVILEGE
+adds a privilege component to a file's rights list, which READ RIGHTS LIST returns from record P1
+(counted from 0). AUTHENTICATE FILE takes as signature the HMAC-MD5 of the selected application
+file's content keyed with the key component's data (66C7 when it differs). FILE IO 0xA7 sets
+(P2 flag 4 read, 8 write, 2 with the key numbers of the first two data bytes) or, with flag 16,
+clears a file's locks; P2 0 sets its custom lock, on. 0xA8 answers the read, write and custom
+lock tags (0 none, 1 or 2 keys, 3 locked without keys; custom 2 on) and the two read and two
+write key numbers (FF none). Other instructions give 6D00, other classes 6E00."""
 import fnmatch
 import functools
+import hmac
 import operator
 import os
 import socket
@@ -36,7 +48,7 @@ KEYS = {
     2: bytes.fromhex("00112233445566778899AABBCCDDEEFF"),
 }
 CUSTOMER_KEY = bytes.fromhex("2B7E151628AED2A6ABF7158809CF4F3C762E7160F38B4DA56A784D9045190CFE")
-KEY_COMPONENT = 0x70
+KEY_COMPONENT, PRIVILEGE_COMPONENT = 0x70, 0x30
 # key length of each algorithm code: DES, 3DES (CRC forms from 0x23), AES CBC, EAX, OMAC
 KEYLEN = {0x21: 8, 0x22: 16, 0x23: 8, 0x24: 16, 0x25: 24, 0x31: 16, 0x32: 24, 0x33: 32,
           0x41: 16, 0x42: 24, 0x43: 32, 0x81: 16, 0x82: 24, 0x83: 32}
@@ -59,6 +71,10 @@ class FileSystem:
         self.files = {}  # path -> bytearray
         self.cwd = "\\"
         self.open = {}  # number -> [path, position]
+        self.info = {}  # path -> [lock tags and key numbers, rights list]
+
+    def meta(self, p):
+        return self.info.setdefault(p, [bytearray([0, 0, 0, 0xFF, 0xFF, 0xFF, 0xFF]), []])
 
     def path(self, name):
         name = name.decode("latin-1")
@@ -98,6 +114,7 @@ class FileSystem:
             if self.children(p):
                 return FE_DIRNOTEMPTY, b""
             self.dirs.discard(p)
+            self.info.pop(p, None)
         elif code == 0x82:  # ChDir
             p = self.path(data)
             if p not in self.dirs:
@@ -123,12 +140,15 @@ class FileSystem:
             if p not in self.files:
                 return FE_NOTFOUND, b""
             del self.files[p]
+            self.info.pop(p, None)
         elif code == 0x87:  # Rename
             old, new = self.path(data[1:1 + data[0]]), self.path(data[1 + data[0]:])
             if old not in self.files and old not in self.dirs:
                 return FE_NOTFOUND, b""
             if new in self.files or new in self.dirs:
                 return FE_EXISTS, b""
+            if old in self.info:
+                self.info[new] = self.info.pop(old)
             if old in self.files:
                 self.files[new] = self.files.pop(old)
             else:
@@ -184,6 +204,20 @@ class FileSystem:
             if p in self.files:
                 return FE_SUCCESS, s16(0x40)  # BasicCardFileAttrib.File
             return FE_NOTFOUND, b""
+        elif code in (0xA7, 0xA8):  # set or clear locks (P2 flags, two key numbers), lock info
+            p = self.path(data[2:] if code == 0xA7 else data)
+            if p not in self.files and p not in self.dirs:
+                return FE_NOTFOUND, b""
+            locks = self.meta(p)[0]
+            if code == 0xA8:
+                return FE_SUCCESS, bytes(locks)
+            keys = [k for k in data[:2] if k != 0xFF] if num & 2 else []
+            for bit, i in ((4, 0), (8, 1)):
+                if num & bit:
+                    locks[i] = 0 if num & 16 else len(keys) or 3
+                    locks[3 + 2 * i:5 + 2 * i] = bytes(([] if num & 16 else keys) + [0xFF, 0xFF])[:2]
+            if not num & 12:
+                locks[2] = 0 if num & 16 else 2
         else:
             return FE_BADPARAM, b""
         return FE_SUCCESS, b""
@@ -294,7 +328,7 @@ class Session:
         return self.cbc(rsp + bytes(6), True) + OK
 
 
-EEPROM_START, EEPROM_LEN = 0x2000, 0x1000
+EEPROM_START, EEPROM_LEN, RAM_LEN = 0x2000, 0x1000, 0x400
 CARD_TYPE = bytes([2, 1])  # Enhanced BasicCard 2.1
 
 
@@ -316,13 +350,15 @@ class Card:
         self.components = {}  # id -> [type, name, attributes, data]
         self.sm = None  # Session while encrypting
         self.challenge = None  # the last GET CHALLENGE
+        self.nad, self.app, self.loading, self.transport = 0, None, False, None
 
     def key_component(self, cid):
         c = self.components.get(cid)
         return bytes(c[3]) if c and c[0] == KEY_COMPONENT else None
 
     def eeprom_range(self, addr, length):
-        if addr < EEPROM_START or addr + length > EEPROM_START + EEPROM_LEN:
+        end = EEPROM_START + EEPROM_LEN
+        if not EEPROM_START <= addr < end or addr + length > end:
             return None
         return addr - EEPROM_START
 
@@ -385,13 +421,43 @@ class Card:
             length = len(data) if ins == 0x06 else struct.unpack(">H", data[:2])[0]
             at = self.eeprom_range(addr, length)
             if at is None:
-                return b"\x6B\x00"
+                return b"\x6A\x02"
             if ins == 0x04:
                 self.eeprom[at:at + length] = bytes([0xFF]) * length
             elif ins == 0x06:
                 self.eeprom[at:at + length] = data
             else:
                 return struct.pack(">H", crc16(self.eeprom[at:at + length])) + OK
+            return OK
+        if ins == 0x08:  # READ EEPROM at P1P2, or at the 3-byte address in the data, echoed
+            addr, n = p1 << 8 | p2, le or 256
+            if data:  # Le less the echo; where T=0 carries no Le, all up to the EEPROM's end
+                addr = int.from_bytes(data[:3], "big")
+                n = min((le or 256) - 3, EEPROM_START + EEPROM_LEN - addr)
+            at = self.eeprom_range(addr, n)
+            if at is None:
+                return b"\x6A\x02"
+            return data[:3] + bytes(self.eeprom[at:at + n]) + OK
+        if ins == 0x48:  # GET FREE MEMORY: EEPROM and RAM
+            used = sum(map(len, self.fs.files.values()))
+            used += sum(len(b"".join(c[1:])) for c in self.components.values())
+            ram = RAM_LEN - sum(len(f[0]) + 4 for f in self.fs.open.values())
+            return struct.pack(">HH", max(0, EEPROM_LEN - used), ram) + OK
+        if ins == 0x16:  # ASSIGN NAD
+            self.nad = p1
+            return OK
+        if ins == 0xA0:  # SELECT APPLICATION
+            p = self.fs.path(data)
+            if p not in self.fs.files:
+                return b"\x69\xD2"
+            self.app = p
+            return OK
+        if ins == 0xB8:  # LOAD SEQUENCE: Start 1, End 2, Abort 3
+            if p1 not in (1, 2, 3):
+                return b"\x6A\x00"
+            if (p1 == 1) == self.loading:
+                return b"\x69\xD7" if self.loading else b"\x69\xD8"
+            self.loading = p1 == 1
             return OK
         if ins == 0x0E:  # GET APPLICATION ID, index P1 only 0
             if p1 != 0:
@@ -421,13 +487,39 @@ class Card:
             else:
                 return bytes(c[{0xA8: 2, 0xAC: 3, 0xB0: 1}[ins]]) + OK
             return OK
+        if ins in (0xB2, 0xB6):  # GRANT PRIVILEGE P1P2 to a file, READ RIGHTS LIST of a file from P1
+            p = self.fs.path(data)
+            if p not in self.fs.files and p not in self.fs.dirs:
+                return b"\x69\xC1"
+            rights = self.fs.meta(p)[1]
+            if ins == 0xB6:
+                return b"".join(struct.pack(">H", r) for r in rights[p1:p1 + (le or 256) // 2]) + OK
+            if cid not in self.components:
+                return b"\x69\xC1"
+            if self.components[cid][0] != PRIVILEGE_COMPONENT:
+                return b"\x69\xC8"
+            if cid not in rights:
+                rights.append(cid)
+            return OK
+        if ins == 0xBA:  # SECURE TRANSPORT: start with key P1P2, algorithm and nonce; end without data
+            if bool(data) == (self.transport is not None):
+                return b"\x69\xDD" if data else b"\x69\xDE"
+            if data and self.key_component(cid) is None:
+                return b"\x69\xC1"
+            self.transport = (cid, data[0], data[1:]) if data else None
+            return OK
         if ins == 0x40:  # GET CHALLENGE
             self.challenge = os.urandom(le)
             return self.challenge + OK
-        if ins in (0x42, 0x44, 0x46):  # EXTERNAL, INTERNAL AUTHENTICATE, VERIFY
+        if ins in (0x42, 0x44, 0x46, 0xB4):  # EXTERNAL, INTERNAL AUTHENTICATE, VERIFY, AUTHENTICATE FILE
             key = self.key_component(cid)
             if key is None:
                 return b"\x69\xC1"
+            if ins == 0xB4:
+                if self.app not in self.fs.files:
+                    return b"\x69\xD2"
+                mac = hmac.new(key, bytes(self.fs.files[self.app]), "md5").digest()
+                return OK if hmac.compare_digest(mac, data) else b"\x66\xC7"
             if ins == 0x46:
                 return OK if data == key else b"\x66\xC7"
             if data[0] not in KEYLEN or len(key) < KEYLEN[data[0]]:
@@ -494,7 +586,7 @@ def main():
                         send(sock, ATR)
                     elif msg[0] in (0, 2):
                         card.fs.open.clear()
-                        card.sm = None
+                        card.sm = card.transport = card.app = None
                 else:
                     send(sock, card.apdu(msg))
         except (EOFError, OSError):
