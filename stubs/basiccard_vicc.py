@@ -352,6 +352,12 @@ class Card:
         self.challenge = None  # the last GET CHALLENGE
         self.nad, self.app, self.loading, self.transport = 0, None, False, None
 
+    def reset(self):
+        """What a reset or power-off ends: open files, secure messaging and transport, the
+        selected application."""
+        self.fs.open.clear()
+        self.sm = self.transport = self.app = None
+
     def key_component(self, cid):
         c = self.components.get(cid)
         return bytes(c[3]) if c and c[0] == KEY_COMPONENT else None
@@ -585,8 +591,7 @@ def main():
                     if msg[0] == 4:
                         send(sock, ATR)
                     elif msg[0] in (0, 2):
-                        card.fs.open.clear()
-                        card.sm = card.transport = card.app = None
+                        card.reset()
                 else:
                     send(sock, card.apdu(msg))
         except (EOFError, OSError):

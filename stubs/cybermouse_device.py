@@ -66,8 +66,7 @@ class Reader:
         if inst == 0x01:                              # GET ACR STAT: card inserted, then type, card bit
             return [frame(0xFF01), frame(0x9000, b"StandIn   " + bytes(5) + b"\x01")]
         if inst == 0x80:                              # CARD RESET
-            self.card.fs.open.clear()
-            self.card.sm = self.card.transport = self.card.app = None
+            self.card.reset()
             return [frame(0x9000, ATR)]
         if inst == 0x81:                              # CARD POWER OFF
             return [frame(0x9000)]
