@@ -387,8 +387,7 @@ namespace BasicCard.BasicCards
                     CmdStartEncryption(keyNum, CryptAlgo.Auto);
                 }
             } catch (CommsException e) {
-                // Status words other than the two handled here are dropped, and the method returns
-                // without a session.
+                // Status words other than the two handled here are passed on to the caller.
                 switch (e.SW1SW2) {
                     case StatusWord.swUnknownAlgorithm:
                         // Step 2: try a simple session initiation
@@ -407,6 +406,8 @@ namespace BasicCard.BasicCards
                             CmdSMEncryption(keyCID, CryptAlgo.Auto, 4);
                         }
                         break;
+                    default:
+                        throw e;
                 }
             }
         }
@@ -650,12 +651,15 @@ namespace BasicCard.BasicCards
             // Only the low byte of the pathname length is sent, so names longer than 255 would be
             // mislabelled.
             cmd.AppendBasicByte((byte) (pathname.Length & 0xFF));
-            // A null attribute array is sent as a zero length with no bytes.
+            // A null attribute array is sent as a zero length with no bytes; the name follows
+            // the two lengths.
             if (attributes == null) {
                 cmd.AppendBasicByte(0);
+                cmd.Append(pathname.Characters);
             }
             else {
                 cmd.AppendBasicByte((byte) (attributes.Length & 0xFF));
+                cmd.Append(pathname.Characters);
                 cmd.AppendBasicString(attributes);
             }
             cmd.AppendBasicString(data);
