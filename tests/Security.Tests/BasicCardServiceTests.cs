@@ -72,6 +72,13 @@ namespace Security.Tests
                 manager.DeleteComponent(cid);
                 CommsException e = Assert.ThrowsAny<CommsException>(() => manager.FindComponent(ComponentType.Key, name));
                 Assert.Equal(StatusWord.swComponentNotFound, e.SW1SW2);
+                Flag flag = new Flag(new BasicCardString("\\F1"), manager);
+                flag.Attributes = new FlagAttributes(0, FlagAttributeValue.Permanent);
+                flag.State = true;
+                flag.Create();                                                  // created invalidated: no data
+                flag.ReadData();
+                Assert.False(flag.State);
+                flag.Delete();
             }
         }
 

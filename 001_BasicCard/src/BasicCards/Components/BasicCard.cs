@@ -581,7 +581,7 @@ public class AcrQualifiedEntry
 		// used here.
 		cachedCID = mgr.CreateComponent(componentType,componentName,
 			Attributes.ToBytes(true),
-											   DataBytes);
+											   GetDataBytes(true));
 	}
 
 
@@ -924,7 +924,7 @@ public class FlagAttributes : ComponentAttributes
 		set
 		{
 			//the invalidation state is represented as an empty byte[]
-			if (value.Length != 1)
+			if (value.Length > 1)
 			{
 				throw new CardServiceException(StatusWord.swBadComponentData);
 			}
