@@ -373,12 +373,12 @@ namespace BasicCard.BasicCards.FileSys
        
 		public BasicCardDirectory GetSubDirectory(string dirname)
 		{
-			return new BasicCardDirectory(ChildName(dirname), this, io);
+			return new BasicCardDirectory(dirname, this, io);
 		}
 
 		public BasicCardBinaryFile GetBinaryFile(string filename)
 		{
-			return new BasicCardBinaryFile (ChildName (filename), this, io);
+			return new BasicCardBinaryFile (filename, this, io);
 		}
 
 		// this does not delete a directory (like the java File.delete or win32 RemoveDirectory),
