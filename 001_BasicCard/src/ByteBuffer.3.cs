@@ -450,9 +450,11 @@ namespace BasicCard {
         /// <para>Return a copy of this object.</para>
         /// </summary>
         public object Clone() {
-            // Shallow copy: the clone shares the same data array with the original, so writes to
-            // either show in both. Only dataLen is independent.
-            return MemberwiseClone();
+            // The clone gets its own copy of the data array, so writes to either do not show in
+            // the other. Capacity and dataLen are carried over.
+            ByteBuffer copy = (ByteBuffer)MemberwiseClone();
+            copy.data = (byte[])data.Clone();
+            return copy;
         }
 
         /// <summary>
