@@ -88,6 +88,7 @@ namespace Security.Tests
             Assert.True(curve.HashAndVerify(pub, data, sig));
             data[0] ^= 1;
             Assert.False(curve.HashAndVerify(pub, data, sig));
+            Assert.False(curve.HashAndVerify(new byte[21], data, sig));        // a key of the wrong length
         }
 
         // P-256 (second predefined curve): products of a caller's point, checked against values

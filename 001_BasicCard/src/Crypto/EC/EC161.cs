@@ -1250,8 +1250,7 @@ namespace BasicCard.Crypto.EC
             internal Point(byte[] s, EC161 outer)
                 : this(outer)
             {
-                x.Unpack(s);
-                y = outer.Solve(x, s[21] != 0);
+                Unpack(s);
             }
 
             /// <summary>
