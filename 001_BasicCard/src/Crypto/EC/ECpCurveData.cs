@@ -133,10 +133,15 @@ namespace BasicCard.Crypto.EC {
 		/////////////////////////////////////////////////////////////////////////////////
 
 		private static void ReadCurveBytes(Stream str, byte[] buffer, int offset, int count) {
-			// Only one Read call is made, so it must return all count bytes. Any shorter result,
-			// including end of stream, raises BadCurveParams.
-			if (count != str.Read(buffer, offset, count))
-				throw new ECException(ECErrorCode.BadCurveParams);
+			// Read is called until all count bytes have arrived. Reaching end of stream first
+			// raises BadCurveParams.
+			while (count > 0) {
+				int n = str.Read(buffer, offset, count);
+				if (n <= 0)
+					throw new ECException(ECErrorCode.BadCurveParams);
+				offset += n;
+				count -= n;
+			}
 		}
 		/////////////////////////////////////////////////////////////////////////////////
 		///
