@@ -131,10 +131,15 @@ namespace BasicCard.Framework
 								
 								foreach(ICardReader reader in readers)
 								{
-									// SortedList.Add throws on a duplicate key. If two readers
-									// share ToString text, the catch logs it and the rest of that
-									// factory's readers are dropped.
-									sortedReaders.Add(reader.ToString(), reader);
+									// SortedList.Add throws on a duplicate key, so readers that
+									// share ToString text get a numbered key and all are kept.
+									string key = reader.ToString();
+									int n = 1;
+									while (sortedReaders.ContainsKey(key))
+									{
+										key = reader.ToString() + " #" + n++;
+									}
+									sortedReaders.Add(key, reader);
 								}
 							}
 							catch (Exception ex)
