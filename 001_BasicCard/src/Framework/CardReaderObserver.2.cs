@@ -182,7 +182,7 @@ namespace BasicCard.Framework
         {
             lock (this)
             {
-                if (ObserverState.Started != observerState)
+                if (ObserverState.Stopped == observerState)
                     throw new InvalidOperationException("Invalid observer state");
                 // Set before interrupting, because a thread treats an interrupt as a stop request
                 // only when the state is already Stopped.
@@ -504,11 +504,14 @@ namespace BasicCard.Framework
 
                 if (threadtowake)
                 {
-                    // Copied without taking the waitfor lock, so a wait that is added or removed
-                    // at the same moment can be missed.
-                    IEnumerable l = waitfor.Clone() as IEnumerable;
-                    foreach (WaitForCardClass waitforcard in l)
-                        waitforcard.Check(reader);
+                    // Copied under the waitfor lock, so a wait that is added or removed at the
+                    // same moment is not missed.
+                    lock (waitfor)
+                    {
+                        IEnumerable l = waitfor.Clone() as IEnumerable;
+                        foreach (WaitForCardClass waitforcard in l)
+                            waitforcard.Check(reader);
+                    }
                 }
             }
         }
@@ -646,6 +649,8 @@ namespace BasicCard.Framework
             private bool shared;
             private ICardReader[] readersToSearch;
             private CardReaderObserver outer;
+            private bool interrupted = false;
+            private bool finished = false;
 
             public WaitForCardClass(ICardSelector selector, bool shared, ICardReader[] readersToSearch, CardReaderObserver outer)
             {
@@ -740,14 +745,18 @@ namespace BasicCard.Framework
 
                         // MaxValue and any negative span, including -1 ms, mean wait without
                         // limit.
-                        if (timeout == TimeSpan.MaxValue || timeout.Ticks < 0)
-                            Monitor.Wait(this, -1);
-                        else
-                            Monitor.Wait(this, timeout);
+                        if (null == conn && !interrupted)
+                        {
+                            if (timeout == TimeSpan.MaxValue || timeout.Ticks < 0)
+                                Monitor.Wait(this, -1);
+                            else
+                                Monitor.Wait(this, timeout);
+                        }
                     }
                     catch (System.Threading.ThreadInterruptedException)
                     {
                     }
+                    finished = true;
                 }
                 // Null when the wait timed out or was interrupted, unless Check connected a card
                 // in the meantime.
@@ -760,7 +769,7 @@ namespace BasicCard.Framework
                 {
                     // Runs under this wait's own lock, so it cannot interleave with the
                     // Monitor.Wait in WaitCard.
-                    if (IsReaderAccepted(rdr) && IsShareModePossible(shared, rdr) && selector.WantThisCard(rdr) && IsShareModePossible(selector.CanShare, rdr))
+                    if (!finished && null == conn && IsReaderAccepted(rdr) && IsShareModePossible(shared, rdr) && selector.WantThisCard(rdr) && IsShareModePossible(selector.CanShare, rdr))
                     {
                         try
                         {
@@ -783,7 +792,10 @@ namespace BasicCard.Framework
             {
                 // Ends the wait without a connection unless Check already set one.
                 lock (this)
+                {
+                    interrupted = true;
                     Monitor.PulseAll(this);
+                }
             }
 
 
