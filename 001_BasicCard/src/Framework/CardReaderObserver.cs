@@ -279,18 +279,18 @@ namespace BasicCard.Framework {
 
         /// <summary>
         /// Called by an observer thread after its first successful status read; clears the reader's
-        /// disabled mark and raises ReaderAdded, with listener callbacks running while lock(this)
-        /// is held.
+        /// disabled mark and raises ReaderAdded, with listener callbacks running after lock(this)
+        /// is released.
         /// </summary>
         private void ReaderObserverStarted(ICardReader r) {
             lock (this) {
                 if (disabledReaders.Contains(r)) {
                     disabledReaders.Remove(r);
                 }
-                OnCardEvent(CardEvent.ReaderAdded,
-                            r
-                    );
             }
+            OnCardEvent(CardEvent.ReaderAdded,
+                        r
+                );
         }
         /// <summary>
         /// Called from each observer thread's finally block; the disabled check ensures
@@ -522,16 +522,20 @@ namespace BasicCard.Framework {
                             if (!el.Selector.WantThisCard(reader)) {
                                 continue;
                             } else {
-                                if (!listenersSelectedCards.ContainsKey(reader)) {
-                                    listenersSelectedCards.Add(reader, new List<ICardSelector>());
+                                lock (listenersSelectedCards) {
+                                    if (!listenersSelectedCards.ContainsKey(reader)) {
+                                        listenersSelectedCards.Add(reader, new List<ICardSelector>());
+                                    }
+                                    listenersSelectedCards[reader].Add(el.Selector);
                                 }
-                                listenersSelectedCards[reader].Add(el.Selector);
                             }
                         } else {
-                            if (!listenersSelectedCards.ContainsKey(reader) ||
-                                !listenersSelectedCards[reader].Contains(el.Selector)) {
-                                // skip if the selector didn't select this card on insertion
-                                continue;
+                            lock (listenersSelectedCards) {
+                                if (!listenersSelectedCards.ContainsKey(reader) ||
+                                    !listenersSelectedCards[reader].Contains(el.Selector)) {
+                                    // skip if the selector didn't select this card on insertion
+                                    continue;
+                                }
                             }
                         }
                     }
@@ -551,8 +555,10 @@ namespace BasicCard.Framework {
             // so selector-filtered listeners still see it. Both active and kept-for-remove
             // requests then get CheckRemove.
             if (cardEvent.EventType == CardEventType.Remove) {
-                if (listenersSelectedCards.ContainsKey(reader)) {
-                    listenersSelectedCards.Remove(reader);
+                lock (listenersSelectedCards) {
+                    if (listenersSelectedCards.ContainsKey(reader)) {
+                        listenersSelectedCards.Remove(reader);
+                    }
                 }
                 List<CardRequestBase> tmpreqlist=new List<CardRequestBase>();
                 lock (cardRequests) {
@@ -998,10 +1004,12 @@ namespace BasicCard.Framework {
                     }
                 } finally {
                     // Marks the reader stopped first. It then compares a fresh empty status with
-                    // oldstat and, if they differ, raises StatusChange and, when oldstat had a
-                    // card, Remove. This removes the reader from the availability lists, drops its
-                    // selections and sends CheckRemove to requests.
+                    // the last polled status, kept in oldstat, and, if they differ, raises
+                    // StatusChange and, when oldstat had a card, Remove. This removes the reader
+                    // from the availability lists, drops its selections and sends CheckRemove to
+                    // requests.
                     outer.ReaderObserverStoped(reader);
+                    oldstat.Assign(newstat);
                     newstat = new CardReaderStatus();
                     if (!newstat.Equals(oldstat)) {
                         outer.OnCardEvent(new CardReaderStatusChangeEvent(
