@@ -116,8 +116,8 @@ namespace BasicCard.GenericCards
                     }
 
                     byte i;
-                    // The loop walks the card's ATR, not the pattern, so pattern bytes beyond the
-                    // card's length are never checked and a shorter card ATR can still match.
+                    // The loop walks the card's ATR, not the pattern; pattern bytes beyond the
+                    // card's length are checked after it.
                     for (int j = 0; j < a.Length; j++)
                     {
                         i = a[j]; //A is the atr of the actual plugged smartcard
@@ -154,6 +154,14 @@ namespace BasicCard.GenericCards
                     }
 
                     // same bits card detected 
+                    for (int k = a.Length; k < atr.Length; k++)
+                    {
+                        // A missing card byte fails wherever the mask compares any of its bits.
+                        if (mask == null || mask.Length <= k || mask[k] != 0)
+                        {
+                            return false;
+                        }
+                    }
                     return true;
                 }
                 // A null ATR from GetCardATR is treated as no matching card.
