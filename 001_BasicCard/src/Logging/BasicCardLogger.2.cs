@@ -27,10 +27,10 @@ namespace BasicCard.Logging
 
 			// With no log file set, tracing keeps the Trace default output.
 			if (logfile != null) {
-				// OpenOrCreate leaves existing content in place and writes from the start of the
+				// Append leaves existing content in place and writes after the end of the
 				// file; FileShare.ReadWrite lets other processes read or write it while it is
 				// open.
-				Stream outf = File.Open(logfile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+				Stream outf = File.Open(logfile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
 				tracer.Stream = outf;
 			}
 		}
