@@ -58,7 +58,7 @@ namespace BasicCard.Logging
             if (null != fileName) {
                 // FileShare.ReadWrite lets other readers and writers open the log file while this
                 // stream holds it.
-                Stream output = System.IO.File.Open (fileName, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+                Stream output = System.IO.File.Open (fileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 tracer.Stream = output;
             }
 			if (Properties.Instance.MonoSyslog) {
