@@ -92,7 +92,9 @@ namespace BasicCard.Logging
 					level = value;
 					// Replaces this provider's request, and the logger then recomputes its lowest
 					// wanted level.
-					BasicCardLogger.Instance.ChangeRequestLogLevel (logLevelToken, value);
+					if (!disposed) {
+						BasicCardLogger.Instance.ChangeRequestLogLevel (logLevelToken, value);
+					}
 				}
 			}
         }
