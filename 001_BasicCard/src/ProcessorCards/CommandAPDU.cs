@@ -892,7 +892,7 @@ namespace BasicCard.ProcessorCards
 		 */
 		public override int GetHashCode()
 		{
-			// Uses the same two parts as Equals, so equal commands give equal hash codes.
+			// Uses two of the parts Equals compares, so equal commands give equal hash codes.
 			return apdu.GetHashCode() + LE;
 		}
 
@@ -934,8 +934,9 @@ namespace BasicCard.ProcessorCards
 			{
 				return false;
 			}
-			// Equal when Le and the buffer contents are equal; the logging flags are ignored.
-			return (le == ((CommandApdu) obj).le && apdu.Equals (((CommandApdu) obj).apdu));
+			// Equal when Le, the Le field length and the buffer contents are equal; the logging flags are ignored.
+			return (le == ((CommandApdu) obj).le && apdu.Equals (((CommandApdu) obj).apdu)
+				&& (IsLEDisabled || LeLength == ((CommandApdu) obj).LeLength));
 		}
 	}
 }
