@@ -521,7 +521,7 @@ namespace BasicCard.ProcessorCards
                 * The card answered without PPS1, so it keeps the default
                 * DI value of 1.
                 */
-                if (ptsResponse.Length != 3)
+                if (ptsResponse == null || ptsResponse.Length != 3)
                 {
                     throw new CardException(StatusWord.swPTSError);
                 }
