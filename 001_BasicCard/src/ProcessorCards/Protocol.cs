@@ -1228,7 +1228,7 @@ namespace BasicCard.ProcessorCards
 
     /// <summary>
     /// An IFS request (0xC1) changes IFSC for later chaining. A WTX request (0xC3) scales
-    /// BlockTimeout: BWT 15371, multiplier 2 and 9600 give 30742/9600 = 3, times 1000 = 3000. Any
+    /// BlockTimeout: BWT 15371, multiplier 2 and 9600 give 30742000/9600 = 3202 milliseconds. Any
     /// other S request gets an R-block.
     /// </summary>
     private void HandleSblockRequest()
@@ -1255,8 +1255,7 @@ namespace BasicCard.ProcessorCards
           }
           // We're called after BWT has been set to default value,
           // but the IFD can change the BWT for T=1 protocol
-          BlockTimeout = BWT * InputBuffer[3] / BaudRate;
-          BlockTimeout *= 1000;
+          BlockTimeout = (int)((long)BWT * InputBuffer[3] * 1000 / BaudRate);
           break;
 
         default:
