@@ -145,7 +145,7 @@ namespace BasicCard.ProcessorCards
                     }
                     
                      
-                     byte tmp = (byte)((APDU[1] & 0xff) > Lc ? Lc : APDU[1]);
+                     byte tmp = (byte)((APDU[1] & 0xff) == 0 || (APDU[1] & 0xff) > Lc ? Lc : APDU[1]);
 
                     // store apdu in tmparray
                     Byte[] tmparray = APDU;
