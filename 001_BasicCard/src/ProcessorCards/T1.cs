@@ -95,7 +95,7 @@ namespace BasicCard.ProcessorCards
             Array.Copy(INF, pos, OutputBuffer, 3, len);
 
             // The LRC lands at index len + 3, so the block is len + 4 bytes long.
-            AddLRC((byte)(len + 3));
+            AddLRC(len + 3);
 
             SendAndReceive(len + 4);
         }
@@ -293,8 +293,8 @@ namespace BasicCard.ProcessorCards
 
                     IFSC = InputBuffer[3] & 255;
                     break;
-                // WTX multiplies the block waiting time. For example, BWT 15371 × 2 / 9600 gives
-                // 3, so the timeout becomes 3000.
+                // WTX multiplies the block waiting time. For example, BWT 15371 × 2 × 1000 / 9600,
+                // rounded up, gives a timeout of 3203.
                 case (byte)0xc3:
                     if (len != 1)
                     {
@@ -302,8 +302,8 @@ namespace BasicCard.ProcessorCards
                         return;
                     }
 
-                    BlockTimeout = BWT * InputBuffer[3] / BaudRate;
-                    BlockTimeout *= 1000;
+                    long wtx = (long)BWT * InputBuffer[3] * 1000;
+                    BlockTimeout = (int)((wtx - 1) / BaudRate + 1);
                     break;
                 default:
                     RequestRetry(OtherError);
