@@ -29,9 +29,10 @@ namespace BasicCard {
             // data path, then in the per-user application data path.
             
             Assembly thisAssembly = Assembly.GetExecutingAssembly(); 
-            // Builds the candidate path from the assembly's name resolved against the current
-            // directory. The file name is then stripped to leave the directory.
-            string assemblyPath = Path.GetFullPath(thisAssembly.GetName(false).FullName);
+            // Builds the candidate path from the assembly's code base location.
+            // The file name is then stripped to leave the directory.
+            string codeBase = thisAssembly.GetName(false).CodeBase;
+            string assemblyPath = SysInfo.IsCompactFramework ? codeBase : new Uri(codeBase).LocalPath;
             string thisFile = Path.GetFileName(assemblyPath);
             int    prefixLen = assemblyPath.LastIndexOf(thisFile);
             string thisPath = assemblyPath.Substring(0, prefixLen) + propFilename;
@@ -95,9 +96,10 @@ namespace BasicCard {
                 // settings.
                 propertyFile = "";
                 this.Clear();
-                // The stream is never closed here.
-                Stream readStream = File.OpenRead(value);
-                this.Load(readStream);
+                // The stream is closed once loading is done.
+                using (Stream readStream = File.OpenRead(value)) {
+                    this.Load(readStream);
+                }
                 propertyFile = value;
             }
         }
