@@ -138,7 +138,7 @@ namespace BasicCard
                     Path.Combine(GetApplicationDataDir(), propKey) };                
             }
 
-            // A candidate that is null, missing or refused with a SecurityException is skipped;
+            // A candidate that is null, missing, refused with a SecurityException or unreadable is skipped;
             // the first existing one is loaded through the PropertyFile setter and ends the
             // search.
             for (i = 0; i < triedFiles.Length; i++)
@@ -155,6 +155,14 @@ namespace BasicCard
                     }
                 }
                 catch (SecurityException)
+                {
+                    // Just try the other files
+                }
+                catch (IOException)
+                {
+                    // Just try the other files
+                }
+                catch (UnauthorizedAccessException)
                 {
                     // Just try the other files
                 }
@@ -197,8 +205,10 @@ namespace BasicCard
                 propertyFile = "";
                 Clear(); // Remove all previously loaded property- values
                 
-                FileStream fs = File.OpenRead(value);
-                Load(fs);
+                using (FileStream fs = File.OpenRead(value))
+                {
+                    Load(fs);
+                }
 
                 propertyFile = value;//Only set if no exception has occured
 
