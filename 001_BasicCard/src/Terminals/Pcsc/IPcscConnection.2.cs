@@ -2,7 +2,8 @@ using System;
 using BasicCard.Terminals;
 
 namespace BasicCard.Terminals.Pcsc {
-    using QuateDex.Native.SCard;
+    using SCardDisposition = QuateDex.Native.SCard.SCardDisposition;
+    using SCardShare = QuateDex.Native.SCard.SCardShare;
 
     /// <summary>
     /// <para>PCSC Interface.</para>
