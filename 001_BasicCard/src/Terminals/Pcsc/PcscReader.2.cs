@@ -216,6 +216,8 @@ namespace BasicCard.Terminals.Pcsc
 
         // SCardStatus is called again after connecting to get the protocol actually chosen and the
         // ATR that Setup needs.
+        try
+        {
         lock(outer.connectionContext)
           res = SCard.Instance.SCardStatus(hScard, 
                                               out lpReaderName, 
@@ -226,6 +228,14 @@ namespace BasicCard.Terminals.Pcsc
         PcscReader.CheckPcscStatus(res, T, "SCardStatus"); 
         
         Setup(cardstat, activeProt, atrBytes);
+        }
+        catch
+        {
+          lock(outer.connectionContext)
+            SCard.Instance.SCardDisconnect(hScard, SCard.SCardDisposition.Leave);
+          hScard = PcscContext.InvalidHandleValue;
+          throw;
+        }
         pulled = false;
       }
 
@@ -332,7 +342,7 @@ namespace BasicCard.Terminals.Pcsc
           protocol = BasicCard.ProcessorCards.Protocol.ProcessAtr(atrr, T, true, protinterface);
 
           // dump ATR with highest reader log level:
-          BasicCardLogger.Instance.Log(BasicCardLogLevel.Reader, "{0} ({1})", atr.ToString(), outer.ToString());
+          BasicCardLogger.Instance.Log(BasicCardLogLevel.Reader, "{0} ({1})", this.atr.ToString(), outer.ToString());
         }
         else
           this.atr = null;
@@ -583,15 +593,16 @@ namespace BasicCard.Terminals.Pcsc
           {
             // Any open transaction is ended before disconnecting, so other applications are not
             // left blocked.
+            SCard.SCardErrorCode endRes = SCard.SCardErrorCode.SCARD_S_SUCCESS;
             if(locked)
             {
-              res = SCard.Instance.SCardEndTransaction(hScard, reset);
-              PcscReader.CheckPcscStatus(res, T, "SCardEndTransaction");
+              endRes = SCard.Instance.SCardEndTransaction(hScard, reset);
             }
             locked = false;
             res = SCard.Instance.SCardDisconnect(hScard, reset);
             PcscReader.CheckPcscStatus(res, T, "SCardDisconnect");
             pulled = true;
+            PcscReader.CheckPcscStatus(endRes, T, "SCardEndTransaction");
           }
         }
         catch(CommsException e)
@@ -949,7 +960,7 @@ namespace BasicCard.Terminals.Pcsc
           }
 
           // zuruecksetzen 
-          rs.CurrentState = rs.EventState & eventCopyMask;
+          readerstates[0].CurrentState = rs.EventState & eventCopyMask;
         }
         rstatus.CardInReader = statePresent;
         // A mute or missing card is reported as unavailable in both modes, whatever the in-use
@@ -1152,8 +1163,10 @@ namespace BasicCard.Terminals.Pcsc
       PcscReader reader;
       lock(readerMap)
       {
-        // Unknown names give null. The reader list is not refreshed here, so a reader plugged in
-        // since the last Readers call is not found.
+        // Unknown names give null. An unknown name refreshes the reader list once first, so a
+        // reader plugged in since the last Readers call is found.
+        if(!readerMap.Contains(name))
+          UpdateReaderList();
         if(!readerMap.Contains(name))
           return null;
         reader = null;
