@@ -157,6 +157,7 @@ namespace BasicCard.Terminals.Serial
             }
             catch (CardReaderException)
             {
+                PortClose();
                 return false;
             }
             return true;
@@ -983,9 +984,9 @@ namespace BasicCard.Terminals.Serial
                 int length = outer.ReceiveResponse(inval,
                     timeout, timeout);
                 // Either the status word alone or Le data bytes plus the status word is accepted:
-                // with Le 16 that is 2 or 18 bytes. Because le is a byte, Le 0 allows only 2.
+                // with Le 16 that is 2 or 18 bytes. Le 0 stands for 256, so it allows 2 or 258.
                 if ((length != 2)
-                    && (length != (le + 2)))
+                    && (length != ((le == 0 ? 256 : le) + 2)))
                     throw new CardException(BasicCard.StatusWord.swT0Error);
 
                 // adjust length
