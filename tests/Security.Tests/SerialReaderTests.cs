@@ -27,12 +27,14 @@ namespace Security.Tests
             using (IProcessorCardConnection conn = (IProcessorCardConnection)reader.Connect(false))
             {
                 Assert.Equal(0, conn.Protocol);
+                Assert.False(reader.Status.CardAvailableExclusive);   // held by this connection
                 ResponseApdu rsp = conn.DoCommandAndResponse(new CommandApdu(new byte[] { 0xC0, 0x14, 0x01, 0x00, 0x02, 0x10, 0x20, 0x02 }));
                 Assert.Equal(0x9000, rsp.SW1SW2);
                 Assert.Equal(new byte[] { 0x11, 0x21 }, rsp.Data);
                 rsp = conn.DoCommandAndResponse(new CommandApdu(new byte[] { 0xC0, 0x0E, 0x00, 0x00, 0x00 }));
                 Assert.Equal("STANDIN", System.Text.Encoding.ASCII.GetString(rsp.Data));
             }
+            Assert.True(reader.Status.CardAvailableExclusive);
         }
     }
 }

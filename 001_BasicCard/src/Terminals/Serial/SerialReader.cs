@@ -162,6 +162,7 @@ namespace BasicCard.Terminals.Serial {
 					(!shared && status.CardAvailableExclusive)) {
 					// construction of the card connection
 					SerialReaderCardConnection cc = new SerialReaderCardConnection(shared, this);
+					lock (connections) connections.Add(cc);
 					// lock if NOT shared
 					if (!shared) exclusive = true;
 					return cc;
@@ -431,7 +432,7 @@ namespace BasicCard.Terminals.Serial {
 			
 			/// <summary>
 			/// Returns at once for a pulled connection, so repeated disposal does nothing. Removal
-			/// from the list is guarded by the reader object rather than lockSync; the power-down
+			/// from the list is guarded by the connections list rather than lockSync; the power-down
 			/// and lock release then run under lockSync after waiting out any foreign lock.
 			/// </summary>
 			public void Dispose(bool powerDown) {
@@ -439,7 +440,7 @@ namespace BasicCard.Terminals.Serial {
 				if (Pulled) return;
 				// procedures for exclusive and shared are same
 				// for the exclusive connection everybody else shoud be pulled
-				lock (rdr) {
+				lock (rdr.connections) {
 					// we have to remove the connections anyway
 					// because of 'pulled' status
 					rdr.connections.Remove(this);
@@ -466,8 +467,9 @@ namespace BasicCard.Terminals.Serial {
 						// delete the connections and update status
 						lock (rdr.connections) {
 							// After a power-down the card is unusable for every connection in the
-							// list, so all of them are marked pulled.
+							// list, so all of them are marked pulled and leave it.
 							foreach (SerialReaderCardConnection c in rdr.connections) c.pulled = true;
+							rdr.connections.Clear();
 						}
 					}
 					// everything else should be unlocked here
