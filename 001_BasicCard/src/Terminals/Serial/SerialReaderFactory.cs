@@ -78,6 +78,8 @@ public class SerialReaderFactory : ICardReaderFactory
 	 */
 	public static void LoadSerialReaderClass(String className)
 	{
+		lock(serialReaderClasses)
+		{
 		if(!serialReaderClasses.Contains(className))
 		{		
 			// Passing true makes GetType throw when the name cannot be resolved instead of
@@ -87,6 +89,7 @@ public class SerialReaderFactory : ICardReaderFactory
 			// on ports with no detected reader; ports already in readerInfos are left as they are.
 			searchDone = false;
 			serialReaderClasses.Add(className, readerClass);
+		}
 		}
 	}
 
@@ -247,7 +250,10 @@ public class SerialReaderFactory : ICardReaderFactory
 			}
 			
 			logger.Log(BasicCardLogLevel.Finer,"Exit SerialReaderFactory.FindAllReaders");
-			searchDone = true;
+			if(name == null)
+			{
+				searchDone = true;
+			}
 		}
 	}
 	
@@ -429,7 +435,11 @@ public class SerialReaderFactory : ICardReaderFactory
 	        
 	        // Classes are tried in the Hashtable's enumeration order, which is unspecified; the
 	        // first class whose probe reports a reader wins.
-	        ICollection readerClasses = serialReaderClasses.Values;
+	        ICollection readerClasses;
+	        lock(serialReaderClasses)
+	        {
+	        	readerClasses = new ArrayList(serialReaderClasses.Values);
+	        }
 	        foreach(Type readerClass in readerClasses)
 	        {
 	        	try
