@@ -172,10 +172,10 @@ internal class Connection : IProcessorCardConnection
 		    return; 
 		}
 		//inform card reader on this in any case
-		lock (rdr)
+		lock (rdr.connections)
 		{
-			// The connection list is guarded by the reader object itself, apart from LockSync;
-			// once the list is empty, the reader's exclusive flag is cleared.
+			// The connection list is guarded by the list itself, apart from LockSync; once the
+			// list is empty, the reader's exclusive flag is cleared.
 			rdr.connections.Remove(this);
 			if(rdr.connections.Count == 0)
 			{
@@ -264,8 +264,8 @@ internal class Connection : IProcessorCardConnection
 				{
 					rdr.locked = false;
 					connLocked = false;			
-					// Pulse wakes one thread waiting in checkLock, which then rechecks the flag.
-					Monitor.Pulse(rdr.LockSync);
+					// PulseAll wakes every thread waiting in checkLock, each of which then rechecks the flag.
+					Monitor.PulseAll(rdr.LockSync);
 				}	
 			}
 		}
