@@ -389,8 +389,14 @@ namespace BasicCard.Terminals.VirtRdr
                         {
                             try
                             {
-                                intReset(false, true);
-                                DisconnectFromVirtual();
+                                try
+                                {
+                                    intReset(false, true);
+                                }
+                                finally
+                                {
+                                    DisconnectFromVirtual();
+                                }
                             }
                             catch (Exception)
                             {
@@ -660,7 +666,17 @@ namespace BasicCard.Terminals.VirtRdr
 
                 byte[] receiveData = new byte[maxlength];
 
-                int rl = pipe.Read(receiveData, 0, receiveData.Length);
+                IAsyncResult ar = pipe.BeginRead(receiveData, 0, receiveData.Length, null, null);
+                if (!ar.AsyncWaitHandle.WaitOne(timeoutMs))
+                {
+                    pipe.Dispose();
+                    pipe = null;
+                    protocol = null;
+                    cardstate = intGetCardState();
+                    return new byte[0];
+                }
+
+                int rl = pipe.EndRead(ar);
 
                 byte[] rdata;
                 if (rl != receiveData.Length)
@@ -1065,7 +1081,7 @@ namespace BasicCard.Terminals.VirtRdr
         {
             // Requires a freshly computed PoweredUp state, else swCardNotReset. It sends the block
             // as card data with a reply requested, then skips Running/Paused messages until a
-            // Response or an error. A pull sets the state and cardChanged directly before
+            // Response or an error. A pull refreshes the state and sets cardChanged before
             // swCardPulled. CommsException passes through; other failures become
             // swCardReaderError.
             byte[] recvData;
@@ -1106,7 +1122,7 @@ namespace BasicCard.Terminals.VirtRdr
                                 throw new CardReaderException(StatusWord.swCardNotReset);
 
                             case VirtualReaderMessage.vrmCardPulled:
-                                cardstate = SmartCardState.CardPulled;
+                                cardstate = intGetCardState();
                                 cardChanged = true;
                                 throw new CardReaderException(StatusWord.swCardPulled);
 
