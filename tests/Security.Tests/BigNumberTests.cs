@@ -20,6 +20,12 @@ namespace Security.Tests
             Assert.Equal((ia - ib).ToString(), (a - b).ToString());
             Assert.Equal(BigInteger.ModPow(ia, 65537, ib).ToString(),
                 BigNumber.PowerModuloN(a, new BigNumber(65537u), b).ToString());
+            Assert.Equal(sb, BigNumber.HCF(new BigNumber(0u), b).ToString());
+            Assert.Equal(sb, BigNumber.HCF(b, new BigNumber(0u)).ToString());
+            Assert.Equal("1", ((b >> 64) + 1u).ToString());
+            BigNumber bit = new BigNumber();
+            bit.SetBit(40, true);
+            Assert.Equal((BigInteger.One << 40).ToString(), bit.ToString());
         }
     }
 }

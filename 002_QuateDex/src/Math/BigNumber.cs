@@ -298,7 +298,8 @@ namespace QuateDex.Math
         {
             // A new system generator is created on each call, so a loop such as the primality test
             // makes one per round.
-            Randomise(nbits, RandomNumberGenerator.Create());
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                Randomise(nbits, rng);
         }
 
         #region Properties
@@ -442,6 +443,8 @@ namespace QuateDex.Math
                 // Grows the array, keeping existing words and zero-filling new ones, so word v
                 // exists before the bit is set.
                 CheckSizeAndCopy(v + 1);
+                for (; length <= v; length++)
+                    data[length] = 0;
                 data[v] |= mask;
             }
             else
@@ -860,9 +863,9 @@ namespace QuateDex.Math
             BigNumber _result = (BigNumber)_n1.Clone();
 
             if (_tmp.IsZero)
-                _result = (BigNumber)(byte)0;
-            if (_result.IsZero)
                 return _result;
+            if (_result.IsZero)
+                return (BigNumber)_tmp.Clone();
 
             // Alternates remainders between _result, built from the first argument, and _t2, built
             // from the second, until one becomes zero; the other is then the common factor.
@@ -1023,6 +1026,8 @@ namespace QuateDex.Math
 
             if (data != null)
                 Copy(data, rc);
+            for (int i = length * 4; i < len; i++)
+                rc[i] = 0;
             if (msbFirst)
                 Array.Reverse(rc);
             return rc;
@@ -1077,7 +1082,8 @@ namespace QuateDex.Math
             {
                 size += BN_DELTA_LENGTH;
                 uint[] tmp = new uint[size]; // Automatically clear
-                Array.Copy(data, 0, tmp, 0, length);
+                if (data != null)
+                    Array.Copy(data, 0, tmp, 0, length);
                 data = tmp;
             }
         }
@@ -1174,7 +1180,7 @@ namespace QuateDex.Math
             if (0 != shift)
                 BNASM_LongShiftRight(rc.data, 0, rc.length, shift);
 
-            rc.length -= shift;
+            rc.length = (shift >= rc.length) ? 0 : rc.length - shift;
             rc.AdjustLength();
             return rc;
         }
@@ -2015,6 +2021,9 @@ namespace QuateDex.Math
 
             // A negative value is below every BigNumber, so Compare(a, long) returns 1; otherwise
             // the value is read as unsigned and compared in 64 bits.
+            if (TypeCode.UInt64 == b.GetTypeCode())
+                return Compare(a, b.ToUInt64(NumberFormatInfo.InvariantInfo));
+
             long signed = b.ToInt64(NumberFormatInfo.InvariantInfo);
             if (signed < 0)
                 return Compare(a, signed);
@@ -2627,7 +2636,7 @@ namespace QuateDex.Math
 
         public bool ToBoolean(IFormatProvider provider)
         {
-            return (length > 0 && 0 != data[0]);
+            return !IsZero;
         }
 
         public int ToInt32(IFormatProvider provider)
