@@ -52,6 +52,7 @@ namespace QuateDex.Native.DorsaVan {
 			IntPtr ptr = MarshalManagedToNative(source);
 			byte[] ret = new byte[source.Length * readerStateSize];
 			Marshal.Copy(ptr, ret, 0, ret.Length);
+			FreeNativeReaderState(ptr);
 			return ret;
 		}
 
