@@ -179,10 +179,10 @@ namespace QuateDex.Native {
         }
     	
         /// <summary>
-        /// The desktop device name has no colon, e.g. port 3 gives "COM3".
+        /// The desktop device name has no colon and uses the device namespace, e.g. port 3 gives "\\.\COM3".
         /// </summary>
         protected override string GetCommDeviceFileName(int portNumber) {
-            return string.Format("COM{0}", portNumber);
+            return string.Format(@"\\.\COM{0}", portNumber);
         }
         
     	/// <summary>
