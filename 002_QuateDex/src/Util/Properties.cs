@@ -88,13 +88,11 @@ namespace QuateDex.Util {
 		private ICollection AllNamesRecursive () {
 			ArrayList names = new ArrayList();
 			lock (SyncRoot) {
-				// Each added element is a whole key collection, and the defaults' names arrive as
-				// a nested list, so enumerating PropertyNames yields collections rather than
-				// single names.
-				names.Add(this.Keys);
+				// Each key is added as a single name, followed by the defaults' names in turn.
+				names.AddRange(this.Keys);
 			}
 			if (defaults != null)
-				names.Add(defaults.AllNamesRecursive());
+				names.AddRange(defaults.AllNamesRecursive());
 			return names;
 		}
 
