@@ -108,13 +108,12 @@ namespace QuateDex.Util
 			// tracing.
 			lock(this) {
 				if(writer == null) {
-					// The timestamp is written even when WithDateTime is false; that setting is
-					// not read here.
-					Console.Error.Write("{0} : ", DateTime.Now);
+					// The timestamp is written only when WithDateTime is true.
+					if(withDateTime) Console.Error.Write("{0} : ", DateTime.Now);
 					Console.Error.WriteLine(format, args);
 				}
 				else {
-					writer.Write("{0} : ", DateTime.Now);
+					if(withDateTime) writer.Write("{0} : ", DateTime.Now);
 					writer.WriteLine(format, args);
 					// Flushed after every message so output survives a crash, at the cost of one
 					// write per trace.
