@@ -63,6 +63,9 @@ namespace BasicCard.Terminals.VirtRdr {
 				if (shared && stat.CardAvailableShared || 
 				    !shared && stat.CardAvailableExclusive) {
 					c = new Connection(shared, this);
+					lock (connections) {
+						connections.Add(c);
+					}
 				
 					if (!shared)
 						exclusive = true;
@@ -205,7 +208,7 @@ namespace BasicCard.Terminals.VirtRdr {
 									// Powers up and resets!
 									intReset(false);
 									state = SmartCardState.CardPoweredUp;
-								} catch (QuateDex.PLib.CommsException ex) {
+								} catch (CardReaderException ex) {
 									atr = null;
 									logger.LogException(GetType().Name,"intGetCardState", ex);
 								}
