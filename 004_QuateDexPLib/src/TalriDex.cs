@@ -126,9 +126,11 @@ namespace QuateDex.PLib
 				}
 				catch (Exception)
 				{
+					Monitor.Exit(s_lockObject);
+					throw;
 				}
-				// Exit is outside the try, so any exception from construction is swallowed and the
-				// getter returns null; a later call will retry.
+				// Exit is outside the try for the normal path; an exception from construction releases
+				// the lock and propagates to the caller, and a later call will retry.
 				Monitor.Exit(s_lockObject);
 				return s_Instance;
 			}
