@@ -89,6 +89,23 @@ namespace Security.Tests
             });
         }
 
+        class AutoStartService : ExampleService
+        {
+            public void Start(int key) { AutoEncryption(key, "\\NONE"); }
+        }
+
+        [Fact]
+        public void AutomaticStartPassesOnTheCardsRefusal()
+        {
+            using (ICardConnection conn = PcscReaderTests.StandInReader().Connect(false))
+            {
+                AutoStartService service = new AutoStartService();
+                service.Init(conn);
+                service.LoadKey(9, Key1);                                       // a key number the card lacks
+                Assert.ThrowsAny<CommsException>(() => service.Start(9));
+            }
+        }
+
         // INTERNAL AUTHENTICATE: the library checks the card's answer; EXTERNAL: the card checks the terminal's.
         [Fact]
         public void KeyAuthenticationBothWays()

@@ -885,6 +885,8 @@ namespace BasicCard.BasicCards {
 							CmdSMEncryption(keyCNum, CryptAlgo.Auto, 4);
 						}
 						break;
+					default:
+						throw e;
 				}
 			}
 		}
