@@ -55,6 +55,7 @@ namespace Security.Tests
                 request.CardAvailableEvent += (s, e) => { request.Cancel(); e.Connection.Dispose(); available.Set(); };
                 observer.RequestCard(request);
                 Assert.True(available.WaitOne(10000));
+                observer.Suspend();                                       // Stop ends a suspended observer too
             }
             finally
             {

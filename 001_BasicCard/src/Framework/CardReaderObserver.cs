@@ -311,11 +311,10 @@ namespace BasicCard.Framework {
         /// Stops the reader observers. 
         /// </summary>
         public void Stop() {
-            // Only a Started observer can be stopped, not a Suspended one. Interrupting wakes
-            // threads blocked in Thread.Sleep or Monitor.Wait so that they see Stopped and leave
-            // their loops.
+            // A Started or Suspended observer can be stopped. Interrupting wakes threads blocked
+            // in Thread.Sleep or Monitor.Wait so that they see Stopped and leave their loops.
             lock (this) {
-                if (ObserverState.Started != observerState) {
+                if (ObserverState.Started != observerState && ObserverState.Suspended != observerState) {
                     throw new InvalidOperationException("Invalid observer state");
                 }
                 observerState = ObserverState.Stopped;
