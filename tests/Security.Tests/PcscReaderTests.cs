@@ -23,6 +23,7 @@ namespace Security.Tests
         {
             ICardReader reader = StandInReader();
             Assert.NotNull(reader);
+            Assert.NotNull(new BasicCard.Terminals.Pcsc.PcscReaderFactory()[reader.Name]);   // by name, before its Readers
             using (IProcessorCardConnection conn = (IProcessorCardConnection)reader.Connect(false))
             {
                 Assert.Equal("3B8A80014261736963436172642144", BasicCard.Tools.HexString(conn.Atr.GetBytes()).Replace(" ", ""));

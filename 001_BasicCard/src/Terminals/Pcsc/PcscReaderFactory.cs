@@ -190,10 +190,14 @@ namespace BasicCard.Terminals.Pcsc {
 
 		public ICardReader this[string name] {
 			get {
-				// An unknown name gives null. The name list is not refreshed here, so a newly
-				// plugged reader is found only after Readers or the PNP thread has updated the
-				// map.
-				return LoadPcscReader(name);
+				// An unknown name refreshes the name list once, so a reader plugged in before
+				// Readers or the PNP thread updated the map is found; a name still unknown gives
+				// null.
+				lock (readerMap) {
+					if (!readerMap.ContainsKey(name))
+						UpdateReaderList();
+					return LoadPcscReader(name);
+				}
 			}
 		}
 
