@@ -388,7 +388,7 @@ namespace BasicCard.Terminals.Pcsc
                     }
 
                     //copy current state to "current state" structure member
-                    state.CurrentState = state.EventState & eventCopyMask;
+                    readerstates[0].CurrentState = state.EventState & eventCopyMask;
                 }
                 //den zwischengespeicherten Status auch im Status-Objekt updaten
                 rstatus.CardInReader = statePresent;
@@ -790,17 +790,25 @@ namespace BasicCard.Terminals.Pcsc
                 byte[] atr;                         //Answer to reset - Pcsc-Rueckgabe
 
                 // Reads the negotiated protocol and the ATR for Setup. pulled is cleared only
-                // after Setup succeeds, so a failure leaves the connection marked pulled.
-                lock(outer.connectionContext) {
-                    error = SCard.Instance.SCardStatus(this.hScard,       //Status von Kartenleser/Karte holen
-                      out readernames,
-                      out cardStatus,
-                      out protType,
-                      out atr);
-                }
-                PcscReader.CheckPcscStatus(error, T, "SCardStatus");
+                // after Setup succeeds; a failure disconnects the handle and leaves the
+                // connection marked pulled.
+                try {
+                    lock(outer.connectionContext) {
+                        error = SCard.Instance.SCardStatus(this.hScard,       //Status von Kartenleser/Karte holen
+                          out readernames,
+                          out cardStatus,
+                          out protType,
+                          out atr);
+                    }
+                    PcscReader.CheckPcscStatus(error, T, "SCardStatus");
 
-                Setup(cardStatus, protType, atr);
+                    Setup(cardStatus, protType, atr);
+                } catch {
+                    lock(outer.connectionContext)
+                        SCard.Instance.SCardDisconnect(this.hScard, SCard.SCardDisposition.SCARD_LEAVE_CARD);
+                    this.hScard = PcscContext.InvalidHandleValue;
+                    throw;
+                }
                 this.pulled = false;
             }
 
@@ -1426,11 +1434,12 @@ namespace BasicCard.Terminals.Pcsc
 
                     lock(outer.connectionContext) {
                         if(!this.pulled) {
+                            // A failed end of transaction, as after the card was pulled, is
+                            // reported only after the disconnect has released the handle.
+                            SCard.SCardErrorCode endError = SCard.SCardErrorCode.SCARD_S_SUCCESS;
                             if(this.locked) {
-                                error = SCard.Instance.SCardEndTransaction(this.hScard,
+                                endError = SCard.Instance.SCardEndTransaction(this.hScard,
                                     disp);        //final card disposition
-                                //^Pcsc error handling
-                                CheckPcscStatus(error, T, "SCardEndTransaction");
                             }
                             this.locked = false;
 
@@ -1440,6 +1449,7 @@ namespace BasicCard.Terminals.Pcsc
                             CheckPcscStatus(error, T, "SCardDisconnect");
                             this.hScard = PcscContext.InvalidHandleValue;               //Set invalid for reinitialization
                             this.pulled = true;
+                            CheckPcscStatus(endError, T, "SCardEndTransaction");
                         }
                     }
                 } catch(CommsException ex) {
@@ -1632,7 +1642,7 @@ namespace BasicCard.Terminals.Pcsc
 
                     //	Card answer-To-reset now successfully read 
                     BasicCardLogger.Instance.Log(BasicCardLogLevel.Reader,
-                        "{0} ({1})", atr.ToString(), outer.ToString());
+                        "{0} ({1})", this.atr.ToString(), outer.ToString());
 
                 } else {
                     this.atr = null;
