@@ -26,6 +26,7 @@ namespace Security.Tests
                 {
                     Assert.Equal("BasicCard!", System.Text.Encoding.ASCII.GetString(((ProcessorCardAtr)conn.Atr).HistoricalBytes));
                     Assert.Equal(1, conn.Protocol);
+                    Assert.False(reader.Status.CardAvailableExclusive);   // held by this connection
                     ResponseApdu rsp = conn.DoCommandAndResponse(new CommandApdu(new byte[] { 0xC0, 0x14, 0x01, 0x00, 0x02, 0x10, 0x20, 0x02 }));
                     Assert.Equal(0x9000, rsp.SW1SW2);
                     Assert.Equal(new byte[] { 0x11, 0x21 }, rsp.Data);
@@ -41,6 +42,7 @@ namespace Security.Tests
                         Assert.Equal(Enumerable.Range(2, 40).Select(i => (byte)i), rsp.Data);
                     }
                 }
+                Assert.True(reader.Status.CardAvailableExclusive);
             }
         }
     }

@@ -196,11 +196,12 @@ internal class Connection : IProcessorCardConnection
 				lock(rdr.connections)
 				{
 					// Every remaining connection is marked pulled, so its next command, reset or
-					// lock throws swCardPulled.
+					// lock throws swCardPulled, and leaves the list.
 					foreach(Connection conn in rdr.connections)
 					{
 						conn.pulled = true;
 					}	
+					rdr.connections.Clear();
 				}
 			}				
 

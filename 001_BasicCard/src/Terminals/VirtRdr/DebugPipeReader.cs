@@ -297,6 +297,7 @@ namespace BasicCard.Terminals.VirtRdr
                                 {
                                     c.pulled = true;
                                 }
+                                connections.Clear();
                             }
                             break;
                         case SmartCardState.CardPresent:
@@ -316,6 +317,7 @@ namespace BasicCard.Terminals.VirtRdr
                                 {
                                     c.pulled = true;
                                 }
+                                connections.Clear();
                             }
                             break;
                     }
@@ -424,7 +426,8 @@ namespace BasicCard.Terminals.VirtRdr
                 {
                     // The status is checked first, then the mode asked for is matched against it;
                     // a card that is busy for that mode gives swReaderLocked.
-                    ICardConnection connection = new Connection(shared, this);
+                    Connection connection = new Connection(shared, this);
+                    lock (connections) connections.Add(connection);
                     if (!shared) exclusive = true;
                     return connection;
                 }
