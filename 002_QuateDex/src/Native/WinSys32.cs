@@ -269,12 +269,12 @@ namespace QuateDex.Native
 		}
 
 		/// <summary>
-		/// Desktop ports are named without a trailing colon, so port 3 gives "COM3"; the CE class
-		/// appends a colon.
+		/// Desktop ports are named without a trailing colon and in the device namespace, so port 3
+		/// gives "\\.\COM3" and ports from 10 up open too; the CE class appends a colon.
 		/// </summary>
 		protected override string GetCommDeviceFileName(int portNumber)
 		{
-			return string.Format("COM{0}", portNumber);
+			return string.Format(@"\\.\COM{0}", portNumber);
 		}
 
 		public override bool GetCommState(IntPtr hFile, ref WinSys.DCB lpDCB)
