@@ -122,15 +122,15 @@ namespace QuateDex.Util {
 							MonoNativeMapper.Instance.syslog(monoLogLevelConverter (level), msg);
 						} else {
 							if (writer == null) {
-								// Standard error gets the timestamp and the message on separate
-								// lines, while the stream writer puts them on one line and flushes
-								// after each message.
-								System.Console.Error.WriteLine ("{0} : ", System.DateTime.Now);
+								// Standard error gets the timestamp, when WithDateTime is set, and
+								// the message on separate lines, while the stream writer puts them
+								// on one line and flushes after each message.
+								if (withDateTime) System.Console.Error.WriteLine ("{0} : ", System.DateTime.Now);
 								System.Console.Error.WriteLine (format, args);
 							}
 						}
 						if (writer != null) {
-							writer.Write("{0} : ", System.DateTime.Now);
+							if (withDateTime) writer.Write("{0} : ", System.DateTime.Now);
 							writer.WriteLine(format, args);
 							writer.Flush();
 						}
