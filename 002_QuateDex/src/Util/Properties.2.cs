@@ -82,16 +82,15 @@ public class Properties:Hashtable {
     }
 
     /// <summary>
-    /// Each list entry is a whole key collection, with nested lists for deeper defaults, not the
-    /// single names. Keys is the live collection, not a copy.
+    /// Each list entry is a single name: this table's keys, then the names of the defaults.
     /// </summary>
     private ICollection AllNamesRecursive() {
         ArrayList list = new ArrayList();
         lock(SyncRoot) {
-            list.Add(Keys);
+            list.AddRange(Keys);
         }
         if (defaults != null) {
-            list.Add(defaults.AllNamesRecursive());
+            list.AddRange(defaults.AllNamesRecursive());
         }
         return list;
     }
