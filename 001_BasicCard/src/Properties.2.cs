@@ -53,13 +53,15 @@ namespace BasicCard {
                     // A SecurityException on one location just moves on to the next, so restricted
                     // callers still get defaults.
                     if (File.Exists(path[i])) {
-                        // The setter loads the file and throws on read or parse errors. Such
-                        // errors are not caught here, so they would fail the static initializer.
+                        // The setter loads the file and throws on read or parse errors. A file
+                        // that cannot be read is skipped like a refused one.
                         PropertyFile = path[i];
                         break;
                     }
                 } catch (SecurityException) {
                     // Not allowed to try reading files
+                } catch (IOException) {
+                } catch (UnauthorizedAccessException) {
                 }
             }
             
