@@ -411,8 +411,8 @@ namespace BasicCard.Terminals.Serial {
 			}
 
 			/// <summary>
-			/// Unlocking a connection that never locked does nothing. Pulse wakes one waiting
-			/// thread, unlike the PulseAll used when a card is found pulled.
+			/// Unlocking a connection that never locked does nothing. PulseAll wakes every waiting
+			/// thread, as when a card is found pulled.
 			/// </summary>
 			public void Unlock() {
 				// check state
@@ -424,7 +424,7 @@ namespace BasicCard.Terminals.Serial {
 							rdr.locked = false;
 							connLocked = false;
 							// observers should be notified
-							System.Threading.Monitor.Pulse(rdr.lockSync);
+							System.Threading.Monitor.PulseAll(rdr.lockSync);
 						}
 					}
 				}
@@ -475,7 +475,7 @@ namespace BasicCard.Terminals.Serial {
 					// everything else should be unlocked here
 					if (connLocked) {
 						rdr.locked = false;
-						Monitor.Pulse(rdr.lockSync);
+						Monitor.PulseAll(rdr.lockSync);
 					}
 				}
 			}

@@ -208,10 +208,10 @@ internal class Connection : IProcessorCardConnection
 			// unlock if locked, so pseudo threads are freed	
 			if(connLocked)
 			{
-				// A connection disposed while holding the lock releases it here, and Pulse wakes
-				// one thread waiting in checkLock instead of leaving it to time out.
+				// A connection disposed while holding the lock releases it here, and PulseAll wakes
+				// every thread waiting in checkLock instead of leaving them to time out.
 				rdr.locked = false;			
-				Monitor.Pulse(rdr.LockSync);
+				Monitor.PulseAll(rdr.LockSync);
 			}
 		}
 	}
