@@ -193,6 +193,7 @@ namespace BasicCard.Terminals.VirtRdr {
 							lock (connections) {
 								foreach (Connection conn in connections)
 									conn.pulled = true;
+								connections.Clear();
 							}
 						} break;
 						case SmartCardState.CardPoweredUp: {
@@ -354,7 +355,7 @@ namespace BasicCard.Terminals.VirtRdr {
 				return;
 			// The connection is removed from the list before the pulled and lock checks, so it no
 			// longer counts against exclusive access even if those checks then throw.
-			lock (rdr) {
+			lock (rdr.connections) {
 				rdr.connections.Remove(this);
 				if (rdr.connections.Count == 0) {
 					rdr.exclusive = false;
@@ -378,13 +379,14 @@ namespace BasicCard.Terminals.VirtRdr {
 						foreach (Connection conn in rdr.connections) {
 							conn.pulled = true;
 						}
+						rdr.connections.Clear();
 					}
 				}
 		    
-				// Releasing a lock held by this connection wakes one waiter blocked in checkLock.
+				// Releasing a lock held by this connection wakes every waiter blocked in checkLock.
 				if (connLocked) {
 					rdr.locked = false;
-					System.Threading.Monitor.Pulse(rdr.LockSync);
+					System.Threading.Monitor.PulseAll(rdr.LockSync);
 				}
 			}
 		}
@@ -428,7 +430,7 @@ namespace BasicCard.Terminals.VirtRdr {
 					if (rdr.locked) { // should always be the case...just to be sure...
 						rdr.locked = false;
 						connLocked = false;
-						System.Threading.Monitor.Pulse(rdr.LockSync);
+						System.Threading.Monitor.PulseAll(rdr.LockSync);
 					}
 				}
 			}
