@@ -1,7 +1,7 @@
 /*
  * Implements elliptic-curve key generation, shared secrets and SHA-1-based Nyberg-Rueppel
  * signatures on a binary curve whose field elements are held as 24 seven-bit coefficients in the
- * nested YBDElement type. SetDomainParams must run first: it validates the group order, stores the
+ * nested FieldElement type. SetDomainParams must run first: it validates the group order, stores the
  * curve constants and decodes the base point G, and the key, signing and verification methods
  * refuse to work before that. Keys and signatures flow through Point, whose Add, Double and Halve
  * call back into the curve for the constant a, for Solve and for the scratch elements temp0 and
@@ -25,8 +25,8 @@ namespace BasicCard.Crypto.EC
         public EC161()
             : base()
         {
-            temp0 = new YBDElement();
-            temp1 = new YBDElement();
+            temp0 = new FieldElement();
+            temp1 = new FieldElement();
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace BasicCard.Crypto.EC
             BigNumber cgo = new BigNumber(r, true);
             CheckGroupOrder(cgo, k);
             this.a = a;
-            this.b = new YBDElement(b);
+            this.b = new FieldElement(b);
             this.r = new BigNumber(r, true);
             this.k = k;
             G = new Point(Gx, Gy, this);
@@ -437,12 +437,12 @@ namespace BasicCard.Crypto.EC
         /// between them. Returns null when no point has this x. The result is a new element, but z
         /// borrows temp1, so nothing held in temp1 survives this call.
         /// </summary>
-        private YBDElement Solve(YBDElement x, bool which)
+        private FieldElement Solve(FieldElement x, bool which)
         {
             // Starts as x² and is reused later for the root and then for y.
-            YBDElement tsqrtz = new YBDElement(x);
+            FieldElement tsqrtz = new FieldElement(x);
             tsqrtz.Square();
-            YBDElement z = temp1;
+            FieldElement z = temp1;
             z.Copy(tsqrtz);
             try
             {
@@ -493,25 +493,25 @@ namespace BasicCard.Crypto.EC
         /// the value MulByX multiplies by. Arithmetic works in place on the array, using a static
         /// work stack for temporaries.
         /// </summary>
-        private class YBDElement
+        private class FieldElement
         {
             /// <summary>
             /// Byte 23 is the constant term, which Add(byte), == byte and &amp; read or change.
             /// </summary>
             private byte[] a;
 
-            public YBDElement()
+            public FieldElement()
             {// Constructs a zero element
                 a = new byte[24];
             }
 
-            public YBDElement(byte[] r)
+            public FieldElement(byte[] r)
             {
                 a = new byte[24];
                 Unpack(r);
             }
 
-            public YBDElement(YBDElement x)
+            public FieldElement(FieldElement x)
             {
                 a = new byte[24];
                 Array.Copy(x.a, a, 24);
@@ -573,7 +573,7 @@ namespace BasicCard.Crypto.EC
                 return result;
             }
 
-            internal void Copy(YBDElement x)
+            internal void Copy(FieldElement x)
             {
                 Array.Copy(x.a, a, 24);
             }
@@ -590,7 +590,7 @@ namespace BasicCard.Crypto.EC
             /// Compares all 24 coefficient bytes and dereferences both operands, so neither may be
             /// null.
             /// </summary>
-            public static bool operator == (YBDElement x, YBDElement y)
+            public static bool operator == (FieldElement x, FieldElement y)
             {
                 for (int i = 0; i < 24; i++)
                 {
@@ -602,7 +602,7 @@ namespace BasicCard.Crypto.EC
                 return true;
             }
 
-            public static bool operator != (YBDElement x, YBDElement y)
+            public static bool operator != (FieldElement x, FieldElement y)
             {
                 return !(x == y);
             }
@@ -614,14 +614,14 @@ namespace BasicCard.Crypto.EC
 
             public override bool Equals(object o)
             {
-                return (o is YBDElement && this == (YBDElement)o);
+                return (o is FieldElement && this == (FieldElement)o);
             }
 
             /// <summary>
             /// True when the element equals the constant y: bytes 0–22 zero and byte 23 equal to y.
             /// Point uses it with 0 to recognise the identity (0, 0).
             /// </summary>
-            public static bool operator == (YBDElement x, byte y)
+            public static bool operator == (FieldElement x, byte y)
             {
                 for (int i = 0; i < 23; i++)
                 {
@@ -633,7 +633,7 @@ namespace BasicCard.Crypto.EC
                 return (x.a[23] == y);
             }
 
-            public static bool operator != (YBDElement x, byte y)
+            public static bool operator != (FieldElement x, byte y)
             {
                 return !(x == y);
             }
@@ -642,9 +642,9 @@ namespace BasicCard.Crypto.EC
             /// Addition in characteristic 2 is coefficient-wise XOR, so adding an element to itself
             /// gives zero.
             /// </summary>
-            internal void Add(YBDElement x)
+            internal void Add(FieldElement x)
             {
-                YBDElement.Add(a, 0, x.a, 0, 24);
+                FieldElement.Add(a, 0, x.a, 0, 24);
             }
 
             internal void Add(byte x)
@@ -664,7 +664,7 @@ namespace BasicCard.Crypto.EC
             /// <summary>
             /// Masks the constant term; Point.Pack reads its lowest bit with &amp; 0x01.
             /// </summary>
-            public static byte operator &(YBDElement x, byte y)
+            public static byte operator &(FieldElement x, byte y)
             {
                 return (byte)(x.a[23] & y);
             }
@@ -673,45 +673,45 @@ namespace BasicCard.Crypto.EC
             /// r refers to the same object as x, so the left operand is updated in place and
             /// returned; the same holds for the * and byte + operators below.
             /// </summary>
-            public static YBDElement operator +(YBDElement x, YBDElement y)
+            public static FieldElement operator +(FieldElement x, FieldElement y)
             {
-                YBDElement r = x;
+                FieldElement r = x;
                 r.Add(y);
                 return r;
             }
 
-            internal void Mul(YBDElement x)
+            internal void Mul(FieldElement x)
             {
-                YBDElement.Multiply(a, 0, x.a, 0, 24);
+                FieldElement.Multiply(a, 0, x.a, 0, 24);
             }
 
-            public static YBDElement operator *(YBDElement x, YBDElement y)
+            public static FieldElement operator *(FieldElement x, FieldElement y)
             {
-                YBDElement r = x;
+                FieldElement r = x;
                 r.Mul(y);
                 return r;
             }
 
             public void Invert()
             {
-                YBDElement.Invert(a, 0, 24);
+                FieldElement.Invert(a, 0, 24);
             }
 
-            public static YBDElement operator +(YBDElement x, byte y)
+            public static FieldElement operator +(FieldElement x, byte y)
             {
-                YBDElement r = x;
+                FieldElement r = x;
                 r.Add(y);
                 return r;
             }
 
             public void Square()
             {
-                YBDElement.Square(a, 0, 24);
+                FieldElement.Square(a, 0, 24);
             }
 
             public void Sqrt()
             {
-                YBDElement.Sqrt(a, 0, 24);
+                FieldElement.Sqrt(a, 0, 24);
             }
 
             /// <summary>
@@ -720,12 +720,12 @@ namespace BasicCard.Crypto.EC
             /// </summary>
             public void SkewRoot()
             {
-                YBDElement.SkewRoot(a, 0, 24);
+                FieldElement.SkewRoot(a, 0, 24);
             }
 
             public byte Trace()
             {
-                return YBDElement.Trace(a, 0, 24);
+                return FieldElement.Trace(a, 0, 24);
             }
 
             /// <summary>
@@ -875,26 +875,26 @@ namespace BasicCard.Crypto.EC
                 byte c3 = s[sp + 2];
                 if (c1 == 0 && c2 == 0)
                 {
-                    s[sp + 2] = YBDElement.Invert(c3);
+                    s[sp + 2] = FieldElement.Invert(c3);
                     return;
                 }
-                byte c12 = YBDElement.Square(c1);
+                byte c12 = FieldElement.Square(c1);
                 byte beta = (byte)(c12 ^ Multiply(c2, c3));
-                c12 ^= (byte)(YBDElement.Square(c2) ^ Multiply(c1, c3));
+                c12 ^= (byte)(FieldElement.Square(c2) ^ Multiply(c1, c3));
                 byte recipD, phi, theta;
                 if (c12 == 0)
                 {
                     int temp = 0;
                     theta = (byte)temp;
                     phi = (byte)temp;
-                    recipD = YBDElement.Invert(beta);
+                    recipD = FieldElement.Invert(beta);
                 }
                 else
                 {
-                    theta = Multiply(beta, YBDElement.Invert(c12));
-                    recipD = YBDElement.Square(theta);
+                    theta = Multiply(beta, FieldElement.Invert(c12));
+                    recipD = FieldElement.Square(theta);
                     recipD ^= 0x01;
-                    phi = YBDElement.Invert((byte)(c12 ^ Multiply(recipD, beta)));
+                    phi = FieldElement.Invert((byte)(c12 ^ Multiply(recipD, beta)));
                     theta = Multiply(theta, phi);
                     recipD = Multiply(recipD, phi);
                 }
@@ -945,9 +945,9 @@ namespace BasicCard.Crypto.EC
                 byte temp = s[sp];
                 s[sp] ^= s[sp + 1];
                 s[sp + 1] = temp;
-                s[sp] = YBDElement.Square(s[sp]);
-                s[sp + 1] = YBDElement.Square(s[sp + 1]);
-                s[sp + 2] = YBDElement.Square(s[sp + 2]);
+                s[sp] = FieldElement.Square(s[sp]);
+                s[sp + 1] = FieldElement.Square(s[sp + 1]);
+                s[sp + 2] = FieldElement.Square(s[sp + 2]);
             }
 
             /// <summary>
@@ -993,9 +993,9 @@ namespace BasicCard.Crypto.EC
                 byte temp = s[sp + 1];
                 s[sp + 1] ^= s[sp];
                 s[sp] = temp;
-                s[sp] = YBDElement.Sqrt(s[sp]);
-                s[sp + 1] = YBDElement.Sqrt(s[sp + 1]);
-                s[sp + 2] = YBDElement.Sqrt(s[sp + 2]);
+                s[sp] = FieldElement.Sqrt(s[sp]);
+                s[sp + 1] = FieldElement.Sqrt(s[sp + 1]);
+                s[sp + 2] = FieldElement.Sqrt(s[sp + 2]);
             }
 
             /// <summary>
@@ -1036,8 +1036,8 @@ namespace BasicCard.Crypto.EC
                 {
                     MulByX(s, sp, len);
                 }
-                YBDElement.SkewRoot(s, sp, len);
-                if (YBDElement.TraceOverX(s, sp, len) != YBDElement.Trace(s, sp + len, len))
+                FieldElement.SkewRoot(s, sp, len);
+                if (FieldElement.TraceOverX(s, sp, len) != FieldElement.Trace(s, sp + len, len))
                 {
                     // Adding 1 to u flips the lowest bit of its constant term, the last byte of
                     // the half.
@@ -1054,7 +1054,7 @@ namespace BasicCard.Crypto.EC
                     DivByX(WorkStack, WorkStackPtr, len);
                 }
                 Add(s, (sp + len), WorkStack, WorkStackPtr, len);
-                YBDElement.SkewRoot(s, (sp + len), len);
+                FieldElement.SkewRoot(s, (sp + len), len);
                 WorkStackPtr += len;
             }
 
@@ -1080,10 +1080,10 @@ namespace BasicCard.Crypto.EC
             /// </summary>
             public static void SkewRoot(byte[] s, int sp)
             {
-                s[sp + 2] = YBDElement.SkewRoot(s[sp + 2]);
-                s[sp] ^= YBDElement.Square(s[sp + 1]);
-                s[sp] = YBDElement.QuarticRootTable[s[sp]];
-                s[sp + 1] ^= YBDElement.Square(s[sp]);
+                s[sp + 2] = FieldElement.SkewRoot(s[sp + 2]);
+                s[sp] ^= FieldElement.Square(s[sp + 1]);
+                s[sp] = FieldElement.QuarticRootTable[s[sp]];
+                s[sp + 1] ^= FieldElement.Square(s[sp]);
             }
 
             private static byte[] SkewRootTable = {
@@ -1102,7 +1102,7 @@ namespace BasicCard.Crypto.EC
             /// </summary>
             public static byte SkewRoot(byte a)
             {
-                return YBDElement.SkewRootTable[a >> 1];
+                return FieldElement.SkewRootTable[a >> 1];
             }
 
             /// <summary>
@@ -1212,14 +1212,14 @@ namespace BasicCard.Crypto.EC
         private class Point
         {
             private EC161 outer;
-            internal YBDElement x;
-            internal YBDElement y;
+            internal FieldElement x;
+            internal FieldElement y;
 
             internal Point(EC161 outer)
             {
                 this.outer = outer;
-                this.x = new YBDElement();
-                this.y = new YBDElement();
+                this.x = new FieldElement();
+                this.y = new FieldElement();
             }
 
             /// <summary>
@@ -1264,7 +1264,7 @@ namespace BasicCard.Crypto.EC
                 }
                 x.Unpack(s);
                 y = outer.Solve(x, s[21] != 0);
-                // ReferenceEquals is used because YBDElement's == operators dereference their
+                // ReferenceEquals is used because FieldElement's == operators dereference their
                 // operands.
                 if (ReferenceEquals(y, null))
                 {
@@ -1283,7 +1283,7 @@ namespace BasicCard.Crypto.EC
                 x.Pack(result);
                 result[21] = 0;
                 // Works on a copy so x stays intact; t *= y updates t in place.
-                YBDElement t = new YBDElement(x);
+                FieldElement t = new FieldElement(x);
                 try
                 {
                     t.Invert();
@@ -1341,7 +1341,7 @@ namespace BasicCard.Crypto.EC
                     y.Zero();
                     return;
                 }
-                YBDElement t = outer.temp0, t2 = outer.temp1;
+                FieldElement t = outer.temp0, t2 = outer.temp1;
                 x.Add(that.x);
                 t.Copy(x);
                 t.Invert();
@@ -1379,7 +1379,7 @@ namespace BasicCard.Crypto.EC
             /// </summary>
             public void Double()
             {
-                YBDElement t = outer.temp0;
+                FieldElement t = outer.temp0;
                 t.Copy(x);
                 try
                 {
@@ -1392,7 +1392,7 @@ namespace BasicCard.Crypto.EC
                 }
                 t.Mul(y);
                 t.Add(x);
-                YBDElement t2 = outer.temp1;
+                FieldElement t2 = outer.temp1;
                 t2.Copy(x);
                 x.Copy(t);
                 x.Square();
@@ -1416,11 +1416,11 @@ namespace BasicCard.Crypto.EC
                 { // Zero
                     return;
                 }
-                YBDElement x_ = outer.temp0;
+                FieldElement x_ = outer.temp0;
                 x_.Copy(x);
                 x_.Add_a(outer.a);
                 x_.SkewRoot();
-                YBDElement tempx = outer.temp1;
+                FieldElement tempx = outer.temp1;
                 tempx.Copy(x_);
                 tempx.Mul(x);
                 y.Add(tempx);
@@ -1601,7 +1601,7 @@ namespace BasicCard.Crypto.EC
         /// Curve byte that Add_a places into coefficient byte 11 in Solve, Add, Double and Halve.
         /// </summary>
         private byte a;
-        private YBDElement b;
+        private FieldElement b;
         /// <summary>
         /// Group order: checked by CheckGroupOrder and CheckDomainParams, the modulus for Sign and
         /// Verify, and the reducer of scalars in SubgroupMultiply.
@@ -1621,7 +1621,7 @@ namespace BasicCard.Crypto.EC
         /// Scratch owned by the curve: Point.Add, Double and Halve use both, Solve uses temp1, and
         /// each of these calls overwrites them.
         /// </summary>
-        private YBDElement temp0;
-        private YBDElement temp1;
+        private FieldElement temp0;
+        private FieldElement temp1;
     }
 }
