@@ -12,7 +12,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Collections.Generic;
-using QuateDex.Native.DorsaVan;
+using QuateDex.Native.Marshaling;
 
 namespace QuateDex.Native {
     /// <summary>
@@ -653,7 +653,7 @@ namespace QuateDex.Native {
                 {
                     // On 64-bit each word is 8 bytes, so the block is 16 bytes and its length word
                     // holds 16; T1, for example, is written as 2, 16.
-                    syspci = DorsaVan.Heap.GlobalHeap.Alloc((uint)16);
+                    syspci = Marshaling.Heap.GlobalHeap.Alloc((uint)16);
                     long[] buffer = new long[2];
                     buffer[0] = (int)protocol;
                     buffer[1] = 16;
@@ -663,7 +663,7 @@ namespace QuateDex.Native {
                 {
                     // On 32-bit the words are 4 bytes, giving 8 bytes in total with a length word
                     // of 8.
-                    syspci = DorsaVan.Heap.GlobalHeap.Alloc((uint)8);
+                    syspci = Marshaling.Heap.GlobalHeap.Alloc((uint)8);
                     int[] buffer = new int[2];
                     buffer[0] = (int)protocol;
                     buffer[1] = 8;
@@ -685,7 +685,7 @@ namespace QuateDex.Native {
                 }
 
                 Marshal.Copy(pciPtr, buffer, 0, buffer.Length);
-                syspci = DorsaVan.Heap.GlobalHeap.Alloc((uint)buffer.Length);
+                syspci = Marshaling.Heap.GlobalHeap.Alloc((uint)buffer.Length);
                 Marshal.Copy(buffer, 0, syspci, buffer.Length);
             }
 

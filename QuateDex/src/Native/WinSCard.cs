@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using QuateDex.Native.DorsaVan;
+using QuateDex.Native.Marshaling;
 
 namespace QuateDex.Native
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Runtime.InteropServices;
-using QuateDex.Native.DorsaVan;
+using QuateDex.Native.Marshaling;
 
 namespace QuateDex.Native
 {

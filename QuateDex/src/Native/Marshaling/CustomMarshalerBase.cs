@@ -5,7 +5,7 @@
  * FreeNative step back from that address, so they accept only pointers AllocNative returned, while
  * pointer reads and writes use 8 or 4 bytes to match IntPtr.Size.
  */
-namespace QuateDex.Native.DorsaVan {
+namespace QuateDex.Native.Marshaling {
 	using System;
 	using System.Runtime.InteropServices;
 	using Util;
@@ -18,7 +18,7 @@ namespace QuateDex.Native.DorsaVan {
 	///   int count
 	///   BYTE [] buffer
 	/// </summary>
-	internal abstract class DorsaVan {
+	internal abstract class CustomMarshalerBase {
 		internal enum DataType {
 			SIMPLE = 0, ARRAY = 1
 		}

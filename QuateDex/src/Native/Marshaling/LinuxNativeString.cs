@@ -2,7 +2,7 @@
  * Converts between .NET strings and null-terminated UTF-8 native strings, allocating the native
  * copy through NativeString.AllocStatic and mapping a null string to a zero pointer and back.
  */
-namespace QuateDex.Native.DorsaVan {
+namespace QuateDex.Native.Marshaling {
 	using System;
 	using System.Text;
 	using System.Runtime.InteropServices;

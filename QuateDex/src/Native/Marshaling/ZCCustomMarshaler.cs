@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 #endregion Usings
 
-namespace QuateDex.Native.DorsaVan
+namespace QuateDex.Native.Marshaling
 {
 	/// <summary>
 	/// Custom marshaler that can also copy native data into an existing managed object.

@@ -4,7 +4,7 @@
  * GenericHeap backed by the process's global heap. A block must be released through the same heap
  * that produced it.
  */
-namespace QuateDex.Native.DorsaVan {
+namespace QuateDex.Native.Marshaling {
 	using Util;
 
 	using System;

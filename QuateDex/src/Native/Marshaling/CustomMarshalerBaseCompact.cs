@@ -1,9 +1,9 @@
 /*
- * A 32-bit variant of the DorsaVan helpers. It uses the same 8-byte type-and-count header in
+ * A 32-bit variant of the CustomMarshalerBase helpers. It uses the same 8-byte type-and-count header in
  * front of each block taken from Heap.GlobalHeap. Pointer size is fixed at 4, and every pointer is
  * read, written and offset as Int32 whatever the running process.
  */
-namespace QuateDex.Native.DorsaVan {
+namespace QuateDex.Native.Marshaling {
 	using System;
 	using System.Runtime.InteropServices;
 
@@ -14,7 +14,7 @@ namespace QuateDex.Native.DorsaVan {
 	///   int count
 	///   BYTE [] buffer
 	/// </summary>
-	internal abstract class DorsaVanCompact {
+	internal abstract class CustomMarshalerBaseCompact {
 		internal enum DataType {
 			SIMPLE = 0, ARRAY = 1
 		}

@@ -3,7 +3,7 @@ using System.Text;
 using System.Runtime.InteropServices;
 
 
-namespace QuateDex.Native.DorsaVan
+namespace QuateDex.Native.Marshaling
 {
 	/// <summary>
 	/// UnicodeEncode.

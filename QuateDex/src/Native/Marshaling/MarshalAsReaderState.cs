@@ -1,9 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace QuateDex.Native.DorsaVan
+namespace QuateDex.Native.Marshaling
 {
-	internal class MarshalAsReaderState: DorsaVan, ZCCustomMarshaler
+	internal class MarshalAsReaderState: CustomMarshalerBase, ZCCustomMarshaler
 	{
 		// indexes, namely offset's into READERSTATE
 		static int offReader = 0, offUserData = offReader + PointerSize;

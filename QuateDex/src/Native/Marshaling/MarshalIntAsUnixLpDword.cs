@@ -13,7 +13,7 @@ using QuateDex;
 
 #endregion Usings
 
-namespace QuateDex.Native.DorsaVan
+namespace QuateDex.Native.Marshaling
 {
 	public class MarshalIntAsUnixLpDword : ICustomMarshaler
 	{

@@ -1,16 +1,16 @@
 /*
  * Converts reader status records between managed SCard.SCARD_READERSTATE values or arrays and
  * their native layout, as the ICustomMarshaler the runtime obtains through GetInstance.
- * Managed-to-native allocates a DorsaVan block with a type-and-count header, writes record i at i
+ * Managed-to-native allocates a CustomMarshalerBase block with a type-and-count header, writes record i at i
  * times readerStateSize and gives each reader name its own UTF-8 string. Native-to-managed reads
  * the header to size the result and copies the fields back. CleanUpNativeData frees the names
  * first and then the block.
  */
-namespace QuateDex.Native.DorsaVan {
+namespace QuateDex.Native.Marshaling {
 	using System;
 	using System.Runtime.InteropServices;
 
-	internal class MarshalAsReaderStateLinux : DorsaVan, ZCCustomMarshaler, ICustomMarshaler {
+	internal class MarshalAsReaderStateLinux : CustomMarshalerBase, ZCCustomMarshaler, ICustomMarshaler {
 
 		private static MarshalAsReaderStateLinux ms = new MarshalAsReaderStateLinux();
 

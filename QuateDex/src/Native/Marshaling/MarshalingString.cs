@@ -7,7 +7,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace QuateDex.Native.DorsaVan
+namespace QuateDex.Native.Marshaling
 {
 	/// <summary>
 	/// Summary description for MarshalingString.

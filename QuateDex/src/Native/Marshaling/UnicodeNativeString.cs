@@ -2,7 +2,7 @@
  * Converts between .NET strings and null-terminated UTF-16 little-endian native strings, allocated
  * through NativeString.AllocStatic, with null mapping to a zero pointer and back.
  */
-namespace QuateDex.Native.DorsaVan {
+namespace QuateDex.Native.Marshaling {
 	using System;
 	using System.Text;
 	using System.Runtime.InteropServices;

@@ -13,19 +13,19 @@
 using System;
 using System.Runtime.InteropServices;
 
-using QuateDex.Native.DorsaVan;
+using QuateDex.Native.Marshaling;
 
 #endregion Usings
 
-namespace QuateDex.Native.DorsaVan
+namespace QuateDex.Native.Marshaling
 {
-	internal class MarshalAsReaderStateWinCF : DorsaVanCompact, ZCCustomMarshaler
+	internal class MarshalAsReaderStateWinCF : CustomMarshalerBaseCompact, ZCCustomMarshaler
 	{
-		private static IntPtr AllocNativeReaderStates(int count, DorsaVanCompact.DataType type)
+		private static IntPtr AllocNativeReaderStates(int count, CustomMarshalerBaseCompact.DataType type)
 		{
 			// The caller passes only the record size, count and kind; later readers get the kind
 			// and count back from the pointer itself through NativeDataType and NativeArrayLength.
-			return DorsaVanCompact.AllocNative(readerStateSize, count, type);
+			return CustomMarshalerBaseCompact.AllocNative(readerStateSize, count, type);
 		}
 
 		/// <summary>
@@ -213,7 +213,7 @@ namespace QuateDex.Native.DorsaVan
 				SCard.SCARD_READERSTATE[] states = (SCard.SCARD_READERSTATE[])ManagedObj;
 
 				// Get memory to store all reader states
-				IntPtr result = AllocNativeReaderStates(states.Length, DorsaVanCompact.DataType.ARRAY);
+				IntPtr result = AllocNativeReaderStates(states.Length, CustomMarshalerBaseCompact.DataType.ARRAY);
 
 				// Marshal reader states one after another
 				for (int i = 0; i < states.Length; i++)
@@ -234,7 +234,7 @@ namespace QuateDex.Native.DorsaVan
 				SCard.SCARD_READERSTATE state = (SCard.SCARD_READERSTATE)ManagedObj;
 
 				// Get memory to store a single reader state
-				IntPtr result = AllocNativeReaderStates(1, DorsaVanCompact.DataType.SIMPLE);
+				IntPtr result = AllocNativeReaderStates(1, CustomMarshalerBaseCompact.DataType.SIMPLE);
 
 				// Marshal reader state
 				this.MarshalReaderStateToNative(result, 0, state);
@@ -256,7 +256,7 @@ namespace QuateDex.Native.DorsaVan
 				return null;
 
 			// Read and interpret indicator before the managed data
-			DorsaVanCompact.DataType dataType = DorsaVanCompact.NativeDataType(pNativeData);
+			CustomMarshalerBaseCompact.DataType dataType = CustomMarshalerBaseCompact.NativeDataType(pNativeData);
 
 			// Choose proper structure to return
 			object result;
@@ -265,18 +265,18 @@ namespace QuateDex.Native.DorsaVan
 			switch (dataType)
 			{
 				// A compact structure was passed to MarshalNativeToManaged
-				case DorsaVanCompact.DataType.SIMPLE:
+				case CustomMarshalerBaseCompact.DataType.SIMPLE:
 				{
 					result = new SCard.SCARD_READERSTATE();
 					break;
 				}
 
 				// An array of compact structures was passed to MarshalNativeToManaged
-				case DorsaVanCompact.DataType.ARRAY:
+				case CustomMarshalerBaseCompact.DataType.ARRAY:
 				{
 					// The array is sized from the native count, so the ref overload's length check
 					// always passes for it.
-					result = new SCard.SCARD_READERSTATE[DorsaVanCompact.NativeArrayLength(pNativeData)];
+					result = new SCard.SCARD_READERSTATE[CustomMarshalerBaseCompact.NativeArrayLength(pNativeData)];
 					break;
 				}
 
@@ -311,7 +311,7 @@ namespace QuateDex.Native.DorsaVan
 			}
 
 			// How many reader states are serialized in memory
-			int length = DorsaVanCompact.NativeArrayLength(pNativeData);
+			int length = CustomMarshalerBaseCompact.NativeArrayLength(pNativeData);
 
 			// ManagedObj is expected to be an array of SCARD_READERSTATE
 			if (typeof(SCard.SCARD_READERSTATE[]).IsInstanceOfType(ManagedObj))
@@ -365,7 +365,7 @@ namespace QuateDex.Native.DorsaVan
 		//
 		// compiled manually - check in C code if in doubt
 		// avoid sizeof()
-		private static int                                   readerStateSize = 2 * DorsaVanCompact.PointerSize + 12 + 36;
+		private static int                                   readerStateSize = 2 * CustomMarshalerBaseCompact.PointerSize + 12 + 36;
 
 		// Offsets of selected field within structure
 		//
@@ -376,8 +376,8 @@ namespace QuateDex.Native.DorsaVan
 		/// order, so reordering these declarations would make a field read an offset that is still
 		/// zero. With a PointerSize of 8 the fields land at 0, 8, 16, 20, 24 and 28.
 		/// </summary>
-		private static int                                   offsetUserData = offsetReader + DorsaVanCompact.PointerSize;
-		private static int                                   offsetCurrentState = offsetUserData + DorsaVanCompact.PointerSize;
+		private static int                                   offsetUserData = offsetReader + CustomMarshalerBaseCompact.PointerSize;
+		private static int                                   offsetCurrentState = offsetUserData + CustomMarshalerBaseCompact.PointerSize;
 		private static int                                   offsetEventState = offsetCurrentState + 4;
 		private static int                                   offsetCbAtr = offsetEventState + 4;
 		private static int                                   offsetRgbAtr = offsetCbAtr + 4;

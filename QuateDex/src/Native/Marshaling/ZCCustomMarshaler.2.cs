@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace QuateDex.Native.DorsaVan
+namespace QuateDex.Native.Marshaling
 {
 	/// <summary>
 	/// Adds a variant that fills an existing managed object by reference instead of returning a new
