@@ -193,16 +193,8 @@ internal class Connection : IProcessorCardConnection
 			if(powerDown)
 			{
 				rdr.intPowerDownCard();
-				lock(rdr.connections)
-				{
-					// Every remaining connection is marked pulled, so its next command, reset or
-					// lock throws swCardPulled, and leaves the list.
-					foreach(Connection conn in rdr.connections)
-					{
-						conn.pulled = true;
-					}	
-					rdr.connections.Clear();
-				}
+				// Every remaining connection is marked pulled and leaves the list.
+				rdr.PullConnections();
 			}				
 
 			// unlock if locked, so pseudo threads are freed	

@@ -203,6 +203,34 @@ namespace BasicCard.Terminals.VirtRdr
             }
         }
 
+        /// <summary>
+        /// Marks every connection pulled, so its next command, reset or lock throws
+        /// swCardPulled, and empties the list, so none of them holds the reader any more.
+        /// </summary>
+        internal void PullConnections()
+        {
+            lock (connections)
+            {
+                foreach (Connection c in connections)
+                {
+                    c.pulled = true;
+                }
+                connections.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Drops the pipe and the protocol when the simulator is gone or silent, and refreshes
+        /// the card state from that.
+        /// </summary>
+        private void DropPipe()
+        {
+            pipe.Dispose();
+            pipe = null;
+            protocol = null;
+            cardstate = intGetCardState();
+        }
+
         public override String ToString()
         {
             return name;
@@ -291,14 +319,7 @@ namespace BasicCard.Terminals.VirtRdr
                             cardChanged = true;
                             if (pipe != null) pipe.Dispose();
                             pipe = null;
-                            lock (connections)
-                            {
-                                foreach (Connection c in connections)
-                                {
-                                    c.pulled = true;
-                                }
-                                connections.Clear();
-                            }
+                            PullConnections();
                             break;
                         case SmartCardState.CardPresent:
                             cardChanged = false;
@@ -311,14 +332,7 @@ namespace BasicCard.Terminals.VirtRdr
                             cardChanged = true;
                             if (pipe != null) pipe.Dispose();
                             pipe = null;
-                            lock (connections)
-                            {
-                                foreach (Connection c in connections)
-                                {
-                                    c.pulled = true;
-                                }
-                                connections.Clear();
-                            }
+                            PullConnections();
                             break;
                     }
 
@@ -606,10 +620,7 @@ namespace BasicCard.Terminals.VirtRdr
                 {
                     // card has died!
 
-                    pipe.Dispose();
-                    pipe = null;
-                    protocol = null;
-                    cardstate = intGetCardState();
+                    DropPipe();
 
                     throw new CardReaderException(StatusWord.swCardPulled);
                 }
@@ -659,10 +670,7 @@ namespace BasicCard.Terminals.VirtRdr
                 {
                     // card has died!
 
-                    pipe.Dispose();
-                    pipe = null;
-                    protocol = null;
-                    cardstate = intGetCardState();
+                    DropPipe();
 
                     throw new CardReaderException(StatusWord.swCardPulled);
                 }
@@ -672,10 +680,7 @@ namespace BasicCard.Terminals.VirtRdr
                 IAsyncResult ar = pipe.BeginRead(receiveData, 0, receiveData.Length, null, null);
                 if (!ar.AsyncWaitHandle.WaitOne(timeoutMs))
                 {
-                    pipe.Dispose();
-                    pipe = null;
-                    protocol = null;
-                    cardstate = intGetCardState();
+                    DropPipe();
                     return new byte[0];
                 }
 
