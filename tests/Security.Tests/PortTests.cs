@@ -16,6 +16,8 @@ namespace Security.Tests
             Assert.Equal(SerialPortStatus.SPS_OK, port.Open());
             try
             {
+                // A second Open is refused and leaves the open port working.
+                Assert.Equal(SerialPortStatus.SPS_OPEN_PORT_ERROR, port.Open());
                 Assert.Equal(SerialPortStatus.SPS_OK, port.Configure(9600, 8, SerialPortParity.NONE, SerialPortStopBits.ONE));
                 using (FileStream peer = new FileStream("/tmp/ttyS40-peer", FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (FileStream peerOut = new FileStream("/tmp/ttyS40-peer", FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
@@ -31,6 +33,15 @@ namespace Security.Tests
                     Assert.Equal(SerialPortStatus.SPS_OK, port.WaitForBytes(back, 0, 2, 2000, 200));
                     Assert.Equal(new byte[] { 7, 8 }, back);
                     Assert.Equal(SerialPortStatus.SPS_TIMED_OUT, port.WaitForBytes(back, 0, 1, 100, 50));
+
+                    // A short read counts the first byte waited for as well.
+                    peerOut.Write(new byte[] { 9, 10 }, 0, 2);
+                    peerOut.Flush();
+                    byte[] some = new byte[3];
+                    int count = 3;
+                    Assert.Equal(SerialPortStatus.SPS_OK, port.WaitForUnknownBytes(some, 0, ref count, 2000, 200));
+                    Assert.Equal(2, count);
+                    Assert.Equal(new byte[] { 9, 10, 0 }, some);
                 }
             }
             finally

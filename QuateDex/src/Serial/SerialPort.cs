@@ -82,13 +82,13 @@ namespace QuateDex.Serial
 		{
 			SerialPortStatus error = SerialPortStatus.SPS_UNEXPECTED_ERROR;
 
+			if( IsOpen )
+			{
+				return SerialPortStatus.SPS_OPEN_PORT_ERROR;
+			}
+
 			try
 			{
-				if( IsOpen )
-				{
-					return SerialPortStatus.SPS_OPEN_PORT_ERROR;
-				}
-
 				comPortHandle = sys.OpenCommDeviceX(port);
 				// Passes 512 for both queue sizes; if this throws after the handle was assigned,
 				// the finally block closes the handle again.
@@ -591,10 +591,12 @@ namespace QuateDex.Serial
 
 		/// <summary>
 		/// Same steps as WaitForBytes, but a short read is not an error: count is set to the number
-		/// of bytes the final ReadFile call returned.
+		/// of bytes stored, the first byte waited for included.
 		/// </summary>
 		public SerialPortStatus WaitForUnknownBytes(byte[] buff, int offset, ref int count, int BlockTimeout, int CharacterTimeout)
 		{
+			int stored = 0;
+
 			if( count > 1 )
 			{
 				SerialPortStatus error = WaitForByte(out buff[offset], BlockTimeout);
@@ -606,6 +608,7 @@ namespace QuateDex.Serial
 
 				offset += 1;
 				count -= 1;
+				stored = 1;
 				BlockTimeout = CharacterTimeout;
 			}
 
@@ -669,7 +672,7 @@ namespace QuateDex.Serial
 				return SerialPortStatus.SPS_UNEXPECTED_ERROR;
 			}
 
-			count = (int)read;
+			count = (int)read + stored;
 
 			return SerialPortStatus.SPS_OK;
 		}
