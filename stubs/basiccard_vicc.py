@@ -406,7 +406,7 @@ class Card:
         if len(key) < KEYLEN[algo]:
             return b"\x66\x13"
         rc = os.urandom(len(data))
-        self.sm = Session(algo, key[:KEYLEN[algo]], data, rc, not plain)
+        self.sm = Session(algo, key[:KEYLEN[algo]], data, rc, not plain or 0x23 <= algo <= 0x25)
         return rc + OK if plain else bytes([algo]) + rc + OK
 
     def run(self, a):

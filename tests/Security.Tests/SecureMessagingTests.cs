@@ -33,6 +33,7 @@ namespace Security.Tests
         [Theory]
         [InlineData("plain", CryptAlgo.Des)]                                   // DES enhanced
         [InlineData("plain", CryptAlgo.TripleDes)]                             // 3DES enhanced
+        [InlineData("plain", CryptAlgo.DesCrc)]                               // a CRC form keeps its framing on a plain start
         [InlineData("pro", CryptAlgo.TripleDesEde3Crc)]                        // professional CRC form
         [InlineData("pro", CryptAlgo.Aes256)]                                  // AES CBC
         [InlineData("pro", CryptAlgo.Auto)]                                    // the card names the algorithm

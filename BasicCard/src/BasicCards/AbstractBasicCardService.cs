@@ -2196,9 +2196,9 @@ namespace BasicCard.BasicCards {
 					default:
 						throw new CardServiceException(StatusWord.swUnknownAlgorithm);
 				}
-				// The framing follows the mode passed in by IntStartEncryption; the per-algorithm
-				// values set above are replaced here.
-				isProfessional = forProfessional;
+				// A professional, multi-application or KDP start forces the professional framing;
+				// otherwise the CRC algorithms keep it as set above.
+				isProfessional = isProfessional || forProfessional;
 				byte[] keydata2 = keydata;
 				// Longer keys are cut to the required length and shorter ones raise swKeyTooShort.
 				if(keydata2.Length > keylen) {
